@@ -1,0 +1,10 @@
+using UnityEngine;
+using Enemy = FutureTrain.EnemyMember;
+
+namespace FutureTrain
+{
+    /// <summary>
+    /// The Cannon value is labelled "Weapon wagon" in the inspector.
+    /// </summary>
+    public enum WagonJob { Rest, [InspectorName("Weapon wagon")] Cannon, Medical }
+}
