@@ -1,5 +1,4 @@
 using UnityEngine;
-using Enemy = FutureTrain.EnemyMember;
 
 namespace FutureTrain
 {

@@ -86,7 +86,7 @@ public sealed class CrewSkillsTooltip
    var row=rows[i];row.Heading.text=CrewSkillSettings.SkillName(skill)+" · ур. "+level+" / "+4;
    row.Bonuses.text="Навык ×"+hovered.SkillMultiplier(skill).ToString("0.0",Russian)+" · раса ×"+Number(hovered.RacialSkillMultiplier(skill));
    bool gunnerEffect=skill==CrewSkill.Loading||skill==CrewSkill.Aiming;
-   row.Total.text=(gunnerEffect?"Бонус оператора: ×":"Итого: ×")+Number(hovered.TotalSkillMultiplier(skill));if(skill==CrewSkill.Health)row.Total.text+=" · "+Number(hovered.RepairPerSecond)+" HP/с";
+   row.Total.text=(gunnerEffect?"Бонус оператора: ×":"Итого: ×")+Number(hovered.TotalSkillMultiplier(skill));if(skill==CrewSkill.Repair)row.Total.text+=" · "+Number(hovered.RepairPerSecond)+" HP/с";
    // Max(.01) avoids dividing by zero if two consecutive thresholds are equal.
    row.Experience.text=maximum?"Максимальный уровень":"Опыт: "+Mathf.Max(0,xp-required).ToString("0.#",Russian)+" / "+(next-required).ToString("0.#",Russian);row.Fill.style.width=Length.Percent(maximum?100f:100f*Mathf.Clamp01((xp-required)/Mathf.Max(.01f,next-required)));row.Fill.EnableInClassList("maximum",maximum);
   }

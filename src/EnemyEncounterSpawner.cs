@@ -83,13 +83,13 @@ namespace FutureTrain
                     EnemyEncounterPlan.Validate(prepared.Preset);
                     plan = prepared;
                 }
-                else if (Selection != EnemySelection.Single && progression)
+                else if (Selection != EnemySelection.Fixed && progression)
                 {
                     plan = progression.Generate(battleNumber, random, EnableVariations);
                 }
                 else
                 {
-                    var preset = Selection == EnemySelection.Single
+                    var preset = Selection == EnemySelection.Fixed
                         ? FixedPreset : EnemyEncounterPlan.Pick(Catalog, MinDifficulty, MaxDifficulty, random);
                     plan = EnemyEncounterPlan.Generate(preset, random, EnableVariations);
                     plan.BattleNumber = battleNumber;
@@ -119,8 +119,8 @@ namespace FutureTrain
                     if (!wagon) wagon = car.gameObject.AddComponent<WorkWagon>();
                     wagon.PlayerOwned = false;
                     // Cannon cars fight, medical cars heal, every other kind starts idle.
-                    wagon.Job = spawnedCar.Choice.Kind == EnemyWagonKind.Cannon ? WagonJob.Combat
-                        : spawnedCar.Choice.Kind == EnemyWagonKind.Medical ? WagonJob.Medical : WagonJob.Idle;
+                    wagon.Job = spawnedCar.Choice.Kind == EnemyWagonKind.Cannon ? WagonJob.Cannon
+                        : spawnedCar.Choice.Kind == EnemyWagonKind.Medical ? WagonJob.Medical : WagonJob.Rest;
                     if (spawnedCar.Choice.Weapon)
                     {
                         // A missing mount or a failed install aborts the whole spawn instead of

@@ -4,8 +4,6 @@ using UnityEngine;
 
 namespace FutureTrain
 {
-    public enum RouteEventKind { AbandonedTrain, Ambush, DistressSignal, DamagedBridge, Salvage, Workshop, TrainingCamp, Smugglers, DetachedWagon, SpareParts, Sabotage, Recon, SyntheticArchive, MedicalStation, Minefield, RefugeeCaravan, WanderingSpecialist, Deserter, DerailmentRace, FerroxTrial, UnexpectedBattle, BurningWarehouse }
-
     [CreateAssetMenu(menuName = "Future Train/Route Event", fileName = "RouteEvent")]
     public sealed class RouteEventSettings : ScriptableObject
     {

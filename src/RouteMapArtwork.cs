@@ -28,6 +28,9 @@ namespace FutureTrain
             /// </summary>
             public void Poly(Color color, params float[] points)
             { p.fillColor=color; p.BeginPath(); p.MoveTo(V(points[0],points[1])); for (int i=2;i<points.Length;i+=2) p.LineTo(V(points[i],points[i+1])); p.ClosePath(); p.Fill(); }
+            /// <summary>An open polyline through the flat (a,b) pairs, stroked in the colour and width.</summary>
+            public void Line(Color color, float width, params float[] points)
+            { p.strokeColor=color; p.lineWidth=width; p.BeginPath(); p.MoveTo(V(points[0],points[1])); for (int i=2;i<points.Length;i+=2) p.LineTo(V(points[i],points[i+1])); p.Stroke(); }
             public void Box(Color c, float a, float b, float w, float h) => Poly(c,a,b,a+w,b,a+w,b+h,a,b+h);
             /// <summary>
             /// Approximated by a closed 20-sided polygon.

@@ -4,8 +4,6 @@ using UnityEngine;
 
 namespace FutureTrain
 {
-    public enum RouteNodeKind { Start, Battle, Elite, Shop, Salvage, Boss, Event }
-
     [CreateAssetMenu(menuName = "Future Train/Route Map", fileName = "RouteMap")]
     public sealed class RouteMapSettings : ScriptableObject
     {

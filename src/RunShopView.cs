@@ -360,7 +360,7 @@ namespace FutureTrain
             // exists, the selection is not random simple, and progression marks battle number + 1
             // as elite.
             bool nextIsElite = run.Settings.Progression && run.Encounter &&
-                run.Encounter.Selection != BattleSelection.RandomSimple &&
+                run.Encounter.Selection != EnemySelection.Fixed &&
                 run.Settings.Progression.IsElite(run.BattleNumber + 1);
             next.text = nextIsElite ? "Следующий бой: ЭЛИТА →" : "Следующий бой →";
             if(run.Map!=null)next.text="Вернуться на карту →";
