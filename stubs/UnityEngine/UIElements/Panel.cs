@@ -80,8 +80,10 @@ namespace UnityEngine.UIElements
             foreach (var e in all)
             {
                 if (e.panel != this) continue;
+                // An element the stand-in cannot size (no width or height from its inline style) is treated as not
+                // laid out yet, so code keyed to its size keeps its defaults instead of seeing a 0-sized panel.
                 var now = e.layout;
-                if (now != e.lastLayout)
+                if (now != e.lastLayout && now.width > 0f && now.height > 0f)
                 {
                     var old = e.lastLayout;
                     e.lastLayout = now;

@@ -60,9 +60,9 @@ namespace UnityEngine.UIElements
     /// panel exists, so the engine calls it at the end of every frame with unscaled milliseconds. Each tick:
     /// (1) runs due scheduled items of elements on an active panel (an item runs once on the first tick after
     /// Execute, or StartingIn ms later; with Every(ms) it repeats every ms; paused items wait); (2) sends
-    /// GeometryChangedEvent to elements whose <see cref="VisualElement.layout"/> changed; (3) calls
+    /// GeometryChangedEvent to elements whose <see cref="VisualElement.layout"/> changed to a non-empty rect; (3) calls
     /// generateVisualContent of shown elements that asked for a repaint, with a painter that draws nothing.
-    /// A second tick with the same time in one frame does nothing.
+    /// Ticking twice in a frame is harmless: items are due by time, and geometry and repaints only follow changes.
     /// </summary>
     public static class UIScheduler
     {
@@ -80,6 +80,14 @@ namespace UnityEngine.UIElements
             EngineLoop.UiTick += Tick;
         }
 
+        /// <summary>For tests after EngineLoop.Reset: stops ticking every panel and forgets every scheduled item.</summary>
+        public static void Reset()
+        {
+            foreach (var panel in Panel.activePanels) panel.active = false;
+            items.Clear();
+            lastTick = long.MinValue;
+        }
+
         internal static void Add(ScheduledItem item) { if (!items.Contains(item)) items.Add(item); }
 
         internal static void Report(Exception ex)
@@ -90,7 +98,8 @@ namespace UnityEngine.UIElements
 
         public static void Tick(long nowMs)
         {
-            if (nowMs == lastTick) return;
+            // Time going back (EngineLoop.Reset) restarts every waiting item's wait from now.
+            if (nowMs < lastTick) foreach (var item in items) item.due = null;
             lastTick = nowMs;
             foreach (var item in items.ToArray())
             {

@@ -19,7 +19,7 @@ namespace UnityEngine.UIElements
         public UIDocument()
         {
             ownPanel = new Panel(false);
-            root = new TemplateContainer { name = "UIDocument-root" };
+            root = new TemplateContainer { name = "UIDocument-root", pickingMode = PickingMode.Ignore };
             root.StretchToParentSize();
             ownPanel.visualTree.Add(root);
         }

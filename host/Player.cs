@@ -1,0 +1,147 @@
+// The host's part of the Unity player: loads a scene, runs frames and turns typed commands into
+// the input and clicks a player would give.
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
+using UnityEngine.UIElements;
+using Object = UnityEngine.Object;
+
+namespace FutureTrain.Host
+{
+    public sealed class Player
+    {
+        public const float Frame = 1f / 30f;
+        private readonly TextWriter output;
+
+        public Player(TextWriter output) { this.output = output; }
+
+        /// <summary>Registers the scenes, loads the first one and runs one frame.</summary>
+        public void Start(string scenePath = MainMenu.ScenePath)
+        {
+            EngineLoop.Reset();
+            GameScenes.Register();
+            EngineLoop.LoadScene(scenePath);
+            EngineLoop.Step(Frame);
+        }
+
+        public bool QuitRequested => EngineLoop.QuitRequested;
+
+        /// <summary>Carries out one command line; errors print one line and change nothing.</summary>
+        public void Execute(string line)
+        {
+            var parts = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length == 0) return;
+            string argument = parts.Length > 1 ? parts[1].Trim() : "";
+            switch (parts[0])
+            {
+                case "show": Show(); break;
+                case "click": Click(argument); break;
+                case "select": Select(argument); break;
+                case "key": Key(argument); break;
+                case "left": Pointer(argument, Mouse.current.leftButton); break;
+                case "right": Pointer(argument, Mouse.current.rightButton); break;
+                case "wait":
+                    if (float.TryParse(argument, NumberStyles.Float, CultureInfo.InvariantCulture, out float seconds) && seconds >= 0) EngineLoop.Run(seconds, Frame);
+                    else output.WriteLine("wait: нужно число секунд");
+                    break;
+                case "quit": Application.Quit(); break;
+                default: output.WriteLine("Неизвестная команда: " + parts[0]); break;
+            }
+        }
+
+        private static VisualElement[] Roots() =>
+            Object.FindObjectsByType<UIDocument>(FindObjectsSortMode.None).Select(d => d.rootVisualElement).ToArray();
+
+        private static System.Collections.Generic.IEnumerable<VisualElement> Visible(VisualElement element)
+        {
+            if (element.resolvedStyle.display == DisplayStyle.None || element.style.display.value == DisplayStyle.None) yield break;
+            yield return element;
+            if (element is DropdownField || element is Button) yield break;
+            foreach (var child in element.hierarchy.Children())
+                foreach (var e in Visible(child)) yield return e;
+        }
+
+        private void Show()
+        {
+            foreach (var element in Roots().SelectMany(Visible))
+            {
+                if (element is DropdownField dropdown)
+                    output.WriteLine("<" + dropdown.name + "> " + string.Join(" | ", dropdown.choices.Select((c, i) => i == dropdown.index ? "*" + c + "*" : c)));
+                else if (element is Button button)
+                    output.WriteLine("[" + (button.name ?? "") + "] " + Caption(button) + (button.enabledInHierarchy ? "" : " (недоступна)"));
+                else if (element is TextElement text && !string.IsNullOrWhiteSpace(text.text))
+                    output.WriteLine(text.text);
+            }
+        }
+
+        /// <summary>A button's own text and the visible texts inside it.</summary>
+        private static string Caption(Button button) =>
+            string.Join(" · ", new[] { button.text }.Concat(button.hierarchy.Children().SelectMany(Visible).OfType<TextElement>().Select(t => t.text))
+                .Where(t => !string.IsNullOrWhiteSpace(t)).Select(t => t.Replace('\n', ' ')));
+
+        private void Click(string name)
+        {
+            var matches = Roots().SelectMany(Visible).OfType<Button>()
+                .Where(b => b.name == name || string.IsNullOrEmpty(b.name) && Caption(b) == name).ToList();
+            var button = matches.FirstOrDefault(b => b.enabledInHierarchy);
+            if (button == null)
+            {
+                output.WriteLine(matches.Count > 0 ? "Кнопка недоступна: " + name : "Нет такой кнопки на экране: " + name);
+                return;
+            }
+            button.Click();
+            EngineLoop.Step(Frame);
+        }
+
+        private void Select(string argument)
+        {
+            int split = argument.LastIndexOf(' ');
+            string name = split > 0 ? argument.Substring(0, split) : argument;
+            var dropdown = Roots().SelectMany(Visible).OfType<DropdownField>().FirstOrDefault(d => d.name == name);
+            if (dropdown == null || split <= 0 || !int.TryParse(argument.Substring(split + 1), out int index) || index < 0 || index >= dropdown.choices.Count)
+            {
+                output.WriteLine("Нет такого списка или пункта: " + argument);
+                return;
+            }
+            dropdown.index = index;
+            EngineLoop.Step(Frame);
+        }
+
+        private void Key(string key)
+        {
+            var keyboard = Keyboard.current;
+            ButtonControl control = key switch
+            {
+                "escape" => keyboard.escapeKey,
+                "space" => keyboard.spaceKey,
+                "1" => keyboard.digit1Key,
+                "2" => keyboard.digit2Key,
+                _ => null
+            };
+            if (control == null) { output.WriteLine("Неизвестная клавиша: " + key); return; }
+            control.Press();
+            EngineLoop.Step(Frame);
+        }
+
+        /// <summary>Presses the button over the centre of the named object's collider, through the camera that shows it.</summary>
+        private void Pointer(string name, ButtonControl button)
+        {
+            var collider = Object.FindObjectsByType<Collider2D>(FindObjectsSortMode.None).FirstOrDefault(c => c.name == name);
+            if (!collider) { output.WriteLine("Нет такого объекта: " + name); return; }
+            foreach (var camera in Object.FindObjectsByType<Camera>(FindObjectsSortMode.None))
+            {
+                Vector3 screen = camera.WorldToScreenPoint(collider.bounds.center);
+                if (!camera.pixelRect.Contains(screen)) continue;
+                Mouse.current.position.Set(screen);
+                button.Press();
+                EngineLoop.Step(Frame);
+                return;
+            }
+            output.WriteLine("Объект не виден: " + name);
+        }
+    }
+}
