@@ -43,9 +43,11 @@ namespace UnityEngine
         /// <summary>Forgets every object, scene and pending action (a fresh player).</summary>
         public static void Reset()
         {
+            foreach (var go in objects.ToArray()) if (go && !go.transform.parent && go.sceneHandle != 0) DestroyNow(go);
             objects.Clear(); destroyQueue.Clear(); coroutines.Clear(); scenePaths.Clear(); Exceptions.Clear();
             pendingScene = null; ActiveSceneHandle = 0; QuitRequested = false;
             Time.Reset();
+            UIElements.UIScheduler.Reset();
         }
 
         internal static Scene SceneOf(GameObject go)
