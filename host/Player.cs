@@ -25,10 +25,18 @@ namespace FutureTrain.Host
             EngineLoop.Reset();
             GameScenes.Register();
             EngineLoop.LoadScene(scenePath);
-            EngineLoop.Step(Frame);
+            Step();
         }
 
         public bool QuitRequested => EngineLoop.QuitRequested;
+
+        /// <summary>Runs a frame, and one more where it loaded a scene, so what the player sees has started.</summary>
+        private static void Step()
+        {
+            int loads = EngineLoop.SceneLoads;
+            EngineLoop.Step(Frame);
+            if (EngineLoop.SceneLoads != loads) EngineLoop.Step(Frame);
+        }
 
         /// <summary>Carries out one command line; errors print one line and change nothing.</summary>
         public void Execute(string line)
@@ -94,7 +102,7 @@ namespace FutureTrain.Host
                 return;
             }
             button.Click();
-            EngineLoop.Step(Frame);
+            Step();
         }
 
         private void Select(string argument)
@@ -108,7 +116,7 @@ namespace FutureTrain.Host
                 return;
             }
             dropdown.index = index;
-            EngineLoop.Step(Frame);
+            Step();
         }
 
         private void Key(string key)
@@ -124,7 +132,7 @@ namespace FutureTrain.Host
             };
             if (control == null) { output.WriteLine("Неизвестная клавиша: " + key); return; }
             control.Press();
-            EngineLoop.Step(Frame);
+            Step();
         }
 
         /// <summary>Presses the button over the centre of the named object's collider, through the camera that shows it.</summary>
@@ -138,7 +146,7 @@ namespace FutureTrain.Host
                 if (!camera.pixelRect.Contains(screen)) continue;
                 Mouse.current.position.Set(screen);
                 button.Press();
-                EngineLoop.Step(Frame);
+                Step();
                 return;
             }
             output.WriteLine("Объект не виден: " + name);

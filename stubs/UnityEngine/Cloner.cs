@@ -1,5 +1,5 @@
 // Stand-in for Unity (UnityEngine): Instantiate, which Unity does natively. A copy takes only the serialized
-// fields (public or [SerializeField], not [NonSerialized]); references inside the copied hierarchy point at
+// fields (public or [SerializeField], not [NonSerialized]; all state of the engine's own components); references inside the copied hierarchy point at
 // the copies; fields that are not serialized keep their initial values.
 using System;
 using System.Collections;
@@ -71,17 +71,19 @@ namespace UnityEngine
             for (var type = source.GetType(); type != null && type != typeof(MonoBehaviour) && type != typeof(Behaviour)
                  && type != typeof(Component) && type != typeof(ScriptableObject) && type != typeof(Object) && type != typeof(object); type = type.BaseType)
             {
+                bool engine = type.Assembly == typeof(Object).Assembly;
                 foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (!Serialized(field)) continue;
+                    if (!Serialized(field, engine)) continue;
                     if (TryCopy(field.GetValue(source), field.FieldType, map, out var value)) field.SetValue(target, value);
                 }
             }
         }
 
-        private static bool Serialized(FieldInfo field) =>
+        /// <summary>The engine's own components keep all their state, as Unity serializes it natively.</summary>
+        private static bool Serialized(FieldInfo field, bool engine) =>
             !field.IsInitOnly && !field.IsNotSerialized && !field.IsLiteral
-            && (field.IsPublic || field.IsDefined(typeof(SerializeField), true));
+            && (engine || field.IsPublic || field.IsDefined(typeof(SerializeField), true));
 
         private static bool TryCopy(object value, Type type, Dictionary<Object, Object> map, out object copy)
         {

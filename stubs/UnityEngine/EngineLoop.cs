@@ -25,6 +25,8 @@ namespace UnityEngine
         internal static int ActiveSceneHandle { get; private set; }
         /// <summary>Every exception a lifecycle message threw (Unity logs them and goes on).</summary>
         public static readonly List<Exception> Exceptions = new List<Exception>();
+        /// <summary>How many scenes have been loaded; a new scene's Start runs in the frame after its load.</summary>
+        public static int SceneLoads { get; private set; }
         /// <summary>Set by Application.Quit.</summary>
         public static bool QuitRequested { get; internal set; }
         /// <summary>Called at the end of each frame for the UI scheduler (unscaled milliseconds).</summary>
@@ -81,6 +83,7 @@ namespace UnityEngine
             scenePaths.Remove(ActiveSceneHandle);
             ActiveSceneHandle = nextScene++;
             scenePaths[ActiveSceneHandle] = path;
+            SceneLoads++;
             build();
         }
 

@@ -31,8 +31,8 @@ namespace FutureTrain.Tests
 
         public string Show() => Do("show");
 
-        public static Game QuickRun() { var game = new Game(); game.Do("click quick-run", "wait 0.1"); return game; }
-        public static Game NormalRun() { var game = new Game(); game.Do("click normal-run", "wait 0.1"); return game; }
+        public static Game QuickRun() { var game = new Game(); game.Do("click quick-run"); return game; }
+        public static Game NormalRun() { var game = new Game(); game.Do("click normal-run"); return game; }
 
         public RogueRun Run => RogueRun.Instance;
 

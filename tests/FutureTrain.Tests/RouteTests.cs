@@ -99,7 +99,8 @@ namespace FutureTrain.Tests
         public void ASalvageStopAddsItsMetalWithItsMessage()
         {
             var game = new Game();
-            game.Do("click normal-run");
+            Game.Q<UnityEngine.UIElements.Button>("normal-run").Click();
+            EngineLoop.Step(1f / 30f);
             var map = Object.FindAnyObjectByType<RogueRun>().Settings.RouteMap;
             map.BattleWeight = map.EliteWeight = map.EventWeight = 0f;
             map.MinimumEliteNodes = 0;

@@ -46,7 +46,7 @@ namespace FutureTrain.Tests
         public void MenuLaunchesTheGameSceneInTheChosenMode(string button, bool quick)
         {
             var game = new Game();
-            game.Do("click " + button, "wait 0.1");
+            game.Do("click " + button);
             Assert.Equal(GameScenes.GameScene, SceneManager.GetActiveScene().path);
             Assert.Equal(quick, game.Run.IsQuickRun);
             Assert.False(MainMenu.ConsumeLaunch(game.Run.gameObject.scene, out _));
