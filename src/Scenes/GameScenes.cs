@@ -7,9 +7,10 @@ namespace FutureTrain
 {
     /// <summary>
     /// Builds the scenes that the code loads by path, as Unity would load them from their scene
-    /// files: objects are made inactive, their fields set, then activated in load order.
+    /// files: objects are made inactive, their fields set, then activated in load order. The demo
+    /// scenes are in DemoScenes.cs.
     /// </summary>
-    public static class GameScenes
+    public static partial class GameScenes
     {
         public const string GameScene = "Assets/Game/Scenes/CrewControlTest.unity";
 
@@ -17,6 +18,8 @@ namespace FutureTrain
         {
             EngineLoop.RegisterScene(MainMenu.ScenePath, BuildMainMenu);
             EngineLoop.RegisterScene(GameScene, BuildGame);
+            EngineLoop.RegisterScene(FireDemoScene, BuildFireDemo);
+            EngineLoop.RegisterScene(RepairPreviewScene, BuildRepairPreview);
         }
 
         static GameObject Inactive(string name)
@@ -38,11 +41,62 @@ namespace FutureTrain
             return asset;
         }
 
+        static GameObject TimeControls()
+        {
+            var time = Inactive("[GameTime]");
+            time.AddComponent<GameTimeControls>();
+            return time;
+        }
+
+        static GameObject Hud()
+        {
+            var hud = Inactive("[HUD]");
+            hud.AddComponent<UIDocument>().visualTreeAsset = HudView();
+            hud.AddComponent<GameHUD>();
+            return hud;
+        }
+
+        static CrewOrderInput Orders(Camera view, WorkWagon[] wagons)
+        {
+            var orders = Inactive("[Orders]").AddComponent<CrewOrderInput>();
+            orders.View = view;
+            orders.Wagons = wagons;
+            return orders;
+        }
+
+        /// <summary>An inactive train of the named wagon prefabs, coupled in that order.</summary>
+        static TrainLayout Train(GameAssets assets, string name, int layer, params string[] wagons)
+        {
+            var train = Inactive(name);
+            train.layer = layer;
+            var layout = train.AddComponent<TrainLayout>();
+            foreach (var wagon in wagons)
+            {
+                var car = Object.Instantiate(assets.Wagons[wagon], train.transform);
+                car.name = wagon;
+                car.gameObject.layer = layer;
+                layout.Cars.Add(car);
+            }
+            layout.Arrange();
+            return layout;
+        }
+
+        /// <summary>A crew member from the crew prefab, standing on the wagon's floor at x from its centre.</summary>
+        static CrewAgent Crew(GameAssets assets, TrainLayout train, string name, WorkWagon wagon, float x)
+        {
+            var crew = Object.Instantiate(assets.CrewPrefab, train.transform);
+            crew.name = name;
+            crew.layer = train.gameObject.layer;
+            var agent = crew.GetComponent<CrewAgent>();
+            agent.DisplayName = name;
+            crew.transform.position = wagon.transform.position + new Vector3(x, wagon.Floor, 0f);
+            return agent;
+        }
+
         static void BuildGame()
         {
             var assets = GameAssets.Create();
-            var time = Inactive("[GameTime]");
-            time.AddComponent<GameTimeControls>();
+            var time = TimeControls();
             var runObject = Inactive("[Run]");
             var run = runObject.AddComponent<RogueRun>();
             var playerCameraObject = Inactive("[PlayerCamera]");
@@ -53,34 +107,16 @@ namespace FutureTrain
             var enemyCamera = enemyCameraObject.AddComponent<Camera>();
             var encounterObject = Inactive("[Encounter]");
             var encounter = encounterObject.AddComponent<EnemyEncounterSpawner>();
-            var ordersObject = Inactive("[Orders]");
-            var orders = ordersObject.AddComponent<CrewOrderInput>();
-            var hud = Inactive("[HUD]");
-            hud.AddComponent<UIDocument>().visualTreeAsset = HudView();
-            hud.AddComponent<GameHUD>();
+            var hud = Hud();
 
-            var playerTrain = Inactive("[PlayerTrain]");
-            playerTrain.layer = 8;
-            var layout = playerTrain.AddComponent<TrainLayout>();
+            var layout = Train(assets, "[PlayerTrain]", 8, "medical", "sleeper", "cannon", "locomotive");
+            var playerTrain = layout.gameObject;
             playerTrain.AddComponent<TrainShield>();
-            foreach (var name in new[] { "medical", "sleeper", "cannon", "locomotive" })
-            {
-                var car = Object.Instantiate(assets.Wagons[name], playerTrain.transform);
-                car.name = name;
-                car.gameObject.layer = playerTrain.layer;
-                layout.Cars.Add(car);
-            }
-            layout.Arrange();
             layout.Cars[2].GetComponent<WeaponMount>().InstallWeapon(assets.BasicWeapon);
             var sleeper = layout.Cars[1].GetComponent<WorkWagon>();
             foreach (var (name, x) in new[] { ("Уголёк", -.5f), ("Жар", .5f) })
-            {
-                var crew = Object.Instantiate(assets.CrewPrefab, playerTrain.transform);
-                crew.name = name;
-                crew.layer = playerTrain.layer;
-                crew.GetComponent<CrewAgent>().DisplayName = name;
-                crew.transform.position = sleeper.transform.position + new Vector3(x, sleeper.Floor, 0f);
-            }
+                Crew(assets, layout, name, sleeper, x);
+            var orders = Orders(playerCamera, layout.Cars.Select(car => car.GetComponent<WorkWagon>()).ToArray());
 
             var enemyTrain = Inactive("[EnemyTrainTemplate]");
             enemyTrain.layer = 9;
@@ -95,10 +131,8 @@ namespace FutureTrain
             view.PlayerTrain = layout;
             view.EnemyTrain = enemyLayout;
             encounter.View = view;
-            orders.View = playerCamera;
-            orders.Wagons = layout.Cars.Select(car => car.GetComponent<WorkWagon>()).ToArray();
 
-            foreach (var go in new[] { time, runObject, playerCameraObject, enemyCameraObject, playerTrain, enemyTrain, encounterObject, ordersObject, hud })
+            foreach (var go in new[] { time, runObject, playerCameraObject, enemyCameraObject, playerTrain, enemyTrain, encounterObject, orders.gameObject, hud })
                 go.SetActive(true);
         }
     }
