@@ -21,6 +21,17 @@ namespace FutureTrain.Tests
             Player.Start(scene);
         }
 
+        /// <summary>Player.Start's steps for the game scene loaded directly (a normal run), with its settings changed before the first frame, where the run makes its route.</summary>
+        public Game(System.Action<RunSettings> change)
+        {
+            Player = new Player(output);
+            EngineLoop.Reset();
+            GameScenes.Register();
+            EngineLoop.LoadScene(GameScenes.GameScene);
+            change(RogueRun.Instance.Settings);
+            EngineLoop.Step(Player.Frame);
+        }
+
         /// <summary>Runs the commands and returns what they printed.</summary>
         public string Do(params string[] commands)
         {
