@@ -98,13 +98,11 @@ namespace FutureTrain.Tests
         [Fact]
         public void ASalvageStopAddsItsMetalWithItsMessage()
         {
-            var game = new Game();
-            Game.Q<UnityEngine.UIElements.Button>("normal-run").Click();
-            EngineLoop.Step(1f / 30f);
-            var map = Object.FindAnyObjectByType<RogueRun>().Settings.RouteMap;
-            map.BattleWeight = map.EliteWeight = map.EventWeight = 0f;
-            map.MinimumEliteNodes = 0;
-            game.Do("wait 0.1");
+            var game = new Game(settings =>
+            {
+                settings.RouteMap.BattleWeight = settings.RouteMap.EliteWeight = settings.RouteMap.EventWeight = 0f;
+                settings.RouteMap.MinimumEliteNodes = 0;
+            });
             Travel(game, game.Run.Map.Nodes.First(n => n.Column == 1).Id);
             WinBattle(game);
             game.Do("click next-battle");
