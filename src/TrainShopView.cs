@@ -104,9 +104,9 @@ namespace FutureTrain
             // Move does not call Refresh itself, so the list and the arrows are redrawn only by an
             // outside refresh.
             if (run.MoveWagon(selected, direction))
-                feedback.text = "Порядок изменён. Экипаж и оружие остались в своих вагонах.";
+                ShopResourceText.Set(feedback, "Порядок изменён. Экипаж и оружие остались в своих вагонах.");
             else
-                feedback.text = "Не удалось переместить вагон.";
+                ShopResourceText.Set(feedback, "Не удалось переместить вагон.");
         }
 
         void Buy(WagonShopOffer offer)
@@ -125,7 +125,7 @@ namespace FutureTrain
                 Refresh();
             }
             else
-                feedback.text = "Покупка не выполнена. Проверьте металл и свободное место в составе.";
+                ShopResourceText.Set(feedback, "Покупка не выполнена. Проверьте металл и свободное место в составе.");
         }
 
         bool CatalogChanged(IReadOnlyList<WagonShopOffer> list)
@@ -266,7 +266,7 @@ namespace FutureTrain
             // This message replaces whatever feedback is shown on every refresh, as long as the
             // catalog is not set.
             if (!catalogAsset)
-                feedback.text = "Каталог вагонов не задан в RunSettings.";
+                ShopResourceText.Set(feedback, "Каталог вагонов не задан в RunSettings.");
         }
 
         /// <summary>

@@ -157,14 +157,14 @@ namespace FutureTrain
                     "Установлено: " + offer.Name + " · вагон №" + (index + 1) +
                     " · −" + offer.Price + " металла");
             }
-            else feedback.text = "Покупка не выполнена. Проверьте выбранный вагон и доступный металл.";
+            else ShopResourceText.Set(feedback, "Покупка не выполнена. Проверьте выбранный вагон и доступный металл.");
         }
 
         private void StoreCurrent()
         {
             if (run.StoreWeapon(selected))
-                feedback.text = "Пушка отправлена на склад. Оружейное место в вагоне свободно.";
-            else feedback.text = "Не удалось снять пушку: проверьте свободное место на складе.";
+                ShopResourceText.Set(feedback, "Пушка отправлена на склад. Оружейное место в вагоне свободно.");
+            else ShopResourceText.Set(feedback, "Не удалось снять пушку: проверьте свободное место на складе.");
         }
 
         private void EquipStored(int slot)
@@ -172,9 +172,9 @@ namespace FutureTrain
             if (run.InstallStoredWeapon(selected, slot))
             {
                 int index = run.View.PlayerTrain.Cars.IndexOf(selected);
-                feedback.text = "Пушка со склада установлена в вагон №" + (index + 1) + " · бесплатно";
+                ShopResourceText.Set(feedback, "Пушка со склада установлена в вагон №" + (index + 1) + " · бесплатно");
             }
-            else feedback.text = "Не удалось установить пушку. Выберите оружейный вагон и занятую ячейку склада.";
+            else ShopResourceText.Set(feedback, "Не удалось установить пушку. Выберите оружейный вагон и занятую ячейку склада.");
         }
 
         /// <summary>
