@@ -40,6 +40,7 @@ namespace FutureTrain
             for (int i = 0; i < 3; i++)
             {
                 levels[i].MaxHealth = health * (1f + .5f * i);
+                levels[i].CrewHealingPerSecond = 10f * (1f + .5f * i);
                 levels[i].CrewCapacity = seats * (i + 2) / 2;
             }
             return settings;

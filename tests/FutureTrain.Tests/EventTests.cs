@@ -13,7 +13,7 @@ namespace FutureTrain.Tests
         /// <summary>Wins the column-1 battle and stops at the first event (node 4; side-lane events are the even ids).</summary>
         static Game Route(int seed, Action<RouteEventSettings> change, params RouteEventKind[] kinds)
         {
-            var game = new Game(settings =>
+            var game = Game.Launch("normal-run", settings =>
             {
                 var map = settings.RouteMap;
                 map.Events = map.Events.Where(e => kinds.Contains(e.Kind)).ToArray();

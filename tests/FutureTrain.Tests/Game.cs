@@ -21,15 +21,15 @@ namespace FutureTrain.Tests
             Player.Start(scene);
         }
 
-        /// <summary>Player.Start's steps for the game scene loaded directly (a normal run), with its settings changed before the first frame, where the run makes its route.</summary>
-        public Game(System.Action<RunSettings> change)
+        /// <summary>Starts a run from the menu button, with the run's settings changed before its first frame, where it makes its route.</summary>
+        public static Game Launch(string button, System.Action<RunSettings> change)
         {
-            Player = new Player(output);
-            EngineLoop.Reset();
-            GameScenes.Register();
-            EngineLoop.LoadScene(GameScenes.GameScene);
-            change(RogueRun.Instance.Settings);
+            var game = new Game();
+            Q<Button>(button).Click();
             EngineLoop.Step(Player.Frame);
+            change(RogueRun.Instance.Settings);
+            game.Do("wait 0.1");
+            return game;
         }
 
         /// <summary>Runs the commands and returns what they printed.</summary>

@@ -98,7 +98,7 @@ namespace FutureTrain.Tests
         [Fact]
         public void ASalvageStopAddsItsMetalWithItsMessage()
         {
-            var game = new Game(settings =>
+            var game = Game.Launch("normal-run", settings =>
             {
                 settings.RouteMap.BattleWeight = settings.RouteMap.EliteWeight = settings.RouteMap.EventWeight = 0f;
                 settings.RouteMap.MinimumEliteNodes = 0;

@@ -12,12 +12,7 @@ namespace FutureTrain.Tests
         /// <summary>Starts a run from the menu, setting the route seed before the run builds its map.</summary>
         static Game Start(string mode, int seed)
         {
-            var game = new Game();
-            game.Do("click " + mode);
-            game.Run.Settings.RouteMap.RandomSeed = false;
-            game.Run.Settings.RouteMap.Seed = seed;
-            game.Do("wait 0.1");
-            return game;
+            return Game.Launch(mode, settings => { settings.RouteMap.RandomSeed = false; settings.RouteMap.Seed = seed; });
         }
 
         static string Travel(Game game, int node) => game.Do("click route-node-" + node, "click route-travel", "wait 2", "show");
