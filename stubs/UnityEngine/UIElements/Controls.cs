@@ -51,7 +51,6 @@ namespace UnityEngine.UIElements
         public Sprite sprite { get; set; }
         public ScaleMode scaleMode { get; set; } = ScaleMode.ScaleToFit;
         public Rect uv { get; set; } = new Rect(0f, 0f, 1f, 1f);
-        public Color tintColor { get; set; } = Color.white;
     }
 
     /// <summary>A scrolling container: items go to contentContainer, inside contentViewport. Nothing scrolls.</summary>
@@ -75,7 +74,6 @@ namespace UnityEngine.UIElements
         public Vector2 scrollOffset { get; set; }
         public ScrollerVisibility horizontalScrollerVisibility { get; set; }
         public ScrollerVisibility verticalScrollerVisibility { get; set; }
-        public void ScrollTo(VisualElement child) { }
     }
 
     /// <summary>A labelled field holding a value; setting value sends ChangeEvent when it differs.</summary>

@@ -19,7 +19,6 @@ namespace UnityEngine.UIElements
         /// <summary>Whether the event goes on to the target's ancestors after the target.</summary>
         public virtual bool bubbles => true;
         public void StopPropagation() { isPropagationStopped = true; }
-        public void StopImmediatePropagation() { isPropagationStopped = true; }
         internal void ResetPropagation() { isPropagationStopped = false; }
     }
 
@@ -106,7 +105,6 @@ namespace UnityEngine.UIElements
         /// <summary>Pointer position in panel coordinates.</summary>
         public Vector3 position { get; set; }
         public Vector3 localPosition { get; set; }
-        public int pointerId { get; set; }
 
         public static T GetPooled(Vector2 position, int button = 0)
         {
@@ -167,27 +165,9 @@ namespace UnityEngine.UIElements
         }
     }
 
-    /// <summary>Something that can take keyboard focus; Focus and Blur send FocusEvent and BlurEvent.</summary>
+    /// <summary>Something that can take keyboard focus (nothing here ever takes it).</summary>
     public abstract class Focusable : CallbackEventHandler
     {
         public bool focusable { get; set; } = false;
-        public int tabIndex { get; set; }
-        internal static Focusable focused;
-
-        public virtual void Focus()
-        {
-            if (!focusable || focused == this) return;
-            var previous = focused;
-            focused = this;
-            previous?.SendEvent(BlurEvent.GetPooled());
-            SendEvent(FocusEvent.GetPooled());
-        }
-
-        public virtual void Blur()
-        {
-            if (focused != this) return;
-            focused = null;
-            SendEvent(BlurEvent.GetPooled());
-        }
     }
 }

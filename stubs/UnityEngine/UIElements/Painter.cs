@@ -13,24 +13,20 @@ namespace UnityEngine.UIElements
 
     public enum ArcDirection { Clockwise, CounterClockwise }
 
-    /// <summary>A vector painter that draws nothing: it keeps its settings and counts the path points and draws.</summary>
+    /// <summary>A vector painter that draws nothing: it keeps its settings and the path points.</summary>
     public sealed class Painter2D
     {
         readonly List<Vector2> path = new List<Vector2>();
         public Color fillColor { get; set; } = Color.white;
         public Color strokeColor { get; set; } = Color.white;
         public float lineWidth { get; set; } = 1f;
-        /// <summary>Points of the current path.</summary>
-        public IReadOnlyList<Vector2> currentPath => path;
-        public int fillCount { get; private set; }
-        public int strokeCount { get; private set; }
 
         public void BeginPath() { path.Clear(); }
         public void MoveTo(Vector2 pos) { path.Add(pos); }
         public void LineTo(Vector2 pos) { path.Add(pos); }
         public void Arc(Vector2 center, float radius, Angle startAngle, Angle endAngle, ArcDirection direction = ArcDirection.Clockwise) { path.Add(center); }
         public void ClosePath() { if (path.Count > 0) path.Add(path[0]); }
-        public void Fill() { fillCount++; }
-        public void Stroke() { strokeCount++; }
+        public void Fill() { }
+        public void Stroke() { }
     }
 }

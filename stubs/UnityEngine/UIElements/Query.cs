@@ -63,7 +63,5 @@ namespace UnityEngine.UIElements
         }
 
         public void ForEach(Action<T> funcCall) { foreach (var e in ToList()) funcCall(e); }
-        public T First() { var l = ToList(); return l.Count > 0 ? l[0] : null; }
-        public T Last() { var l = ToList(); return l.Count > 0 ? l[l.Count - 1] : null; }
     }
 }

@@ -38,8 +38,6 @@ namespace UnityEngine.UIElements
         public Angle(float degrees) { this.degrees = degrees; }
         public static Angle Degrees(float value) => new Angle(value);
         public float value => degrees;
-        public float ToDegrees() => degrees;
-        public float ToRadians() => degrees * (float)Math.PI / 180f;
     }
 
     public struct Rotate

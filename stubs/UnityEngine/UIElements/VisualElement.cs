@@ -28,7 +28,6 @@ namespace UnityEngine.UIElements
 
         public string name { get; set; }
         public string tooltip { get; set; }
-        public object userData { get; set; }
         public PickingMode pickingMode { get; set; } = PickingMode.Position;
         public IStyle style => inline;
         public IResolvedStyle resolvedStyle => resolved ??= new ResolvedStyle(this);
@@ -80,12 +79,9 @@ namespace UnityEngine.UIElements
             if (enable) AddToClassList(className); else RemoveFromClassList(className);
         }
         public bool ClassListContains(string cls) => classes.Contains(cls);
-        public void ClearClassList() { classes.Clear(); }
-        public IEnumerable<string> GetClasses() => classes.ToArray();
 
         // ---- children (through contentContainer) ----
         public int childCount => contentContainer == this ? children.Count : contentContainer.childCount;
-        public VisualElement this[int index] => ElementAt(index);
         public VisualElement ElementAt(int index) => contentContainer == this ? children[index] : contentContainer.ElementAt(index);
         public int IndexOf(VisualElement element) => contentContainer == this ? children.IndexOf(element) : contentContainer.IndexOf(element);
         public IEnumerable<VisualElement> Children() => contentContainer == this ? children.ToArray() : contentContainer.Children();
@@ -108,7 +104,6 @@ namespace UnityEngine.UIElements
             HierarchyRemove(element);
         }
 
-        public void RemoveAt(int index) => Remove(ElementAt(index));
 
         public void Clear()
         {
@@ -124,13 +119,6 @@ namespace UnityEngine.UIElements
             if (hierarchyParent == null) return;
             hierarchyParent.children.Remove(this);
             hierarchyParent.children.Add(this);
-        }
-
-        public void SendToBack()
-        {
-            if (hierarchyParent == null) return;
-            hierarchyParent.children.Remove(this);
-            hierarchyParent.children.Insert(0, this);
         }
 
         public bool Contains(VisualElement child)
@@ -176,7 +164,6 @@ namespace UnityEngine.UIElements
                 if (e.attachedPanel != null && e.attachedPanel != newPanel) e.SendEvent(DetachFromPanelEvent.GetPooled());
             foreach (var e in subtree)
             {
-                if (e.attachedPanel != newPanel && Focusable.focused == e) Focusable.focused = null;
                 e.attachedPanel = newPanel;
                 e.repaintNeeded = true;
             }
@@ -230,7 +217,6 @@ namespace UnityEngine.UIElements
         }
 
         public Rect contentRect { get { var l = layout; return new Rect(0f, 0f, l.width, l.height); } }
-        public Rect localBound => layout;
 
         /// <summary>Runs the drawing callback with a painter that records nothing visible.</summary>
         internal void Repaint()
@@ -266,11 +252,7 @@ namespace UnityEngine.UIElements
     {
         readonly VisualElement owner;
         internal VisualElementStyleSheetSet(VisualElement owner) { this.owner = owner; }
-        public int count => owner.sheets.Count;
         public void Add(StyleSheet styleSheet) { if (styleSheet != null && !owner.sheets.Contains(styleSheet)) owner.sheets.Add(styleSheet); }
-        public bool Remove(StyleSheet styleSheet) => owner.sheets.Remove(styleSheet);
-        public bool Contains(StyleSheet styleSheet) => owner.sheets.Contains(styleSheet);
-        public void Clear() => owner.sheets.Clear();
     }
 
     public static class VisualElementExtensions
@@ -287,12 +269,6 @@ namespace UnityEngine.UIElements
         {
             var origin = element.worldBound;
             return new Vector2(p.x - origin.x, p.y - origin.y);
-        }
-
-        public static Vector2 LocalToWorld(this VisualElement element, Vector2 p)
-        {
-            var origin = element.worldBound;
-            return new Vector2(p.x + origin.x, p.y + origin.y);
         }
     }
 }
