@@ -1,6 +1,6 @@
 // Stand-in for Unity (UnityEngine): Instantiate, which Unity does natively. A copy takes only the serialized
-// fields (public or [SerializeField], not [NonSerialized]); references inside the copied hierarchy point at
-// the copies; fields that are not serialized keep their initial values.
+// fields (public or [SerializeField], not [NonSerialized]; an engine component's settings all); references
+// inside the copied hierarchy point at the copies; fields that are not serialized keep their initial values.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -79,9 +79,10 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>An engine component (collider, renderer, animator) keeps its whole settable state, as Unity serializes it.</summary>
         private static bool Serialized(FieldInfo field) =>
             !field.IsInitOnly && !field.IsNotSerialized && !field.IsLiteral
-            && (field.IsPublic || field.IsDefined(typeof(SerializeField), true));
+            && (field.IsPublic || field.IsDefined(typeof(SerializeField), true) || field.DeclaringType.Assembly == typeof(Object).Assembly);
 
         private static bool TryCopy(object value, Type type, Dictionary<Object, Object> map, out object copy)
         {

@@ -47,6 +47,8 @@ namespace UnityEngine
             objects.Clear(); destroyQueue.Clear(); coroutines.Clear(); scenePaths.Clear(); Exceptions.Clear();
             pendingScene = null; ActiveSceneHandle = 0; QuitRequested = false;
             Time.Reset();
+            InputSystem.Mouse.current = new InputSystem.Mouse();
+            InputSystem.Keyboard.current = new InputSystem.Keyboard();
             UIElements.UIScheduler.Reset();
         }
 
@@ -152,8 +154,10 @@ namespace UnityEngine
             if (obj is GameObject go)
             {
                 var all = go.GetComponentsInChildren<Transform>(true).Select(t => t.gameObject).ToList();
-                foreach (var g in all)
-                    foreach (var c in g.components.ToArray()) Teardown(c);
+                // Every component gets OnDisable, then OnDestroy, while its siblings are still alive.
+                var parts = all.SelectMany(g => g.components.ToArray()).ToList();
+                foreach (var c in parts) if (c.enabledState && !c.destroyed) { c.enabledState = false; Send(c, "OnDisable"); }
+                foreach (var c in parts) Teardown(c);
                 if (go.transform.parent) go.transform.parent.children.Remove(go.transform);
                 foreach (var g in all) { g.destroyed = true; objects.Remove(g); }
             }
