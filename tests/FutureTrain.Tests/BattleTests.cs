@@ -251,12 +251,11 @@ namespace FutureTrain.Tests
         public void FireBurnsEachFlameLevelAtItsOwnRateAndGoingOutLosesTheBattle()
         {
             var game = Battle(true);
-            var fuel = typeof(RogueRun).GetProperty(nameof(RogueRun.FireFuel)); // 500 at the start; only battles burn it
-            fuel.SetValue(game.Run, 252f);
-            game.Do("click battle-tutorial-skip", "key 1", "wait 1");
-            Assert.Equal(252f - 2f - .6f * 4f, game.Run.FireFuel, 1);
-            fuel.SetValue(game.Run, 1f);
-            game.Do("wait 0.5");
+            game.Do("click battle-tutorial-skip", "key 1", "wait 10");
+            Assert.Equal(450f, game.Run.FireFuel, 0); // 500 at the start: level II burns 5 a second
+            game.Do("key 2", "wait 30");
+            Assert.Equal(170f, game.Run.FireFuel, 0); // 40 s down to 250 at 5, then 20 s of level I at 4 a second
+            game.Do("wait 30");
             Assert.Equal(RunPhase.Defeat, game.Run.Phase);
             Assert.Equal("Святой огонь погас в бою.", game.Run.Error);
             Assert.Contains("ПОЕЗД УНИЧТОЖЕН", game.Show());
