@@ -217,20 +217,6 @@ namespace FutureTrain.Tests
         }
 
         [Fact]
-        public void BossDefeatGivesVictoryAndTheQuickRunRestartsAtTheMenu()
-        {
-            var game = Game.QuickRun();
-            game.Run.Map.Nodes[1].Kind = RouteNodeKind.Boss;
-            game.Do("click route-node-1", "click route-travel", "wait 3");
-            foreach (var car in game.Run.View.EnemyTrain.Cars) car.TakeDamage(1000f); // as the player's shells would
-            game.Do("wait 0.1");
-            Assert.Equal(RunPhase.Victory, game.Run.Phase);
-            Assert.Contains("ВЫ ПОБЕДИЛИ. МИР СПАСЁН.", game.Show());
-            game.Do("click restart-run", "wait 0.1");
-            Assert.Equal(MainMenu.ScenePath, SceneManager.GetActiveScene().path);
-        }
-
-        [Fact]
         public void LosingEveryPlayerCarGivesDefeatAndTheNormalRunRestartReloadsTheScene()
         {
             var game = Battle(false);

@@ -81,18 +81,24 @@ namespace FutureTrain.Tests
         }
 
         [Fact]
-        public void TheLongDetourToTheCargoStationCostsTwentyCoal()
+        public void TheQuickRouteRunsByTheLongDetourToTheBossWhoseDefeatWinsTheRun()
         {
             var game = Game.QuickRun();
             Travel(game, 1); WinBattle(game); game.Do("click next-battle");
             Travel(game, 2); game.Do("click first-shop-story-continue", "click next-battle");
             Travel(game, 3); game.Do("click event-choice-1", "click event-continue");
             Travel(game, 4); WinBattle(game); game.Do("click next-battle");
-            Travel(game, 5); game.Do("click shop-donation-continue", "click next-battle");
+            Travel(game, 5); game.Do("click shop-donation-continue", "click shop-coal", "click next-battle");
             int coal = game.Run.Coal;
             Travel(game, 7);
             Assert.Equal(RunPhase.Event, game.Run.Phase);
             Assert.Equal(coal - 20, game.Run.Coal);
+            game.Do("click event-choice-0", "click event-continue");
+            Travel(game, 8); WinBattle(game);
+            Assert.Equal(RunPhase.Victory, game.Run.Phase);
+            Assert.Contains("ВЫ ПОБЕДИЛИ. МИР СПАСЁН.", game.Show());
+            game.Do("click restart-run");
+            Assert.Equal(MainMenu.ScenePath, UnityEngine.SceneManagement.SceneManager.GetActiveScene().path);
         }
 
         [Fact]
