@@ -37,7 +37,6 @@ namespace UnityEngine
 
         /// <summary>Registers the code that builds the scene saved under that path.</summary>
         public static void RegisterScene(string path, Action build) => sceneBuilders[path] = build;
-        public static bool HasScene(string path) => sceneBuilders.ContainsKey(path);
 
         /// <summary>Objects outside any scene: prefabs and their children never run.</summary>
         public static GameObject NewPrefab(string name) => new GameObject(name, 0);

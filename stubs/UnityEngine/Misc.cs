@@ -27,7 +27,6 @@ namespace UnityEngine
     {
         public static void Log(object message) => Console.Error.WriteLine(message);
         public static void Log(object message, Object context) => Log(message);
-        public static void LogWarning(object message) => Console.Error.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
         public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
@@ -57,14 +56,10 @@ namespace UnityEngine
         public string State { get; private set; }
         public static int StringToHash(string name) => name.GetHashCode();
         public void Play(string stateName, int layer, float normalizedTime) => State = stateName;
-        public void Play(string stateName) => State = stateName;
         public void Rebind() { parameters.Clear(); State = null; }
         public void Update(float deltaTime) { }
         public void SetBool(int id, bool value) => parameters[id] = value;
-        public void SetBool(string name, bool value) => parameters[StringToHash(name)] = value;
         public void SetFloat(int id, float value) => parameters[id] = value;
-        public void SetFloat(string name, float value) => parameters[StringToHash(name)] = value;
-        public bool GetBool(int id) => parameters.TryGetValue(id, out var v) && (bool)v;
     }
 
     public sealed class AudioClip : Object { }

@@ -40,7 +40,6 @@ namespace UnityEngine
         }
 
         public static void Destroy(Object obj) => EngineLoop.QueueDestroy(obj);
-        public static void Destroy(Object obj, float t) => EngineLoop.QueueDestroy(obj);
         public static void DestroyImmediate(Object obj) => EngineLoop.DestroyNow(obj);
         public static void DontDestroyOnLoad(Object target) => EngineLoop.DontDestroyOnLoad(target);
 

@@ -79,20 +79,16 @@ namespace UnityEngine
         public Material(Shader shader) { this.shader = shader; }
         public Texture mainTexture { get; set; }
         public void SetFloat(string name, float value) => values[name] = value;
-        public void SetFloat(int id, float value) => values["#" + id] = value;
         public void SetTexture(string name, Texture value) => values[name] = value;
-        public void SetTexture(int id, Texture value) => values["#" + id] = value;
     }
 
     public sealed class MaterialPropertyBlock
     {
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
         public void SetColor(string name, Color value) => values[name] = value;
-        public void SetColor(int id, Color value) => values["#" + id] = value;
         public void SetFloat(string name, float value) => values[name] = value;
         public void SetFloat(int id, float value) => values["#" + id] = value;
         public void SetVector(string name, Vector4 value) => values[name] = value;
-        public void SetVector(int id, Vector4 value) => values["#" + id] = value;
         internal void CopyFrom(MaterialPropertyBlock other) { values.Clear(); foreach (var p in other.values) values[p.Key] = p.Value; }
     }
 

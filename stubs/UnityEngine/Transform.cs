@@ -68,7 +68,6 @@ namespace UnityEngine
             }
             return current;
         }
-        public Transform GetChild(int index) => children[index];
         public int GetSiblingIndex() => parentTransform ? parentTransform.children.IndexOf(this) : EngineLoop.RootIndex(gameObject);
         public bool IsChildOf(Transform other)
         {

@@ -10,10 +10,7 @@ namespace UnityEngine.SceneManagement
         public bool IsValid() => handle != 0;
     }
 
-    public class AsyncOperation
-    {
-        public bool isDone { get; internal set; }
-    }
+    public class AsyncOperation { }
 
     public static class SceneManager
     {
