@@ -357,7 +357,7 @@ namespace FutureTrain
             // "Продолжить" as the next-button label.
             if (!shop) return;
             // The next battle counts as elite only when a progression asset exists, an encounter
-            // exists, the selection is not random simple, and progression marks battle number + 1
+            // exists, the selection is not Fixed, and progression marks battle number + 1
             // as elite.
             bool nextIsElite = run.Settings.Progression && run.Encounter &&
                 run.Encounter.Selection != EnemySelection.Fixed &&
