@@ -66,7 +66,7 @@ namespace FutureTrain.Host
 
         private static System.Collections.Generic.IEnumerable<VisualElement> Visible(VisualElement element)
         {
-            if (element.resolvedStyle.display == DisplayStyle.None || element.style.display.value == DisplayStyle.None) yield break;
+            if (element.resolvedStyle.display == DisplayStyle.None) yield break;
             yield return element;
             if (element is DropdownField || element is Button) yield break;
             foreach (var child in element.hierarchy.Children())

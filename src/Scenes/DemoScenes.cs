@@ -12,23 +12,20 @@ namespace FutureTrain
         public const string FireDemoScene = "Assets/Game/Scenes/FirefightingDemo.unity";
         public const string RepairPreviewScene = "Assets/Game/Scenes/RepairAnimationPreview.unity";
 
-        /// <summary>An orthographic camera with the scene's listener, framing the box with a margin.</summary>
-        static Camera FramingCamera(Bounds bounds, float padding)
+        /// <summary>An orthographic camera with the scene's listener.</summary>
+        static Camera SceneCamera()
         {
             var camera = Inactive("[Camera]").AddComponent<Camera>();
             camera.gameObject.AddComponent<AudioListener>();
             camera.orthographic = true;
-            camera.orthographicSize = Mathf.Max(bounds.size.x * .5f / camera.aspect, bounds.size.y * .5f) + padding;
-            camera.transform.position = new Vector3(bounds.center.x, bounds.center.y, -10f);
             return camera;
         }
 
-        /// <summary>The box the train's cars take (as the split view frames them), measured while the train is still inactive.</summary>
-        static Bounds CarBounds(TrainLayout train)
+        /// <summary>Frames the box with a margin.</summary>
+        static void Frame(Camera camera, Bounds bounds, float padding)
         {
-            var bounds = new Bounds(train.Cars[0].transform.TransformPoint(new Vector3(-2f, -.35f, 0f)), Vector3.zero);
-            foreach (var car in train.Cars) bounds.Encapsulate(car.transform.TransformPoint(new Vector3(2f, 3.1f, 0f)));
-            return bounds;
+            camera.orthographicSize = Mathf.Max(bounds.size.x * .5f / camera.aspect, bounds.size.y * .5f) + padding;
+            camera.transform.position = new Vector3(bounds.center.x, bounds.center.y, -10f);
         }
 
         /// <summary>
@@ -43,7 +40,7 @@ namespace FutureTrain
             var burning = train.Cars[0].GetComponent<WorkWagon>();
             var crew = new[] { ("Уголёк", -.8f), ("Жар", -.25f), ("Пепел", .3f), ("Дым", .85f) }
                 .Select(c => Crew(assets, train, c.Item1, burning, c.Item2)).ToArray();
-            var camera = FramingCamera(CarBounds(train), 1f);
+            var camera = SceneCamera();
             var demo = Inactive("[Demo]").AddComponent<FirefightingDemo>();
             demo.BurningCar = train.Cars[0];
             demo.SafeWagon = train.Cars[1].GetComponent<WorkWagon>();
@@ -52,6 +49,8 @@ namespace FutureTrain
             var hud = Hud();
             foreach (var go in new[] { time, camera.gameObject, train.gameObject, demo.gameObject, orders.gameObject, hud })
                 go.SetActive(true);
+            // The split view's measure of the cars, which counts only active ones.
+            Frame(camera, TrainSplitView.BoundsOf(train), 1f);
         }
 
         /// <summary>A crew sprite with its animator driver and no agent, so nothing but the preview moves it.</summary>
@@ -71,7 +70,8 @@ namespace FutureTrain
             var assets = GameAssets.Create();
             var time = TimeControls();
             var crew = new[] { Visual(assets, "Механик", -.6f), Visual(assets, "Налётчик", .6f) };
-            var camera = FramingCamera(new Bounds(new Vector3(0f, .5f, 0f), new Vector3(2f, 1.2f, 0f)), .5f);
+            var camera = SceneCamera();
+            Frame(camera, new Bounds(new Vector3(0f, .5f, 0f), new Vector3(2f, 1.2f, 0f)), .5f);
             var preview = Inactive("[Preview]").AddComponent<RepairAnimationPreview>();
             preview.Crew = crew;
             var orders = Orders(camera, new WorkWagon[0]);

@@ -145,7 +145,6 @@ namespace UnityEngine
                 else if (!active && c.enabledState) { c.enabledState = false; Send(c, "OnDisable"); }
             }
         }
-        internal static void Reparented(GameObject go) => Refresh(go);
 
         // ---------------------------------------------------------------- destruction
         internal static void QueueDestroy(Object obj) { if (obj) destroyQueue.Add(obj); }

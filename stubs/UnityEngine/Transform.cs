@@ -95,7 +95,7 @@ namespace UnityEngine
                 var p = newParent ? newParent.lossyScale : Vector3.one;
                 localScale = new Vector3(Divide(worldScale.x, p.x), Divide(worldScale.y, p.y), Divide(worldScale.z, p.z));
             }
-            EngineLoop.Reparented(gameObject);
+            EngineLoop.Refresh(gameObject);
         }
     }
 }

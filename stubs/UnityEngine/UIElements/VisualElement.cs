@@ -55,8 +55,8 @@ namespace UnityEngine.UIElements
         public void SetEnabled(bool value) { enabledSelf = value; }
 
         /// <summary>
-        /// Stand-in addition for the host: false when this element or any ancestor has style.display set to
-        /// DisplayStyle.None, so it would not be shown.
+        /// Stand-in addition for the panel's repaint: false when this element or any ancestor has style.display
+        /// set to DisplayStyle.None, so it would not be shown.
         /// </summary>
         public bool displayedInHierarchy
         {
