@@ -21,23 +21,20 @@ namespace FutureTrain.Tests
                 map.RandomSeed = false; map.Seed = seed; map.Branches = 2; map.ShopLayers = new int[0]; map.Layers = 8;
                 map.BattleWeight = map.EliteWeight = 0; map.SalvageWeight = .001f; map.MinimumEliteNodes = 0; map.TravelSeconds = .4f;
             });
-            Travel(game, 1);
+            game.Travel(1, .5f);
             Win(game);
             game.Do("click victory-dialogue-next", "click victory-dialogue-next", "click victory-dialogue-next", "click victory-dialogue-next", "click next-battle");
-            Travel(game, 4);
+            game.Travel(4, .5f);
             Assert.Equal(RunPhase.Event, game.Run.Phase);
             return game;
         }
 
         static Game Route(params RouteEventKind[] kinds) => Route(12345, null, kinds);
 
-        static void Travel(Game game, int node) => game.Do("click route-node-" + node, "click route-travel", "wait 0.5");
-
         /// <summary>Battles are not under test here: the enemy's wagons are wrecked and the victory screen left.</summary>
         static void Win(Game game)
         {
-            foreach (var car in game.Run.View.EnemyTrain.Cars) car.TakeHullDamage(car.MaxHealth);
-            game.Do("wait 0.1");
+            game.WreckEnemy();
             Assert.Equal(RunPhase.BattleVictory, game.Run.Phase);
         }
 
@@ -57,7 +54,7 @@ namespace FutureTrain.Tests
         {
             string result = game.Run.EventResult;
             Assert.Contains(result, game.Do("click event-continue", "show"));
-            Travel(game, game.Run.Map.Current.Id + 2);
+            game.Travel(game.Run.Map.Current.Id + 2, .5f);
             Assert.Equal(RunPhase.Event, game.Run.Phase);
         }
 
@@ -260,7 +257,7 @@ namespace FutureTrain.Tests
             game.Do("click event-continue");
             Assert.Contains("ОСТАНОВКА\nРадиовышка", game.Do("click route-node-10", "show").Replace("\r", ""));
             Assert.Contains("Неизвестная остановка.", game.Do("click route-node-12", "show"));
-            Travel(game, 6);
+            game.Travel(6, .5f);
             Choose(game, 0);
             Next(game);
             Refused(game, 0, "Впереди нет доступных нераскрытых событий.");
@@ -275,7 +272,7 @@ namespace FutureTrain.Tests
             Next(game);
             Assert.Equal("Диверсия подготовлена: первая зарядка одной вражеской пушки в следующем бою задержится на 8 с.", Choose(game, 1));
             Assert.Contains("ДИВЕРСИЯ: +8 с к первой зарядке врага", game.Do("click event-continue", "show"));
-            Travel(game, game.Run.Map.Current.Id + 1);
+            game.Travel(game.Run.Map.Current.Id + 1, .5f);
             Assert.Equal((RunPhase.Battle, 0f), (game.Run.Phase, game.Run.PendingEnemyReloadDelay));
             Assert.InRange(game.Run.View.EnemyTrain.GetComponentsInChildren<CannonWeapon>().Max(g => g.OpeningReloadDelay), 7.5f, 8f);
             Refused(Route(12345, e => e.SabotageSeconds = 0, RouteEventKind.SupplyDepot), 1, "Диверсия отключена.");
@@ -299,7 +296,7 @@ namespace FutureTrain.Tests
                 game.Do("click next-battle");
                 Assert.True(game.Run.Map.Current.Completed);
             }
-            Travel(game, game.Run.Map.Current.Id + 2);
+            game.Travel(game.Run.Map.Current.Id + 2, .5f);
             Refused(game, 0, "Нужно свободных мест экипажа: 1.");
         }
 

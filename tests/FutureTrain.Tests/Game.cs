@@ -42,6 +42,16 @@ namespace FutureTrain.Tests
 
         public string Show() => Do("show");
 
+        /// <summary>Picks the stop, sets off, waits for the arrival and returns what then shows.</summary>
+        public string Travel(int node, float wait = 3f) => Do("click route-node-" + node, "click route-travel", "wait " + wait.ToString(System.Globalization.CultureInfo.InvariantCulture), "show");
+
+        /// <summary>Wrecks every enemy car through the game's direct-damage path and lets the run judge the battle.</summary>
+        public void WreckEnemy()
+        {
+            foreach (var car in Run.View.EnemyTrain.Cars) car.TakeHullDamage(car.MaxHealth);
+            Do("wait 0.1");
+        }
+
         public static Game QuickRun() { var game = new Game(); game.Do("click quick-run"); return game; }
         public static Game NormalRun() { var game = new Game(); game.Do("click normal-run"); return game; }
 

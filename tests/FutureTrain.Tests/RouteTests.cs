@@ -9,12 +9,9 @@ namespace FutureTrain.Tests
         /// <summary>Wrecks every enemy car through the game's damage path and lets the run see it.</summary>
         internal static void WinBattle(Game game)
         {
-            foreach (var car in game.Run.View.EnemyTrain.Cars) car.TakeHullDamage(car.MaxHealth);
-            game.Do("wait 0.2");
+            game.WreckEnemy();
             if (game.Run.Victories == 1) game.Do("click victory-dialogue-next", "click victory-dialogue-next", "click victory-dialogue-next", "click victory-dialogue-next");
         }
-
-        static string Travel(Game game, int node) => game.Do("click route-node-" + node, "click route-travel", "wait 3", "show");
 
         [Fact]
         public void QuickRunShowsItsFixedRouteCoalAndFireWithTheTrainTrimmed()
@@ -58,7 +55,7 @@ namespace FutureTrain.Tests
         {
             var game = Game.QuickRun();
             var node = game.Run.Map.Nodes[1];
-            Travel(game, 1);
+            game.Travel(1);
             Assert.Equal(RunPhase.Battle, game.Run.Phase);
             Assert.Equal(70, game.Run.Coal);
             Assert.Equal(node.Encounter.Cars.Select(c => c.Choice.Prefab.Settings), game.Run.View.EnemyTrain.Cars.Select(c => c.Settings));
@@ -68,14 +65,14 @@ namespace FutureTrain.Tests
         public void AfterTheWinTheShopAndTheEventStopsOpen()
         {
             var game = Game.QuickRun();
-            Travel(game, 1);
+            game.Travel(1);
             WinBattle(game);
             game.Do("click next-battle");
             Assert.True(game.Run.Map.Nodes[1].Completed);
-            Travel(game, 2);
+            game.Travel(2);
             Assert.Equal(RunPhase.Shop, game.Run.Phase);
             game.Do("click first-shop-story-continue", "click next-battle");
-            var shown = Travel(game, 3);
+            var shown = game.Travel(3);
             Assert.Equal(RunPhase.Event, game.Run.Phase);
             Assert.Contains(game.Run.Map.Nodes[3].Event.Title, shown);
         }
@@ -84,17 +81,17 @@ namespace FutureTrain.Tests
         public void TheQuickRouteRunsByTheLongDetourToTheBossWhoseDefeatWinsTheRun()
         {
             var game = Game.QuickRun();
-            Travel(game, 1); WinBattle(game); game.Do("click next-battle");
-            Travel(game, 2); game.Do("click first-shop-story-continue", "click next-battle");
-            Travel(game, 3); game.Do("click event-choice-1", "click event-continue");
-            Travel(game, 4); WinBattle(game); game.Do("click next-battle");
-            Travel(game, 5); game.Do("click shop-donation-continue", "click shop-coal", "click next-battle");
+            game.Travel(1); WinBattle(game); game.Do("click next-battle");
+            game.Travel(2); game.Do("click first-shop-story-continue", "click next-battle");
+            game.Travel(3); game.Do("click event-choice-1", "click event-continue");
+            game.Travel(4); WinBattle(game); game.Do("click next-battle");
+            game.Travel(5); game.Do("click shop-donation-continue", "click shop-coal", "click next-battle");
             int coal = game.Run.Coal;
-            Travel(game, 7);
+            game.Travel(7);
             Assert.Equal(RunPhase.Event, game.Run.Phase);
             Assert.Equal(coal - 20, game.Run.Coal);
             game.Do("click event-choice-0", "click event-continue");
-            Travel(game, 8); WinBattle(game);
+            game.Travel(8); WinBattle(game);
             Assert.Equal(RunPhase.Victory, game.Run.Phase);
             Assert.Contains("ВЫ ПОБЕДИЛИ. МИР СПАСЁН.", game.Show());
             game.Do("click restart-run");
@@ -109,12 +106,12 @@ namespace FutureTrain.Tests
                 settings.RouteMap.BattleWeight = settings.RouteMap.EliteWeight = settings.RouteMap.EventWeight = 0f;
                 settings.RouteMap.MinimumEliteNodes = 0;
             });
-            Travel(game, game.Run.Map.Nodes.First(n => n.Column == 1).Id);
+            game.Travel(game.Run.Map.Nodes.First(n => n.Column == 1).Id);
             WinBattle(game);
             game.Do("click next-battle");
             var salvage = game.Run.Map.Nodes.First(n => n.Kind == RouteNodeKind.Salvage && game.Run.Map.CanTravel(n));
             int metal = game.Run.Metal;
-            var shown = Travel(game, salvage.Id);
+            var shown = game.Travel(salvage.Id);
             Assert.Equal(metal + salvage.Metal, game.Run.Metal);
             Assert.Contains("Найдены запасы: +" + salvage.Metal + " металла", shown);
         }

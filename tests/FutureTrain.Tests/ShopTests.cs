@@ -15,20 +15,18 @@ namespace FutureTrain.Tests
             return Game.Launch(mode, settings => { settings.RouteMap.RandomSeed = false; settings.RouteMap.Seed = seed; });
         }
 
-        static string Travel(Game game, int node) => game.Do("click route-node-" + node, "click route-travel", "wait 2", "show");
-
         /// <summary>Wrecks every enemy car through the game's damage path; the run judges the battle.</summary>
         static string Win(Game game)
         {
-            foreach (var car in game.Run.View.EnemyTrain.Cars) car.TakeHullDamage(1e6f);
-            return game.Do("wait 0.1", "show");
+            game.WreckEnemy();
+            return game.Show();
         }
 
         /// <summary>Wins the first battle, at the given node, reads the dialogue and returns to the map.</summary>
         static Game FirstWin(string mode, int seed, int node)
         {
             var game = Start(mode, seed);
-            Travel(game, node);
+            game.Travel(node, 2f);
             Win(game);
             game.Do(Next, Next, Next, Next, "click next-battle");
             return game;
@@ -38,7 +36,7 @@ namespace FutureTrain.Tests
         static Game QuickShop()
         {
             var game = FirstWin("quick-run", 5, 1);
-            Travel(game, 2);
+            game.Travel(2, 2f);
             game.Do("click first-shop-story-continue");
             return game;
         }
@@ -47,7 +45,7 @@ namespace FutureTrain.Tests
         static Game EliteRun()
         {
             var game = FirstWin("normal-run", 39, 3);
-            Travel(game, 6);
+            game.Travel(6, 2f);
             Win(game);
             return game;
         }
@@ -61,7 +59,7 @@ namespace FutureTrain.Tests
         public void FirstVictoryPlaysTheDialogueThenShowsTheReward()
         {
             var game = Start("quick-run", 5);
-            Travel(game, 1);
+            game.Travel(1, 2f);
             var shown = Win(game);
             Assert.DoesNotContain("next-battle", shown);
             foreach (var line in new[] { "Видел, как они били по топке?", "Потому что он из Первой Обители.", "А если по дороге погаснет?", "Другой лампады больше нет." })
@@ -98,17 +96,17 @@ namespace FutureTrain.Tests
         public void FirstShopTellsTheStoryAndTheSecondPaysTheDonation()
         {
             var game = FirstWin("quick-run", 5, 1);
-            Assert.Contains("ПЕРВАЯ ОБИТЕЛЬ", Travel(game, 2));
+            Assert.Contains("ПЕРВАЯ ОБИТЕЛЬ", game.Travel(2, 2f));
             Assert.Contains("Нет такой кнопки на экране: next-battle", game.Do("click next-battle"));
             Assert.Contains("ТОРГОВАЯ СТАНЦИЯ", game.Do("click first-shop-story-continue", "show"));
             game.Do("click next-battle");
-            Travel(game, 3);
+            game.Travel(3, 2f);
             game.Do("click event-choice-0", "click event-continue");
-            Travel(game, 4);
+            game.Travel(4, 2f);
             Win(game);
             game.Do("click next-battle");
             int metal = game.Run.Metal;
-            var shown = Travel(game, 5);
+            var shown = game.Travel(5, 2f);
             Assert.Contains("ВКЛАД ЖИТЕЛЕЙ", shown);
             Assert.DoesNotContain("ПЕРВАЯ ОБИТЕЛЬ", shown);
             Assert.Equal(metal + 400, game.Run.Metal);
@@ -241,15 +239,15 @@ namespace FutureTrain.Tests
         {
             var game = EliteRun();
             game.Do("select elite-person 1", "select elite-skill 2", "click elite-claim-1");
-            Travel(game, 7);
+            game.Travel(7, 2f);
             game.Do("click first-shop-story-continue", "click next-battle");
             foreach (int elite in new[] { 10, 13 })
             {
-                Travel(game, elite);
+                game.Travel(elite, 2f);
                 Win(game);
                 game.Do("select elite-person 1", "select elite-skill 2", "click elite-claim-1");
             }
-            Travel(game, 14);
+            game.Travel(14, 2f);
             game.Do("click shop-donation-continue", "click shop-tab-weapons");
             foreach (var gun in new[] { "Тяжёлая пушка", "Базовая пушка", "reroll", "Тяжёлая пушка", "Базовая пушка", "reroll" })
                 if (gun == "reroll") game.Do("click shop-reroll"); else BuyGun(game, gun);
@@ -261,7 +259,7 @@ namespace FutureTrain.Tests
             Assert.Contains("ЭКИПАЖ · 4 / 4 мест", shown);
             Assert.Contains("[hire-buy-2] Нет свободных мест (недоступна)", shown);
             game.Do("click next-battle");
-            Travel(game, 16);
+            game.Travel(16, 2f);
             Win(game);
             shown = game.Do("select elite-person 1", "select elite-skill 2", "show");
             Assert.Contains("Склад заполнен: 4 / 4.\n[elite-claim-0] Забрать на склад (недоступна)", shown.Replace("\r", ""));
