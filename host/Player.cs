@@ -1,6 +1,7 @@
 // The host's part of the Unity player: loads a scene, runs frames and turns typed commands into
 // the input and clicks a player would give.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -16,6 +17,9 @@ namespace FutureTrain.Host
     {
         public const float Frame = 1f / 30f;
         private readonly TextWriter output;
+        /// <summary>The elements the pointer is over: the hovered element and its ancestors, deepest first.</summary>
+        private readonly List<VisualElement> underPointer = new List<VisualElement>();
+        private Vector2 pointer;
 
         public Player(TextWriter output) { this.output = output; }
 
@@ -49,6 +53,7 @@ namespace FutureTrain.Host
                 case "show": Show(); break;
                 case "click": Click(argument); break;
                 case "select": Select(argument); break;
+                case "hover": Hover(argument); break;
                 case "key": Key(argument); break;
                 case "left": Pointer(argument, Mouse.current.leftButton); break;
                 case "right": Pointer(argument, Mouse.current.rightButton); break;
@@ -64,7 +69,7 @@ namespace FutureTrain.Host
         private static VisualElement[] Roots() =>
             Object.FindObjectsByType<UIDocument>(FindObjectsSortMode.None).Select(d => d.rootVisualElement).ToArray();
 
-        private static System.Collections.Generic.IEnumerable<VisualElement> Visible(VisualElement element)
+        private static IEnumerable<VisualElement> Visible(VisualElement element)
         {
             if (element.resolvedStyle.display == DisplayStyle.None) yield break;
             yield return element;
@@ -84,17 +89,28 @@ namespace FutureTrain.Host
                 else if (element is TextElement text && !string.IsNullOrWhiteSpace(text.text))
                     output.WriteLine(text.text);
             }
+            foreach (var camera in Object.FindObjectsByType<Camera>(FindObjectsSortMode.None))
+                output.WriteLine("Сцена: " + string.Join(" · ", Pressable(camera).OrderBy(p => p.screen.x).Select(p => p.collider.name)));
         }
+
+        /// <summary>The colliders whose centre this camera shows, with that centre on the screen: what `left` and `right` can press.</summary>
+        private static IEnumerable<(Collider2D collider, Vector3 screen)> Pressable(Camera camera) =>
+            Object.FindObjectsByType<Collider2D>(FindObjectsSortMode.None).Select(c => (collider: c, screen: camera.WorldToScreenPoint(c.bounds.center)))
+                .Where(p => camera.pixelRect.Contains(p.screen));
 
         /// <summary>A button's own text and the visible texts inside it.</summary>
         private static string Caption(Button button) =>
             string.Join(" · ", new[] { button.text }.Concat(button.hierarchy.Children().SelectMany(Visible).OfType<TextElement>().Select(t => t.text))
                 .Where(t => !string.IsNullOrWhiteSpace(t)).Select(t => t.Replace('\n', ' ')));
 
+        /// <summary>The visible elements of that name or, where they have no name, of that text.</summary>
+        private static IEnumerable<T> Named<T>(string name) where T : VisualElement =>
+            Roots().SelectMany(Visible).OfType<T>().Where(e => e.name == name || string.IsNullOrEmpty(e.name)
+                && (e is Button button ? Caption(button) : (e as TextElement)?.text) == name);
+
         private void Click(string name)
         {
-            var matches = Roots().SelectMany(Visible).OfType<Button>()
-                .Where(b => b.name == name || string.IsNullOrEmpty(b.name) && Caption(b) == name).ToList();
+            var matches = Named<Button>(name).ToList();
             var button = matches.FirstOrDefault(b => b.enabledInHierarchy);
             if (button == null)
             {
@@ -119,6 +135,30 @@ namespace FutureTrain.Host
             Step();
         }
 
+        /// <summary>
+        /// Moves the pointer to the centre of the named element (or, with no name, off every element): the elements it
+        /// leaves get PointerLeaveEvent, deepest first, then those it enters get PointerEnterEvent, outermost first; then a frame.
+        /// </summary>
+        private void Hover(string name)
+        {
+            VisualElement target = null;
+            if (name.Length > 0 && (target = Named<VisualElement>(name).FirstOrDefault()) == null)
+            {
+                output.WriteLine("Нет такого элемента на экране: " + name);
+                return;
+            }
+            var now = new List<VisualElement>();
+            for (var e = target; e != null; e = e.hierarchy.parent) now.Add(e);
+            if (target != null) pointer = target.worldBound.center;
+            // An element taken off its panel meanwhile is no longer under the pointer and gets no event.
+            foreach (var left in underPointer.Except(now).Where(e => e.panel != null)) left.SendEvent(PointerLeaveEvent.GetPooled(pointer, -1));
+            var entered = Enumerable.Reverse(now).Except(underPointer).ToList();
+            underPointer.Clear();
+            underPointer.AddRange(now);
+            foreach (var e in entered) e.SendEvent(PointerEnterEvent.GetPooled(pointer, -1));
+            Step();
+        }
+
         private void Key(string key)
         {
             var keyboard = Keyboard.current;
@@ -138,13 +178,12 @@ namespace FutureTrain.Host
         /// <summary>Presses the button over the centre of the named object's collider, through the camera that shows it.</summary>
         private void Pointer(string name, ButtonControl button)
         {
-            var collider = Object.FindObjectsByType<Collider2D>(FindObjectsSortMode.None).FirstOrDefault(c => c.name == name);
-            if (!collider) { output.WriteLine("Нет такого объекта: " + name); return; }
+            if (!Object.FindObjectsByType<Collider2D>(FindObjectsSortMode.None).Any(c => c.name == name)) { output.WriteLine("Нет такого объекта: " + name); return; }
             foreach (var camera in Object.FindObjectsByType<Camera>(FindObjectsSortMode.None))
             {
-                Vector3 screen = camera.WorldToScreenPoint(collider.bounds.center);
-                if (!camera.pixelRect.Contains(screen)) continue;
-                Mouse.current.position.Set(screen);
+                var shown = Pressable(camera).FirstOrDefault(p => p.collider.name == name);
+                if (!shown.collider) continue;
+                Mouse.current.position.Set(shown.screen);
                 button.Press();
                 Step();
                 return;

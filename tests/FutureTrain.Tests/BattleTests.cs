@@ -77,6 +77,37 @@ namespace FutureTrain.Tests
         }
 
         [Fact]
+        public void HoveringACrewCardShowsItsSkillsAndMovingOffHidesThem()
+        {
+            var game = Game.QuickRun();
+            var shown = game.Do("hover " + Card(game, "Жар"), "show");
+            Assert.Contains("Жар · Человек", shown);
+            Assert.Contains("Ремонт · ур. 1 / 4", shown);
+            Assert.DoesNotContain("Ремонт · ур.", game.Do("hover", "show"));
+        }
+
+        [Fact]
+        public void HoveringTheFireGaugeShowsTheFlameLevels()
+        {
+            var game = Battle(true);
+            Assert.DoesNotContain("0 топлива — поражение.", game.Show());
+            Assert.Contains("Расход: 4 топлива/с", game.Do("hover battle-fire", "show"));
+        }
+
+        [Fact]
+        public void ShowNamesWhatEachCameraShowsLeftToRightAndLeftTargetsAListedEnemyWagon()
+        {
+            var game = Battle(false);
+            var shown = game.Show();
+            Assert.Contains("Сцена: medical · sleeper · Уголёк · Жар · cannon · locomotive", shown);
+            var enemy = game.Run.View.EnemyTrain.Cars.OrderBy(c => c.transform.position.x).Select(c => c.name).ToList();
+            var listed = Regex.Match(shown, "Сцена: (.*" + Regex.Escape(enemy[0]) + ".*)").Groups[1].Value.TrimEnd('\r').Split(" · ");
+            Assert.Equal(enemy, listed.Where(enemy.Contains));
+            game.Do("click weapon-button-0", "left " + enemy[0]);
+            Assert.Equal(enemy[0], Car("cannon").GetComponent<WorkWagon>().Target.name);
+        }
+
+        [Fact]
         public void TimeButtonsAndKeysSetTheSpeedOnlyInBattle()
         {
             var game = Game.NormalRun();

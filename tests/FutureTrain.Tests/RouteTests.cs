@@ -27,6 +27,16 @@ namespace FutureTrain.Tests
         }
 
         [Fact]
+        public void HoveringTheResourceCountersShowsOnlyTheirOwnHint()
+        {
+            var game = Game.QuickRun();
+            Assert.Contains("Топливо для поездок и Святого огня.", game.Do("hover 80", "show"));
+            var shown = game.Do("hover 0", "show");
+            Assert.Contains("Валюта магазина.", shown);
+            Assert.DoesNotContain("Топливо для поездок", shown);
+        }
+
+        [Fact]
         public void NormalRunGeneratesTheSettingsLayersWithShopsElitesAndBoss()
         {
             var game = Game.NormalRun();

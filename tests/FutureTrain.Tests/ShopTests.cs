@@ -205,6 +205,18 @@ namespace FutureTrain.Tests
         }
 
         [Fact]
+        public void HoveringAWagonOrACandidateShowsItsCardUntilTheNextIsEntered()
+        {
+            var game = QuickShop();
+            var shown = game.Do("click shop-tab-train", "hover train-select-" + Car(game, 0).GetEntityId(), "show");
+            Assert.Contains("Лечебный вагон · ур. 1\nHP: 100 / 100\nЛечение: 10 HP/с", shown.Replace("\r", ""));
+            // Leaving the first wagon must not hide the card of the one entered next.
+            shown = game.Do("hover train-select-" + Car(game, 1).GetEntityId(), "show");
+            Assert.Contains("Спальный вагон · ур. 1\nHP: 100 / 100\nМест экипажа: 4", shown.Replace("\r", ""));
+            Assert.Contains("Человек\nРасовых модификаторов нет", game.Do("click shop-tab-hiring", "hover hire-card-0", "show").Replace("\r", ""));
+        }
+
+        [Fact]
         public void HiredCrewStandsInTheChosenWagon()
         {
             var game = QuickShop();

@@ -67,6 +67,7 @@ namespace FutureTrain.Tests
         {
             var game = new Game();
             Assert.Equal("Нет такой кнопки на экране: nothing\n", game.Do("click nothing").Replace("\r", ""));
+            Assert.Equal("Нет такого элемента на экране: nothing\n", game.Do("hover nothing").Replace("\r", ""));
             Assert.Equal(MainMenu.ScenePath, SceneManager.GetActiveScene().path);
             game.Do("click quit");
             Assert.True(game.Player.QuitRequested);
