@@ -18,8 +18,8 @@ namespace FutureTrain
         {
             var gun = GetComponent<CannonVisual>();
             // The crew member must stand within 0.15 units of the loading station, and only one
-            // operation runs at a time.
-            if (!isActiveAndEnabled || operation != null || !crew || Vector3.Distance(crew.transform.position, gun.LoadingStation.position) > .15f) return false;
+            // operation runs at a time; a cannon without a loading station refuses.
+            if (!isActiveAndEnabled || operation != null || !crew || !gun.LoadingStation || Vector3.Distance(crew.transform.position, gun.LoadingStation.position) > .15f) return false;
             actor = crew;
             operation = StartCoroutine(Operate(gun));
             return true;
@@ -43,6 +43,7 @@ namespace FutureTrain
                 actor.transform.position = Vector3.Lerp(start, gun.AimingStation.position, Mathf.Clamp01(elapsed / .4f));
                 yield return null;
             }
+            if (!actor) { operation = null; yield break; }
             actor.PlayAiming();
             yield return new WaitForSeconds(1.2f);
             if (actor)

@@ -281,7 +281,7 @@ namespace FutureTrain
             if (State!=CrewTask.Running)SelectAction();
             if (State == CrewTask.Idle) return;
             if (!Destination || !Destination.isActiveAndEnabled) { Cancel(); return; }
-            if (State == CrewTask.FightingFire) { TickFire(dt); return; }
+            if (State == CrewTask.FightingFire || State == CrewTask.WaitingForFire) { TickFire(dt); return; }
             if (State == CrewTask.Repairing) { TickRepair(dt); return; }
             switch (State)
             {

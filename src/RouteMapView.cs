@@ -403,7 +403,7 @@ namespace FutureTrain
             if (!ReferenceEquals(displayed, run.Map)) Build();
             if (displayed == null) return;
             if (travelling) selected = run.TravelDestination;
-            else if (selected == null || selected.Completed) selected = displayed.Nodes.FirstOrDefault(n => run.CanTravel(n)) ?? displayed.Current;
+            else if (selected == null || selected == displayed.Current) selected = displayed.Nodes.FirstOrDefault(n => run.CanTravel(n)) ?? displayed.Current;
             metalAmount.text = run.Metal.ToString();
             coalCounter.style.display = run.UsesHolyFire ? DisplayStyle.Flex : DisplayStyle.None;
             coalAmount.text = run.Coal.ToString();

@@ -382,12 +382,14 @@ namespace FutureTrain
             // row counts only non-null cars, so the row numbering and the list positions skip
             // empty slots.
             int row = 0;
+            // Rows of cars that left the train are dropped first; the keys are copied, since the
+            // dictionary cannot change while it is enumerated.
+            foreach (var gone in new List<TrainCar>(rows.Keys))
+                if (!run.OwnsWagon(gone)) { rows[gone].Root.RemoveFromHierarchy(); rows.Remove(gone); }
             foreach (var car in run.View.PlayerTrain.Cars)
             {
                 if (!car) continue; row++;
-                // Rows are cached per car and reused, so their buttons are subscribed only once;
-                // rows of cars that leave the train stay cached and are never removed from the
-                // list.
+                // Rows are cached per car and reused, so their buttons are subscribed only once.
                 if (!rows.TryGetValue(car, out var item))
                 {
                     item = new Row
@@ -407,8 +409,7 @@ namespace FutureTrain
                     item.Buy.clicked += () => run.BuyUpgrade(captured);
                     list.Add(item.Root); rows.Add(car, item);
                 }
-                // Rows are moved back into the train order whenever the cars are reordered; rows
-                // of removed cars can end up after the live ones.
+                // Rows are moved back into the train order whenever the cars are reordered.
                 if (list.contentContainer.IndexOf(item.Root) != row - 1)
                     list.Insert(row - 1, item.Root);
                 item.Name.text = row + ". " + (car.Settings ? car.Settings.DisplayName : car.name) +

@@ -17,7 +17,7 @@ namespace FutureTrain
             // With matches the text lives only in child labels and icons, so the element's own
             // text is cleared.
             element.text = matches.Count == 0 ? text : string.Empty;
-            if (matches.Count == 0) return;
+            if (matches.Count == 0) { element.tooltip = string.Empty; return; }
             element.tooltip = text;
             void AddText(string part)
             {

@@ -82,7 +82,7 @@ namespace FutureTrain.Tests
             var game = Game.QuickRun();
             var shown = game.Do("hover " + Card(game, "Жар"), "show");
             Assert.Contains("Жар · Человек", shown);
-            Assert.Contains("Ремонт · ур. 1 / 4", shown);
+            Assert.Matches(@"Ремонт · ур\. 1 / 4\r?\n.*\r?\nИтого: ×1 · 5 HP/с", shown);
             Assert.DoesNotContain("Ремонт · ур.", game.Do("hover", "show"));
         }
 
