@@ -17,8 +17,8 @@ namespace FutureTrain
             // With matches the text lives only in child labels and icons, so the element's own
             // text is cleared.
             element.text = matches.Count == 0 ? text : string.Empty;
-            if (matches.Count == 0) { element.tooltip = string.Empty; return; }
-            element.tooltip = text;
+            element.tooltip = matches.Count == 0 ? string.Empty : text;
+            if (matches.Count == 0) return;
             void AddText(string part)
             {
                 if (part.Length == 0) return;
