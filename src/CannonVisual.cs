@@ -50,7 +50,7 @@ namespace FutureTrain
             {
                 gun.Fire(.5f);
                 yield return new WaitForSeconds(.5f);
-                if (actor) actor.StopGunAction();
+                if (actor) actor.StopWorkAction();
             }
             operation = null;
             actor = null;
@@ -59,7 +59,7 @@ namespace FutureTrain
         public void Cancel()
         {
             if (operation != null) StopCoroutine(operation);
-            if (actor) actor.StopGunAction();
+            if (actor) actor.StopWorkAction();
             operation = null;
             actor = null;
         }

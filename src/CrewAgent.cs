@@ -133,7 +133,7 @@ namespace FutureTrain
             FireDuty = null; fireSlot = -1;
             currentAction = null; FightingFire = null;
             if (fireSpray) fireSpray.enabled = false;
-            State = CrewTask.Idle; animator.speed = 1; visual.StopGunAction(); visual.SetHorizontalVelocity(0); visual.SetHealing(false);
+            State = CrewTask.Idle; animator.speed = 1; visual.StopWorkAction(); visual.SetHorizontalVelocity(0); visual.SetHealing(false);
         }
         /// <summary>
         /// Removing from the registry before Cancel keeps the set consistent even if Cancel touches
@@ -222,8 +222,7 @@ namespace FutureTrain
 
         void TickRepair(float dt)
         {
-            var wagon=Destination.GetComponent<TrainCar>();
-            AwardSkillExperience(CrewSkill.Repair,wagon.RepairByCrew(RepairPerSecond*dt));
+            AwardSkillExperience(CrewSkill.Repair,Destination.GetComponent<TrainCar>().RepairByCrew(RepairPerSecond*dt));
         }
 
         void TickFire(float dt)
@@ -245,8 +244,8 @@ namespace FutureTrain
                 State=CrewTask.WaitingForFire;
                 // Waiting crew pace between points 1.1 units either side of the fire, turning at
                 // each end.
-                Vector3 local=FireDuty.transform.TransformPoint(new Vector3(1.1f*patrolDirection,.9f,0));
-                if (Move(local, WalkSpeed, false, dt)) patrolDirection=-patrolDirection;
+                Vector3 pacePoint=FireDuty.transform.TransformPoint(new Vector3(1.1f*patrolDirection,.9f,0));
+                if (Move(pacePoint, WalkSpeed, false, dt)) patrolDirection=-patrolDirection;
             }
         }
 
@@ -291,7 +290,7 @@ namespace FutureTrain
                     // Animation speed is scaled so the loading clip fits the reload time; e.g. a 4
                     // s reload gives speed 0.5.
                     if(Destination.Settings)animator.speed = 2f / Destination.EffectiveReloadSeconds;
-                    if (Destination.Loaded) { animator.speed = 1; visual.StopGunAction(); State = CrewTask.MovingToSight; }
+                    if (Destination.Loaded) { animator.speed = 1; visual.StopWorkAction(); State = CrewTask.MovingToSight; }
                     break;
                 case CrewTask.MovingToSight: if (Move(Destination.AimPoint, WalkSpeed, false, dt)) { visual.PlayAiming(); State = CrewTask.Aiming; } break;
                 // Healing also paces the wagon, falling through to patrol movement.
@@ -343,6 +342,6 @@ namespace FutureTrain
             if (!Destination.Settings) { State=CrewTask.Waiting;return; }
             State = CrewTask.Loading; visual.PlayLoading(); animator.speed = 2f / Destination.EffectiveReloadSeconds;
         }
-        public void ReloadAfterShot() { animator.speed = 1; visual.StopGunAction(); State = CrewTask.MovingToLoad; }
+        public void ReloadAfterShot() { animator.speed = 1; visual.StopWorkAction(); State = CrewTask.MovingToLoad; }
     }
 }

@@ -33,11 +33,10 @@ namespace FutureTrain
             // handling clicks.
             if (Selected && (!Selected.IsAlive || !Selected.isActiveAndEnabled)) ClearSelection();
             if (SelectedCannon && !SelectedCannon.CanOperateWeapon) SelectedCannon = null;
-            bool right = false, left = false; Vector2 screenPosition = Vector2.zero;
             if (Mouse.current == null) return;
-            right = Mouse.current.rightButton.wasPressedThisFrame;
-            left = Mouse.current.leftButton.wasPressedThisFrame;
-            screenPosition = Mouse.current.position.ReadValue();
+            bool right = Mouse.current.rightButton.wasPressedThisFrame;
+            bool left = Mouse.current.leftButton.wasPressedThisFrame;
+            Vector2 screenPosition = Mouse.current.position.ReadValue();
             HandleScreenPointer(screenPosition, right, left);
         }
 

@@ -81,9 +81,9 @@ public sealed class CrewSkillsTooltip
   title.text=hovered.DisplayName+" · "+hovered.RaceName;
   for(int i=0;i<rows.Length;i++)
   {
-   // Level 4 is treated as the cap; progress is shown relative to the current level's threshold.
-   var skill=(CrewSkill)i;int level=hovered.SkillLevel(skill);float xp=hovered.Skills.Experience(skill),required=CrewSkillSettings.RequiredExperience(hovered.SkillSettings,skill,level),next=CrewSkillSettings.RequiredExperience(hovered.SkillSettings,skill,level+1);bool maximum=level==4;
-   var row=rows[i];row.Heading.text=CrewSkillSettings.SkillName(skill)+" · ур. "+level+" / "+4;
+   // Progress is shown relative to the current level's threshold.
+   var skill=(CrewSkill)i;int level=hovered.SkillLevel(skill);float xp=hovered.Skills.Experience(skill),required=CrewSkillSettings.RequiredExperience(hovered.SkillSettings,skill,level),next=CrewSkillSettings.RequiredExperience(hovered.SkillSettings,skill,level+1);bool maximum=level==CrewSkillSettings.MaxLevel;
+   var row=rows[i];row.Heading.text=CrewSkillSettings.SkillName(skill)+" · ур. "+level+" / "+CrewSkillSettings.MaxLevel;
    row.Bonuses.text="Навык ×"+hovered.SkillMultiplier(skill).ToString("0.0",Russian)+" · раса ×"+Number(hovered.RacialSkillMultiplier(skill));
    bool gunnerEffect=skill==CrewSkill.Loading||skill==CrewSkill.Aiming;
    row.Total.text=(gunnerEffect?"Бонус оператора: ×":"Итого: ×")+Number(hovered.TotalSkillMultiplier(skill));if(skill==CrewSkill.Repair)row.Total.text+=" · "+Number(hovered.RepairPerSecond)+" HP/с";
@@ -97,14 +97,14 @@ public sealed class CrewSkillsTooltip
    cannon.text="ПУШКА С ЭТИМ ОПЕРАТОРОМ\nПерезарядка: "+wagon.EffectiveReloadSeconds.ToString("0.##",Russian)+" с\nТочность: "+(wagon.EffectiveAccuracy*100).ToString("0.#",Russian)+"%"+(capped?" · Предел":"");
   }
   // Context HUD stays bottom-aligned; skills extend upward and shrink together to keep all rows inside its height.
-  float panelHeight=hud.resolvedStyle.height,panelMeasured=popup.layout.height;if(float.IsNaN(panelMeasured)||panelMeasured<=0)panelMeasured=480;
+  float hudHeight=hud.resolvedStyle.height,popupHeight=popup.layout.height;if(float.IsNaN(popupHeight)||popupHeight<=0)popupHeight=480;
   // 370 is the assumed popup width, with 16 units of margin; scale is held at or above .01 so it
   // never collapses to zero.
-  float scale=Mathf.Clamp(Mathf.Min(1,(width-dockWidth-16)/370f,(panelHeight-16)/panelMeasured),.01f,1);popup.style.scale=new Scale(Vector3.one*scale);
+  float scale=Mathf.Clamp(Mathf.Min(1,(width-dockWidth-16)/370f,(hudHeight-16)/popupHeight),.01f,1);popup.style.scale=new Scale(Vector3.one*scale);
   popup.style.left=dockWidth+8;
   // Bottom aligns the popup with the hovered card's bottom edge, clamped to stay at least 8 units
   // inside the HUD top and bottom.
-  popup.style.bottom=Mathf.Clamp(hud.worldBound.yMax-anchor.worldBound.yMax,8,Mathf.Max(8,panelHeight-panelMeasured*scale-8));
+  popup.style.bottom=Mathf.Clamp(hud.worldBound.yMax-anchor.worldBound.yMax,8,Mathf.Max(8,hudHeight-popupHeight*scale-8));
  }
  public void Dispose(){popup.RemoveFromHierarchy();hovered=null;anchor=null;}
 }

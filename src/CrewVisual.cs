@@ -15,7 +15,7 @@ namespace FutureTrain
         private Animator animator;
         private SpriteRenderer spriteRenderer;
         private HealingEffect healingEffect;
-        private bool gunAction;
+        private bool workAction;
 
         private static readonly int Moving = Animator.StringToHash("Moving");
         private static readonly int WalkRate = Animator.StringToHash("WalkRate");
@@ -23,12 +23,12 @@ namespace FutureTrain
         private static readonly int RunRate = Animator.StringToHash("RunRate");
         private RuntimeAnimatorController originalController;
 
-        public void PlayLoading() => PlayGunAction("Load");
-        public void PlayAiming() => PlayGunAction("Aim");
-        public void PlayExtinguishing() => PlayGunAction("Extinguish");
-        public void PlayRepairing() => PlayGunAction("Repair");
-        public void PlayStoking() => PlayGunAction("Repair");
-        public void StopRepairing() => StopGunAction();
+        public void PlayLoading() => PlayWorkAction("Load");
+        public void PlayAiming() => PlayWorkAction("Aim");
+        public void PlayExtinguishing() => PlayWorkAction("Extinguish");
+        public void PlayRepairing() => PlayWorkAction("Repair");
+        public void PlayStoking() => PlayWorkAction("Repair");
+        public void StopRepairing() => StopWorkAction();
 
         public Vector3 ExtinguisherNozzle
         {
@@ -37,10 +37,10 @@ namespace FutureTrain
                 // Properties and public methods may run before Awake, so they initialise lazily.
                 if (!spriteRenderer) Awake();
                 int frame = 0;
-                string name = spriteRenderer.sprite ? spriteRenderer.sprite.name : string.Empty;
+                string spriteName = spriteRenderer.sprite ? spriteRenderer.sprite.name : string.Empty;
                 // The prefix "extinguish_" is 11 characters, so the frame number follows it; an
                 // unparsable suffix leaves frame at 0.
-                if (name.StartsWith("extinguish_")) int.TryParse(name.Substring(11), out frame);
+                if (spriteName.StartsWith("extinguish_")) int.TryParse(spriteName.Substring(11), out frame);
                 // The nozzle bobs once per 32 frames; the offset is in sprite pixels over a
                 // 350-unit height.
                 float kick = Mathf.Sin(frame / 32f * Mathf.PI * 2f);
@@ -49,7 +49,7 @@ namespace FutureTrain
             }
         }
 
-        private void PlayGunAction(string state)
+        private void PlayWorkAction(string state)
         {
             if (!animator) Awake();
             animator.SetBool(Moving, false);
@@ -57,14 +57,14 @@ namespace FutureTrain
             spriteRenderer.flipX = false;
             // While set, a zero velocity from SetHorizontalVelocity keeps the action playing
             // instead of reverting to idle.
-            gunAction = true;
+            workAction = true;
             animator.Play(state, 0, 0f);
         }
 
-        public void StopGunAction()
+        public void StopWorkAction()
         {
             if (!animator) Awake();
-            gunAction = false;
+            workAction = false;
             // Play on an inactive animator is skipped so disabled crew do not throw warnings.
             if (animator.isActiveAndEnabled) animator.Play("Idle", 0, 0f);
             var shell = transform.Find("CarriedShell");
@@ -120,8 +120,8 @@ namespace FutureTrain
             if (!animator) Awake();
             bool moving = Mathf.Abs(velocity) > 0.01f;
             // An action survives a stop, but any real movement cancels it.
-            if (gunAction && !moving) return;
-            if (gunAction) StopGunAction();
+            if (workAction && !moving) return;
+            if (workAction) StopWorkAction();
             animator.SetBool(Moving, moving);
             animator.SetBool(Running, moving && running);
             animator.SetFloat(WalkRate, moving

@@ -7,7 +7,7 @@ namespace FutureTrain
         public TrainCar BurningCar;
         public WorkWagon SafeWagon;
         public CrewAgent[] Crew;
-        WagonSettings runtimeCar; FireSettings runtimeFire;
+        WagonSettings runtimeCarSettings; FireSettings runtimeFireSettings;
 
         void Start()
         {
@@ -15,11 +15,11 @@ namespace FutureTrain
             if (input) input.HideHUD = true;
             // Copies the settings assets so the demo's fire strength change never modifies the
             // shared asset.
-            runtimeCar = Instantiate(BurningCar.Settings);
-            runtimeFire = Instantiate(runtimeCar.Fire);
-            runtimeFire.InitialStrength = 600;
-            runtimeCar.Fire = runtimeFire;
-            BurningCar.Settings = runtimeCar;
+            runtimeCarSettings = Instantiate(BurningCar.Settings);
+            runtimeFireSettings = Instantiate(runtimeCarSettings.Fire);
+            runtimeFireSettings.InitialStrength = 600;
+            runtimeCarSettings.Fire = runtimeFireSettings;
+            BurningCar.Settings = runtimeCarSettings;
             Restart();
         }
 
@@ -44,8 +44,8 @@ namespace FutureTrain
         }
         void OnDestroy()
         {
-            if (runtimeFire) Destroy(runtimeFire);
-            if (runtimeCar) Destroy(runtimeCar);
+            if (runtimeFireSettings) Destroy(runtimeFireSettings);
+            if (runtimeCarSettings) Destroy(runtimeCarSettings);
         }
     }
 }
