@@ -20,8 +20,8 @@ namespace FutureTrain
             // Duration is at least 0.1 s so the divide in Advance is never by zero.
             impact.duration = Mathf.Max(0.1f, seconds);
             impact.transform.localScale = Vector3.one * Mathf.Max(0.01f, scale);
-            foreach (var transformValue in impact.GetComponentsInChildren<Transform>(true))
-                transformValue.gameObject.layer = layer;
+            foreach (var child in impact.GetComponentsInChildren<Transform>(true))
+                child.gameObject.layer = layer;
             // The spawn frame is recorded so Update skips that frame and the first pose drawn by
             // Render(0) is kept.
             impact.spawnedFrame = Time.frameCount;

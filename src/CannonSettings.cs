@@ -181,7 +181,7 @@ namespace FutureTrain
                     reloadContributions.Clear();
                 }
             }
-            if (Loaded && Target) { float damage; Vector3 direction; TryFire(out damage, out direction); }
+            if (Loaded && Target) { TryFire(out _, out _); }
         }
 
         public bool TryFire(out float damage, out Vector3 direction)

@@ -49,7 +49,7 @@ namespace FutureTrain
             if (Time.timeScale > 0 && Time.time >= nextDecision) { Think(Time.time); nextDecision = Time.time + Mathf.Max(.1f, Settings ? Settings.DecisionInterval : 1); }
         }
         private static bool Burning(WorkWagon w) { var f = w ? w.GetComponent<WagonFire>() : null; return f && f.IsBurning; }
-        private static float Fraction(CrewAgent c) { return c.Health / Mathf.Max(1, c.MaxHealth); }
+        private static float HealthFraction(CrewAgent c) { return c.Health / Mathf.Max(1, c.MaxHealth); }
         private WorkWagon Current(CrewAgent c, WorkWagon[] wagons)
         { return c.Destination ? c.Destination : wagons.FirstOrDefault(w => w.Contains(c)); }
         private int Reserved(WorkWagon w, CrewAction action)
@@ -60,7 +60,7 @@ namespace FutureTrain
             foreach (var a in c.Settings.ActionPriorities) switch (a)
             {
                 // At most three firefighters and one cannon operator are planned per wagon.
-                case CrewAction.ExtinguishFire: if (c.ExtinguishMultiplier > 0 && Burning(w) && Reserved(w, a) < 3) return a; break;
+                case CrewAction.ExtinguishFire: if (c.ExtinguishMultiplier > 0 && Burning(w) && Reserved(w, a) < WagonFire.MaxFirefighters) return a; break;
                 case CrewAction.HealSelf: if (w.Operational && w.Job == WagonJob.Medical && w.HealingPerSecond > 0 && c.HealingReceivedMultiplier > 0 && c.Health < c.MaxHealth) return a; break;
                 case CrewAction.RepairWagon: if (c.RepairPerSecond > 0 && w.NeedsRepair) return a; break;
                 case CrewAction.OperateCannon: if (w.CanOperateWeapon && Reserved(w, a) < 1 && (!w.Operator || w.Operator == c)) return a; break;
@@ -71,14 +71,14 @@ namespace FutureTrain
         private float Score(CrewAgent c, WorkWagon w, WorkWagon current, out CrewAction? action)
         {
             action = Predict(c, w); float value = 0;
-            bool crit = Fraction(c) <= Settings.CriticalHealthFraction;
+            bool crit = HealthFraction(c) <= Settings.CriticalHealthFraction;
             var car = w.GetComponent<TrainCar>();
             switch (action)
             {
                 // Fire scales from 70% of the weight for a spent fire to 100% at initial strength;
                 // at critical health firefighting is worth nothing.
                 case CrewAction.ExtinguishFire: if (!crit) value = Settings.ExtinguishWeight * (.7f + .3f * w.GetComponent<WagonFire>().Strength / Mathf.Max(1, w.GetComponent<WagonFire>().Settings.InitialStrength)); break;
-                case CrewAction.HealSelf: value = Settings.HealWeight * (1 - Fraction(c)) * (crit ? 2 : 1); break;
+                case CrewAction.HealSelf: value = Settings.HealWeight * (1 - HealthFraction(c)) * (crit ? 2 : 1); break;
                 // Reserved counts plans already made this pass, so each extra repairer earns less,
                 // and none beyond MaxRepairersPerWagon; with weight 65, a half-broken wagon and
                 // one repairer planned scores 65 × 0.5 / 2 = 16.25.
@@ -108,7 +108,7 @@ namespace FutureTrain
             var own = OwnTrain.GetComponentsInChildren<WorkWagon>().Where(w => w.isActiveAndEnabled && !w.PlayerOwned).ToArray();
             var crew = OwnTrain.GetComponentsInChildren<CrewAgent>()
                 .Where(c => c.isActiveAndEnabled && c.IsAlive && !c.PlayerControlled)
-                .OrderBy(Fraction).ThenBy(c => c.transform.GetSiblingIndex()).ToArray();
+                .OrderBy(HealthFraction).ThenBy(c => c.transform.GetSiblingIndex()).ToArray();
             foreach (var stale in plans.Keys.Where(c => !crew.Contains(c)).ToArray()) plans.Remove(stale);
             foreach (var c in crew) if (!plans.ContainsKey(c)) { var start = Current(c, own);
                 // New crew get ChangedAt backdated by MinimumAssignmentSeconds so the hold-time
@@ -128,10 +128,10 @@ namespace FutureTrain
                 WorkWagon best = current; CrewAction? action = keptAction; float bestScore = currentScore;
                 foreach (var w in own)
                 {
-                    float score = Score(c, w, current, out var wa);
-                    if (score > bestScore) { best = w; bestScore = score; action = wa; }
+                    float score = Score(c, w, current, out var candidateAction);
+                    if (score > bestScore) { best = w; bestScore = score; action = candidateAction; }
                 }
-                bool urgent = Fraction(c) <= Settings.CriticalHealthFraction || Burning(current);
+                bool urgent = HealthFraction(c) <= Settings.CriticalHealthFraction || Burning(current);
                 // Unless urgent, a fresh assignment is kept for MinimumAssignmentSeconds, and a
                 // switch needs a score at least SwitchMargin above the current one; this stops
                 // crew flickering between near-equal wagons.
@@ -182,7 +182,7 @@ namespace FutureTrain
             // Damage already in flight is counted so later guns in the same pass see targets as
             // partly covered.
             foreach (var p in CannonProjectile.Active)
-                if (p && p.Pending && p.Target) { incoming.TryGetValue(p.Target, out float v); incoming[p.Target] = v + p.ExpectedDamage; }
+                if (p && p.Pending && p.Target) { incoming.TryGetValue(p.Target, out float alreadyIncoming); incoming[p.Target] = alreadyIncoming + p.ExpectedDamage; }
             var targets = OpponentTrain.GetComponentsInChildren<WorkWagon>().Where(w => w.PlayerOwned && w.Operational).ToArray();
             WorkWagon focus = null;
             foreach (var w in own)
@@ -199,10 +199,10 @@ namespace FutureTrain
                 w.SetTarget(best);
                 if (best)
                 {
-                    incoming.TryGetValue(best, out float add);
+                    incoming.TryGetValue(best, out float alreadyIncoming);
                     // Each assigned gun adds its expected hit, damage times accuracy, before the
                     // next gun scores targets.
-                    incoming[best] = add + Mathf.Max(0, w.Settings.Damage) * w.EffectiveAccuracy;
+                    incoming[best] = alreadyIncoming + Mathf.Max(0, w.Settings.Damage) * w.EffectiveAccuracy;
                     string line = w.name + " → цель " + best.name;
                     decisions.Add(line);
                     if (changed && Settings.LogDecisions) Debug.Log(line, this);

@@ -28,13 +28,13 @@ namespace FutureTrain
         public sealed class Car { public string SlotId; public EnemyWagonChoice Choice; public int Level; }
         public sealed class Person { public string Name, StartSlotId; public RaceSettings Race; public CrewSettings Role; public int[] SkillLevels; }
         public readonly List<Car> Cars = new(); public readonly List<Person> Crew = new();
-        private static bool Weight(float value)
+        private static bool IsUsableWeight(float value)
         { return value > 0 && !float.IsNaN(value) && !float.IsInfinity(value); }
         private static T Weighted<T>(IEnumerable<T> source, Func<T, float> weight, System.Random random)
         {
             // Zero, negative, NaN or infinite weights are dropped, so such choices are never
             // picked.
-            var usable = source.Where(x => Weight(weight(x))).ToArray();
+            var usable = source.Where(x => IsUsableWeight(weight(x))).ToArray();
             double total = usable.Sum(x => (double)weight(x));
             if (usable.Length == 0) throw new InvalidOperationException("Нет вариантов с положительным весом.");
             double roll = random.NextDouble() * total;
@@ -58,7 +58,7 @@ namespace FutureTrain
         if (!preset || !preset.Commander || !preset.Cannon || !preset.CrewPrefab || !preset.CrewPrefab.GetComponent<CrewVisual>())
             throw new InvalidOperationException("Пресету нужны Commander, Cannon и Crew Prefab с CrewVisual.");
         if (preset.Wagons == null || preset.Wagons.Count == 0) throw new InvalidOperationException("Состав пуст.");
-        var ids = new HashSet<string>(); int locomotives = 0; bool cannon = false;
+        var ids = new HashSet<string>(); int locomotives = 0; bool hasRequiredCannon = false;
         foreach (var slot in preset.Wagons)
         {
             // Ids must be unique since crew start slots and generated cars refer to them.
@@ -82,14 +82,14 @@ namespace FutureTrain
                 if (c.Kind == EnemyWagonKind.Shield && !c.Prefab.GetComponent<ShieldGenerator>())
                     throw new InvalidOperationException("У щита нет ShieldGenerator: " + slot.Id);
             }
-            if (!choices.Any(c => Weight(c.Weight))) throw new InvalidOperationException("Все веса места нулевые: " + slot.Id);
+            if (!choices.Any(c => IsUsableWeight(c.Weight))) throw new InvalidOperationException("Все веса места нулевые: " + slot.Id);
             // A slot counts as a guaranteed cannon only when every choice in it is a cannon, so no
             // variation can remove all guns.
-            if (choices.All(c => c.Kind == EnemyWagonKind.Cannon)) cannon = true;
+            if (choices.All(c => c.Kind == EnemyWagonKind.Cannon)) hasRequiredCannon = true;
         }
         // Exactly one locomotive holds for every generated train because alternatives may not
         // change locomotive status.
-        if (locomotives != 1 || !cannon) throw new InvalidOperationException("Нужны ровно один локомотив и хотя бы одна обязательная пушка.");
+        if (locomotives != 1 || !hasRequiredCannon) throw new InvalidOperationException("Нужны ровно один локомотив и хотя бы одна обязательная пушка.");
         if (preset.Crew == null) throw new InvalidOperationException("Не задан список экипажа.");
         foreach (var c in preset.Crew)
             if (c == null || !c.Race || !c.Role || !ids.Contains(c.StartSlotId) || c.MinCount < 0 || c.MaxCount < c.MinCount || c.MaxCount > 32

@@ -64,7 +64,7 @@ namespace FutureTrain
             // Spawn refuses while a generated train exists; SpawnNext clears GeneratedTrain first
             // so it can replace one.
             if (GeneratedTrain) return false;
-            GameObject temporary = null;
+            GameObject trainRoot = null;
             TrainLayout previousTrain = null;
             var wasActive = false;
             try
@@ -94,41 +94,41 @@ namespace FutureTrain
                     plan = EnemyEncounterPlan.Generate(preset, random, EnableVariations);
                     plan.BattleNumber = battleNumber;
                 }
-                var preset_ = plan.Preset;
+                var plannedPreset = plan.Preset;
                 var template = View.EnemyTrain;
                 // Remembered so the catch block can restore the template as the view's enemy train
                 // with its original active state.
                 previousTrain = template;
                 wasActive = template.gameObject.activeSelf;
-                temporary = new GameObject("Enemy Train — " + preset_.DisplayName);
+                trainRoot = new GameObject("Enemy Train — " + plannedPreset.DisplayName);
                 // Built inactive so that no component on the new cars, crew or commander runs
                 // Awake or OnEnable before setup is finished.
-                temporary.SetActive(false);
-                temporary.transform.SetPositionAndRotation(template.transform.position, template.transform.rotation);
-                temporary.transform.localScale = template.transform.localScale;
-                var train = temporary.AddComponent<TrainLayout>();
+                trainRoot.SetActive(false);
+                trainRoot.transform.SetPositionAndRotation(template.transform.position, template.transform.rotation);
+                trainRoot.transform.localScale = template.transform.localScale;
+                var train = trainRoot.AddComponent<TrainLayout>();
                 var slotLookup = new Dictionary<string, WorkWagon>();
 
-                foreach (var spawnedCar in plan.Cars)
+                foreach (var plannedCar in plan.Cars)
                 {
-                    var car = Instantiate(spawnedCar.Choice.Prefab, temporary.transform);
-                    car.name = spawnedCar.SlotId + " (" + spawnedCar.Choice.Kind + ")";
-                    car.ConfigureInitialLevel(spawnedCar.Level);
+                    var car = Instantiate(plannedCar.Choice.Prefab, trainRoot.transform);
+                    car.name = plannedCar.SlotId + " (" + plannedCar.Choice.Kind + ")";
+                    car.ConfigureInitialLevel(plannedCar.Level);
                     train.Cars.Add(car);
                     var wagon = car.GetComponent<WorkWagon>();
                     if (!wagon) wagon = car.gameObject.AddComponent<WorkWagon>();
                     wagon.PlayerOwned = false;
                     // Cannon cars fight, medical cars heal, every other kind starts idle.
-                    wagon.Job = spawnedCar.Choice.Kind == EnemyWagonKind.Cannon ? WagonJob.Cannon
-                        : spawnedCar.Choice.Kind == EnemyWagonKind.Medical ? WagonJob.Medical : WagonJob.Rest;
-                    if (spawnedCar.Choice.Weapon)
+                    wagon.Job = plannedCar.Choice.Kind == EnemyWagonKind.Cannon ? WagonJob.Cannon
+                        : plannedCar.Choice.Kind == EnemyWagonKind.Medical ? WagonJob.Medical : WagonJob.Rest;
+                    if (plannedCar.Choice.Weapon)
                     {
                         // A missing mount or a failed install aborts the whole spawn instead of
                         // leaving an unarmed weapon car.
-                        if (!wagon.Mount || !wagon.Mount.InstallWeapon(spawnedCar.Choice.Weapon))
-                            throw new InvalidOperationException("Не удалось установить оружие: " + spawnedCar.SlotId);
+                        if (!wagon.Mount || !wagon.Mount.InstallWeapon(plannedCar.Choice.Weapon))
+                            throw new InvalidOperationException("Не удалось установить оружие: " + plannedCar.SlotId);
                     }
-                    else if (wagon.Weapon) wagon.Weapon.Settings = preset_.Cannon;
+                    else if (wagon.Weapon) wagon.Weapon.Settings = plannedPreset.Cannon;
                     var operation = car.GetComponentInChildren<CannonOperation>(true);
                     // Cannon operation stays off on enemy cars, presumably leaving firing to the
                     // commander.
@@ -138,7 +138,7 @@ namespace FutureTrain
                     body.offset = new Vector2(0f, 1.1f);
                     body.size = new Vector2(3.8f, 2.2f);
                     // Add throws on a duplicate slot id, so slot ids must be unique within a plan.
-                    slotLookup.Add(spawnedCar.SlotId, wagon);
+                    slotLookup.Add(plannedCar.SlotId, wagon);
                 }
                 train.Arrange();
 
@@ -157,34 +157,34 @@ namespace FutureTrain
                 // Example: template centre 0 with cars spanning -10 to 6 gives a shift of 0 - (-2)
                 // = 2.
                 var shift = templateBounds.center.x - (minimum + maximum) * 0.5f;
-                temporary.transform.position += Vector3.right * shift;
-                var travel = temporary.AddComponent<TrainTravel>();
-                var enemyTravel = template.GetComponent<TrainTravel>();
+                trainRoot.transform.position += Vector3.right * shift;
+                var travel = trainRoot.AddComponent<TrainTravel>();
+                var templateTravel = template.GetComponent<TrainTravel>();
                 // Without a travel component on the template, the speed defaults to -1.5 and tiles
                 // are 4 units long.
-                travel.Speed = enemyTravel ? enemyTravel.Speed : -1.5f;
-                travel.TileLength = enemyTravel ? enemyTravel.TileLength : 4f;
-                travel.CopyRailsFrom(enemyTravel);
+                travel.Speed = templateTravel ? templateTravel.Speed : -1.5f;
+                travel.TileLength = templateTravel ? templateTravel.TileLength : 4f;
+                travel.CopyRailsFrom(templateTravel);
                 travel.FitRails(train);
-                temporary.AddComponent<TrainShield>();
-                var templateShield = template.GetComponent<TrainShieldVisual>();
-                if (templateShield)
+                trainRoot.AddComponent<TrainShield>();
+                var templateShieldVisual = template.GetComponent<TrainShieldVisual>();
+                if (templateShieldVisual)
                 {
-                    var shield = temporary.AddComponent<TrainShieldVisual>();
-                    shield.Train = train;
-                    shield.Settings = templateShield.Settings;
+                    var shieldVisual = trainRoot.AddComponent<TrainShieldVisual>();
+                    shieldVisual.Train = train;
+                    shieldVisual.Settings = templateShieldVisual.Settings;
                 }
                 var occupants = new Dictionary<string, int>();
                 foreach (var person in plan.Crew)
                 {
-                    var agent = Instantiate(preset_.CrewPrefab, temporary.transform);
-                    agent.name = person.Name;
-                    var config = agent.GetComponent<CrewConfiguration>();
-                    if (!config) config = agent.AddComponent<CrewConfiguration>();
+                    var crewObject = Instantiate(plannedPreset.CrewPrefab, trainRoot.transform);
+                    crewObject.name = person.Name;
+                    var config = crewObject.GetComponent<CrewConfiguration>();
+                    if (!config) config = crewObject.AddComponent<CrewConfiguration>();
                     config.Settings = person.Role;
                     config.Race = person.Race;
-                    var actor = agent.GetComponent<CrewAgent>();
-                    if (!actor) actor = agent.AddComponent<CrewAgent>();
+                    var actor = crewObject.GetComponent<CrewAgent>();
+                    if (!actor) actor = crewObject.AddComponent<CrewAgent>();
                     actor.PlayerControlled = false;
                     actor.DisplayName = person.Name;
                     actor.Health = actor.MaxHealth;
@@ -197,20 +197,20 @@ namespace FutureTrain
                     // Occupants stand 0.4 apart from x -0.6 on the wagon floor and wrap every
                     // four, so the fifth person shares the first one's spot. A StartSlotId with no
                     // matching wagon throws here.
-                    agent.transform.position = slotLookup[person.StartSlotId].transform
+                    crewObject.transform.position = slotLookup[person.StartSlotId].transform
                         .TransformPoint(new Vector3(-0.6f + (index % 4) * 0.4f, slotLookup[person.StartSlotId].Floor, 0f));
-                    var body = agent.GetComponent<BoxCollider2D>();
-                    if (!body) body = agent.AddComponent<BoxCollider2D>();
+                    var body = crewObject.GetComponent<BoxCollider2D>();
+                    if (!body) body = crewObject.AddComponent<BoxCollider2D>();
                     body.offset = new Vector2(0.02f, 0.48f);
                     body.size = new Vector2(0.44f, 1.02f);
                 }
-                var commander = temporary.AddComponent<EnemyCommander>();
-                commander.Settings = preset_.Commander;
+                var commander = trainRoot.AddComponent<EnemyCommander>();
+                commander.Settings = plannedPreset.Commander;
                 commander.OwnTrain = train;
                 commander.OpponentTrain = View.PlayerTrain;
                 // Everything takes the template's layer so that only the enemy camera renders it.
-                foreach (var transformValue in temporary.GetComponentsInChildren<Transform>(true))
-                    transformValue.gameObject.layer = template.gameObject.layer;
+                foreach (var child in trainRoot.GetComponentsInChildren<Transform>(true))
+                    child.gameObject.layer = template.gameObject.layer;
                 template.gameObject.SetActive(false);
                 View.EnemyTrain = train;
                 GeneratedTrain = train;
@@ -218,7 +218,7 @@ namespace FutureTrain
                 encounterName = plan.DisplayName;
                 // Activated only after View, GeneratedTrain and Plan point at the new train, so
                 // its components see consistent state when they enable.
-                temporary.SetActive(true);
+                trainRoot.SetActive(true);
                 View.Fit();
                 Debug.Log("Enemy encounter: " + encounterName + "; seed=" + usedSeed +
                           "; wagons=" + plan.Cars.Count + "; crew=" + plan.Crew.Count, this);
@@ -228,10 +228,10 @@ namespace FutureTrain
             {
                 // Any exception throws away the partial train and restores the template, so the
                 // view never holds a half-built enemy.
-                if (temporary)
+                if (trainRoot)
                 {
-                    temporary.SetActive(false);
-                    Destroy(temporary);
+                    trainRoot.SetActive(false);
+                    Destroy(trainRoot);
                 }
                 if (previousTrain)
                 {

@@ -54,7 +54,7 @@ namespace FutureTrain
         /// Throws on a bad weight so a broken catalog is reported rather than skipped; zero returns
         /// false and only drops the item.
         /// </summary>
-        static bool Weight(float value)
+        static bool IsUsableWeight(float value)
         {
             if (float.IsNaN(value) || float.IsInfinity(value) || value < 0f)
                 throw new InvalidOperationException("Вес товара должен быть конечным и неотрицательным.");
@@ -70,7 +70,7 @@ namespace FutureTrain
         {
             var pool = new List<T>();
             var keys = new HashSet<TKey>();
-            if (source != null) foreach (var item in source) if (valid(item) && Weight(weight(item)) && keys.Add(key(item))) pool.Add(item);
+            if (source != null) foreach (var item in source) if (valid(item) && IsUsableWeight(weight(item)) && keys.Add(key(item))) pool.Add(item);
             var result = new List<T>();
             while (result.Count < count && pool.Count > 0)
             {

@@ -27,13 +27,13 @@ namespace FutureTrain
             if (installedWeapon) installedWeapon.Suspend();
         }
 
-        private void Refresh(TrainCar changed)
+        private void Refresh(TrainCar car)
         {
             // Reactivates a weapon that RemoveWeapon or a storage swap had hidden.
             if (installedWeapon) installedWeapon.gameObject.SetActive(true);
             var visual = installedWeapon && installedWeapon.Visual ? installedWeapon.Visual : null;
             // The car's muzzle follows the installed weapon and is null when there is none.
-            changed.Muzzle = visual ? visual.Muzzle : null;
+            car.Muzzle = visual ? visual.Muzzle : null;
         }
 
         // The prefab is independent of its previous owner. Its (0, 0) local anchor
