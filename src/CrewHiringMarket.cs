@@ -81,20 +81,20 @@ public sealed class CrewHiringMarket {
         if (!settings || !settings.Valid || settings.Races == null) return;
         var rng = source ?? random;
         var races = new List<CrewHiringRace>();
-        var raceIds = new HashSet<RaceSettings>();
+        var takenRaces = new HashSet<RaceSettings>();
         // Skips null entries, negative prices and repeated races; the first entry for a race wins.
         foreach (var entry in settings.Races)
             if (entry != null && entry.Race && entry.BasePrice >= 0
-                && raceIds.Add(entry.Race)) races.Add(entry);
+                && takenRaces.Add(entry.Race)) races.Add(entry);
         if (races.Count == 0) return;
         // Fisher–Yates shuffle, so each race order is equally likely.
         for (var i = races.Count - 1; i > 0; i--) {
             var j = rng.Next(i + 1);
             (races[i], races[j]) = (races[j], races[i]);
         }
-        var minimum = Mathf.Clamp(settings.MinSkillLevel, 1, 4);
+        var minimum = Mathf.Clamp(settings.MinSkillLevel, 1, CrewSkillSettings.MaxLevel);
         // Max is raised to at least min, so an inverted range rolls the minimum only.
-        var maximum = Mathf.Clamp(settings.MaxSkillLevel, minimum, 4);
+        var maximum = Mathf.Clamp(settings.MaxSkillLevel, minimum, CrewSkillSettings.MaxLevel);
         var usedNames = new HashSet<string>();
         for (var index = 0; index < Mathf.Clamp(count, 0, CandidateCount * 2); index++) {
             var raceEntry = races[index % races.Count];

@@ -18,7 +18,7 @@ namespace FutureTrain
         private readonly Label feedback;
         private readonly Label empty;
         private readonly VisualElement racePopup;
-        private readonly Dictionary<TrainCar, Button> wagons = new Dictionary<TrainCar, Button>();
+        private readonly Dictionary<TrainCar, Button> wagonButtons = new Dictionary<TrainCar, Button>();
         private readonly List<Card> candidates = new List<Card>();
         private TrainCar selected;
 
@@ -297,12 +297,12 @@ namespace FutureTrain
             // Removals are collected first because the dictionary cannot be changed while it is
             // being enumerated.
             var removed = new List<TrainCar>();
-            foreach (var pair in wagons)
+            foreach (var pair in wagonButtons)
                 if (!run.OwnsWagon(pair.Key)) removed.Add(pair.Key);
             foreach (var car in removed)
             {
-                wagons[car].RemoveFromHierarchy();
-                wagons.Remove(car);
+                wagonButtons[car].RemoveFromHierarchy();
+                wagonButtons.Remove(car);
             }
 
             var number = 0;
@@ -312,13 +312,13 @@ namespace FutureTrain
                 // in the train even when some entries are missing.
                 number++;
                 if (!car) continue;
-                if (!wagons.TryGetValue(car, out var button))
+                if (!wagonButtons.TryGetValue(car, out var button))
                 {
                     var captured = car;
                     button = new Button(() => Select(captured)) { name = "hire-wagon-" + car.GetEntityId(), focusable = false };
                     button.AddToClassList("weapon-slot");
                     slots.Add(button);
-                    wagons[car] = button;
+                    wagonButtons[car] = button;
                 }
                 // BringToFront runs in car order, so the buttons are re-sorted to match the train
                 // order on every refresh.

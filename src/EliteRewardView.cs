@@ -39,7 +39,7 @@ namespace FutureTrain
         /// </summary>
         private bool dirty = true;
 
-        public EliteRewardView(VisualElement hud, RogueRun source)
+        public EliteRewardView(VisualElement documentRoot, RogueRun source)
         {
             run = source;
             root = new VisualElement { name = "elite-reward" };
@@ -47,7 +47,7 @@ namespace FutureTrain
             root.AddToClassList("interactive");
             // Throws if the given element has no descendant named "hud", since Q returns null
             // then.
-            hud.Q("hud").Add(root);
+            documentRoot.Q("hud").Add(root);
 
             var scroll = new ScrollView(ScrollViewMode.Vertical)
             {
@@ -204,8 +204,8 @@ namespace FutureTrain
             weaponName.text = weapon && weapon.Settings != null ?
                 weapon.Settings.DisplayName : "Оружие недоступно";
             weaponDetail.text = "Займёт 1 место на складе. Установка в магазине." +
-                "\nСвободно: " + (4 - run.Storage.Count) +
-                " / " + 4 + ".";
+                "\nСвободно: " + (PlayerStorage.Capacity - run.Storage.Count) +
+                " / " + PlayerStorage.Capacity + ".";
             metalValue.text = "+" + offer.Metal + " металла";
 
             people.Clear();

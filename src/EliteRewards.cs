@@ -53,23 +53,23 @@ public sealed class EliteRewardOffer {
     public static EliteRewardOffer Generate(EliteRewardSettings settings, int seed) {
         settings.Validate();
         var random = new System.Random(seed);
-        var weights = new List<EliteRewardWeapon>();
+        var eligible = new List<EliteRewardWeapon>();
         var prefabs = new HashSet<CannonWeapon>();
         var total = 0d;
         if (settings.Weapons != null)
             foreach (var entry in settings.Weapons)
                 if (entry != null && entry.Weight > 0f && ValidWeapon(entry.Prefab)
                     && prefabs.Add(entry.Prefab)) {
-                    weights.Add(entry);
+                    eligible.Add(entry);
                     total += entry.Weight;
                 }
         CannonWeapon selected = null;
-        if (weights.Count > 0) {
+        if (eligible.Count > 0) {
             var draw = random.NextDouble() * total;
             // Default to the last entry in case rounding leaves the draw at or just above zero
             // after all subtractions.
-            selected = weights[weights.Count - 1].Prefab;
-            foreach (var candidate in weights)
+            selected = eligible[eligible.Count - 1].Prefab;
+            foreach (var candidate in eligible)
                 if ((draw -= candidate.Weight) < 0d) {
                     selected = candidate.Prefab;
                     break;

@@ -70,7 +70,7 @@ namespace FutureTrain
             var donationMessage=Label(donationPanel,"shop-donation-message","run-message");
             donationMessage.text="Жители станции собрали металл на правое дело. Пусть Святой огонь не погаснет!";
             var donationReward=Label(donationPanel,"shop-donation-reward","run-message");
-            ShopResourceText.Set(donationReward,"+"+400+" металла");
+            ShopResourceText.Set(donationReward,"+"+RogueRun.SecondShopDonation+" металла");
             var donationContinue=Button(donationPanel,"shop-donation-continue","Открыть магазин →");
             donationContinue.AddToClassList("run-primary");
             donationContinue.clicked+=run.DismissShopIntro;
@@ -123,7 +123,7 @@ namespace FutureTrain
             tabs.AddToClassList("shop-tabs"); panel.Add(tabs);
             wagonsTab = Button(tabs, "shop-tab-wagons", "Вагоны");
             weaponsTab = Button(tabs, "shop-tab-weapons", "Оружие");
-            storageTab = Button(tabs, "shop-tab-storage", "Склад 0 / " + 4);
+            storageTab = Button(tabs, "shop-tab-storage", "Склад 0 / " + PlayerStorage.Capacity);
             trainTab = Button(tabs, "shop-tab-train", "Состав");
             trainTab.clicked += () => SelectTab(3);
             hiringTab = Button(tabs, "shop-tab-hiring", "Найм");
@@ -144,7 +144,7 @@ namespace FutureTrain
             train = new TrainShopView(panel, run);
             hiring = new CrewHiringView(panel, run);
             coal=Button(panel,"shop-coal","");
-            ShopResourceText.Set(coal,"Купить · +"+40+" угля за "+25+" металла");
+            ShopResourceText.Set(coal,"Купить · +"+RogueRun.CoalPurchase+" угля за "+RogueRun.CoalPrice+" металла");
             coal.clicked+=run.BuyCoal;
             next = Button(panel, "next-battle", "Следующий бой →");
             next.AddToClassList("run-primary"); next.clicked += Next;
@@ -242,7 +242,7 @@ namespace FutureTrain
             if (!dirty) return; dirty = false;
             if (!run) { modal.style.display = DisplayStyle.None; return; }
             bool eliteWon = run.Encounter && run.Encounter.Plan != null && run.Encounter.Plan.IsElite;
-            storageTab.text = "Склад " + run.Storage.Count + " / " + 4;
+            storageTab.text = "Склад " + run.Storage.Count + " / " + PlayerStorage.Capacity;
             bool shop = run.Phase == RunPhase.Shop;
             bool defeat = run.Phase == RunPhase.Defeat;
             bool error = run.Phase == RunPhase.Error;
@@ -417,21 +417,21 @@ namespace FutureTrain
                 var price = run.UpgradePrice(car);
                 // A negative price means no upgrade is available, either at the level cap or
                 // without level settings, and then the next-level column is left out.
-                WagonLevelSettings next = price >= 0 ? car.Settings.GetLevel(car.Level + 1) : null;
+                WagonLevelSettings nextLevel = price >= 0 ? car.Settings.GetLevel(car.Level + 1) : null;
                 // The stat lines are rebuilt on every refresh so that the values and the
                 // next-level arrows match the car's current level.
                 item.Stats.Clear();
-                AddStat(item.Stats, "Макс. HP", car.MaxHealth, next?.MaxHealth);
+                AddStat(item.Stats, "Макс. HP", car.MaxHealth, nextLevel?.MaxHealth);
                 var work = car.GetComponent<WorkWagon>();
                 if (work && work.Job == WagonJob.Medical)
                     AddStat(item.Stats, "Лечение", work.HealingPerSecond,
-                        next?.CrewHealingPerSecond, " HP/с");
+                        nextLevel?.CrewHealingPerSecond, " HP/с");
                 // The crew-seat line appears when the car has seats now or the next level would
                 // add some.
                 if (car.LevelSettings != null && (car.LevelSettings.CrewCapacity > 0 ||
-                    (next != null && next.CrewCapacity > 0)))
+                    (nextLevel != null && nextLevel.CrewCapacity > 0)))
                     AddStat(item.Stats, "Места экипажа", car.LevelSettings.CrewCapacity,
-                        next?.CrewCapacity);
+                        nextLevel?.CrewCapacity);
                 // The level check comes first, so a maxed car shows the max label whatever the
                 // price is.
                 ShopResourceText.Set(item.Buy, car.Level >= 3 ? "Максимальный уровень" :

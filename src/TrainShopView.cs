@@ -21,7 +21,7 @@ namespace FutureTrain
         readonly Label wagonInfo;
         readonly Button left;
         readonly Button right;
-        readonly Dictionary<TrainCar, Button> cars = new Dictionary<TrainCar, Button>();
+        readonly Dictionary<TrainCar, Button> carButtons = new Dictionary<TrainCar, Button>();
         readonly List<OfferCard> offers = new List<OfferCard>();
 
         TrainCar selected;
@@ -196,12 +196,12 @@ namespace FutureTrain
             // Buttons of cars the run no longer owns are first gathered and then removed. Removing
             // them from the dictionary while enumerating it would throw.
             var removed = new List<TrainCar>();
-            foreach (var pair in cars)
+            foreach (var pair in carButtons)
                 if (!run.OwnsWagon(pair.Key)) removed.Add(pair.Key);
             foreach (var car in removed)
             {
-                cars[car].RemoveFromHierarchy();
-                cars.Remove(car);
+                carButtons[car].RemoveFromHierarchy();
+                carButtons.Remove(car);
             }
 
             for (int i = 0; i < train.Cars.Count; i++)
@@ -210,7 +210,7 @@ namespace FutureTrain
                 // Destroyed cars are skipped and get no button, so button positions can lag behind
                 // the car indices until the list no longer holds those cars.
                 if (!car) continue;
-                if (!cars.TryGetValue(car, out var button))
+                if (!carButtons.TryGetValue(car, out var button))
                 {
                     button = Button(lineup, "train-select-" + car.GetEntityId(), "train-car");
                     // The closures capture a copy of the loop's car, so each button keeps pointing
@@ -225,7 +225,7 @@ namespace FutureTrain
                     picture.AddToClassList("train-car-image");
                     button.Add(picture);
                     Text(button, "train-name-" + car.GetEntityId(), "train-car-name");
-                    cars.Add(car, button);
+                    carButtons.Add(car, button);
                 }
 
                 // Локально меняется только позиция ячейки, без перестроения поля.

@@ -88,9 +88,9 @@ namespace FutureTrain
             cards = new VisualElement { name = "weapon-catalog" }; cards.AddToClassList("weapon-catalog");
             catalogArea.Add(cards);
             storageCards = new VisualElement { name = "weapon-storage" }; storageCards.AddToClassList("weapon-catalog"); catalogArea.Add(storageCards);
-            // Four fixed storage cards, matching the 4 used in the storage texts; slot is copied
+            // Four fixed storage cards, one per storage slot; slot is copied
             // so each lambda gets its own index instead of the shared loop variable.
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < PlayerStorage.Capacity; i++)
             {
                 int slot = i;
                 var card = new Card
@@ -353,8 +353,8 @@ namespace FutureTrain
                     ? (run.Storage.Full
                         ? "Склад заполнен (4 / 4). Для покупки с заменой нужно свободное место под текущую пушку."
                         : "При покупке текущая пушка отправится на склад. Свободных мест: " +
-                          (4 - run.Storage.Count) + " / " +
-                          4 + ".")
+                          (PlayerStorage.Capacity - run.Storage.Count) + " / " +
+                          PlayerStorage.Capacity + ".")
                     : "Покупка сразу установит пушку в пустое место, ячейка склада не нужна.");
             // The button is only relabelled when storage is full; whether it is enabled is decided
             // by CanStoreWeapon.
@@ -364,7 +364,7 @@ namespace FutureTrain
             cards.style.display = storageMode ? DisplayStyle.None : DisplayStyle.Flex;
             storageCards.style.display = storageMode ? DisplayStyle.Flex : DisplayStyle.None;
             catalogHeading.text = storageMode
-                ? "2. СКЛАД · " + run.Storage.Count + " / " + 4 + " МЕСТ"
+                ? "2. СКЛАД · " + run.Storage.Count + " / " + PlayerStorage.Capacity + " МЕСТ"
                 : "2. КУПИТЕ И УСТАНОВИТЕ ПУШКУ";
             if (!storageMode)
             {
