@@ -40,8 +40,8 @@ namespace FutureTrain
         Vector2 pathStart, pathEnd;
         readonly System.Collections.Generic.List<WorkWagon> weaponWagons = new System.Collections.Generic.List<WorkWagon>();
         readonly System.Collections.Generic.List<Button> weaponCards = new System.Collections.Generic.List<Button>();
-        SpriteRenderer outlinedCrew;
-        int originalCrewSortingOrder;
+        SpriteRenderer outlinedSprite;
+        int originalSortingOrder;
         readonly SpriteRenderer[] crewOutline = new SpriteRenderer[8];
         Material crewOutlineMaterial;
 
@@ -167,7 +167,7 @@ namespace FutureTrain
         void ExitFromPauseMenu()
         {
             Root.Q("pause-menu").SetEnabled(false);
-            SceneManager.LoadSceneAsync("Assets/Game/Scenes/MainMenu.unity");
+            SceneManager.LoadSceneAsync(MainMenu.ScenePath);
         }
 
         void OnDisable()
@@ -221,22 +221,22 @@ namespace FutureTrain
         void Double() { if (GameTimeControls.Instance) GameTimeControls.Instance.SetSpeed(2f); }
         void SetupBattleFire()
         {
-            var gauge = Root.Q("battle-fire");
-            var track = Root.Q("battle-fire-gauge");
-            track.Q("battle-flame-icon")?.RemoveFromHierarchy();
+            var fire = Root.Q("battle-fire");
+            var gauge = Root.Q("battle-fire-gauge");
+            gauge.Q("battle-flame-icon")?.RemoveFromHierarchy();
             var icon = new RouteEventGlyph(RouteEventKind.BurningWarehouse) { name = "battle-flame-icon" };
             icon.AddToClassList("route-fire-icon");
-            track.Insert(0, icon);
+            gauge.Insert(0, icon);
             var help = Root.Q<Label>("battle-fire-help");
             Show(help, false);
-            gauge.RegisterCallback<PointerEnterEvent>(OnFirePointerEnter);
-            gauge.RegisterCallback<PointerLeaveEvent>(OnFirePointerLeave);
+            fire.RegisterCallback<PointerEnterEvent>(OnFirePointerEnter);
+            fire.RegisterCallback<PointerLeaveEvent>(OnFirePointerLeave);
             help.text = "Святой огонь\n";
             for (int i = 0; i < RogueRun.FlameNames.Length; i++)
             {
                 // Each flame level covers a 250-point band of fire fuel: level 0 is shown as
                 // 1–250, level 1 as 251–500, and so on.
-                int min = i * 250, max = min + 250;
+                int min = i * RogueRun.FuelPerLevel, max = min + RogueRun.FuelPerLevel;
                 int repair = RogueRun.FlameBonus(i, CrewSkill.Repair);
                 int loading = RogueRun.FlameBonus(i, CrewSkill.Loading);
                 help.text += $"\n{i + 1}. {RogueRun.FlameNames[i]} · {min + 1}–{max}\n";
@@ -256,7 +256,7 @@ namespace FutureTrain
             int flameLevel = run.CurrentFlameLevel;
             // Fuel is shown against a fixed maximum of 1000; for example 437.2 fuel reads "438 /
             // 1000" and fills 43.72% of the bar.
-            Text("battle-fire-status", Mathf.CeilToInt(run.FireFuel) + " / " + 1000);
+            Text("battle-fire-status", Mathf.CeilToInt(run.FireFuel) + " / " + RogueRun.MaxFireFuel);
             var critical = Root.Q<Label>("battle-fire-warning");
             // The warning appears at 100 fuel or less; its wording depends on whether any coal is
             // left.
@@ -265,7 +265,7 @@ namespace FutureTrain
             if (fading) critical.text = run.Coal < 1 ? "Святой огонь угасает. Уголь закончился." : "Святой огонь угасает. Отправьте бойца в локомотив.";
             for (int i = 0; i < RogueRun.FlameNames.Length; i++)
                 Root.Q("battle-fire-level-" + i).EnableInClassList("current", i == flameLevel);
-            Root.Q("battle-fire-fill").style.width = Length.Percent(100f * run.FireFuel / 1000f);
+            Root.Q("battle-fire-fill").style.width = Length.Percent(100f * run.FireFuel / RogueRun.MaxFireFuel);
             ShopResourceText.Set(Root.Q<Label>("battle-fire-coal"), run.Coal + " угля");
         }
         void DemoFirst()
@@ -305,12 +305,12 @@ namespace FutureTrain
                 if (Root == null || timePanel == null || Root.resolvedStyle.width <= 0f) return Rect.zero;
                 Rect rect = timePanel.worldBound;
                 // Scales panel units to screen pixels per axis; at a 1920-pixel screen and a
-                // 960-unit panel width, x is 2.
-                float x = Screen.width / Root.resolvedStyle.width;
-                float y = Screen.height / Root.resolvedStyle.height;
+                // 960-unit panel width, scaleX is 2.
+                float scaleX = Screen.width / Root.resolvedStyle.width;
+                float scaleY = Screen.height / Root.resolvedStyle.height;
                 // Note the rect keeps the panel's top-left origin, so y is measured from the top
                 // of the screen.
-                return new Rect(rect.x * x, rect.y * y, rect.width * x, rect.height * y);
+                return new Rect(rect.x * scaleX, rect.y * scaleY, rect.width * scaleX, rect.height * scaleY);
             }
         }
 
@@ -684,20 +684,20 @@ namespace FutureTrain
         {
             // Outline copies are rebuilt only when the outlined sprite changes or goes away;
             // otherwise only their transforms and sprite are refreshed.
-            if (outlinedCrew != source || !source)
+            if (outlinedSprite != source || !source)
             {
-                if (outlinedCrew) outlinedCrew.sortingOrder = originalCrewSortingOrder;
+                if (outlinedSprite) outlinedSprite.sortingOrder = originalSortingOrder;
                 for (int i = 0; i < crewOutline.Length; i++)
                 {
                     if (crewOutline[i]) { crewOutline[i].enabled = false; Object.Destroy(crewOutline[i].gameObject); }
                     crewOutline[i] = null;
                 }
-                outlinedCrew = source;
+                outlinedSprite = source;
                 if (!source) return;
-                originalCrewSortingOrder = source.sortingOrder;
+                originalSortingOrder = source.sortingOrder;
                 // Raised to at least 20 so the outlined sprite draws above nearby sprites; the old
                 // order is restored when the selection changes.
-                source.sortingOrder = Mathf.Max(originalCrewSortingOrder + 1, 20);
+                source.sortingOrder = Mathf.Max(originalSortingOrder + 1, 20);
                 if (!crewOutlineMaterial)
                 {
                     Shader shader = Resources.Load<Shader>("CrewSelectionOutline");
@@ -718,7 +718,7 @@ namespace FutureTrain
             for (int i = 0; i < crewOutline.Length; i++)
             {
                 var sprite = crewOutline[i];
-                float angle = (float)i * Mathf.PI * 0.25f;
+                float angle = i * Mathf.PI * 0.25f;
                 sprite.transform.localPosition = new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0f) * 0.065f;
                 sprite.sprite = source.sprite;
                 // Flip is copied through scale so the outline matches a mirrored source sprite.
@@ -820,10 +820,10 @@ namespace FutureTrain
         {
             bool visible = orders && orders.isActiveAndEnabled && !orders.HideHUD;
             var crew = visible ? orders.Selected : null; var gun = visible ? orders.SelectedCannon : null;
-            var cannon = gun && gun.CanOperateWeapon && gun.Cannon ? gun.Cannon.WeaponAnimator : null;
+            var weaponAnimator = gun && gun.CanOperateWeapon && gun.Cannon ? gun.Cannon.WeaponAnimator : null;
             // A manned selected cannon's weapon sprite takes the outline before a selected live
             // crew member.
-            UpdateCrewOutline(cannon ? cannon.GetComponent<SpriteRenderer>()
+            UpdateCrewOutline(weaponAnimator ? weaponAnimator.GetComponent<SpriteRenderer>()
                 : crew && crew.IsAlive ? crew.GetComponent<SpriteRenderer>() : null);
             UpdateWeaponBar(visible, gun);
             UpdateReticle(gun);
@@ -847,15 +847,14 @@ namespace FutureTrain
                     Place(crewBadge, orders.View, crew.transform.position + Vector3.up * 1.08f, 110f, -28f);
                     if (crew.IsAlive && (crew.State == CrewTask.Running || crew.State == CrewTask.MovingToFirebox) && crew.Destination)
                     {
-                        var destination = crew.Destination;
-                        float phase = Mathf.Sin(Time.unscaledTime * 5f) * 3f;
-                        Vector3 pathWorldTarget = destination.Entry + Vector3.up * 2.1f;
-                        Place(destinationBadge, orders.View, pathWorldTarget, 40f, -32f + phase);
+                        float bob = Mathf.Sin(Time.unscaledTime * 5f) * 3f;
+                        Vector3 pathWorldTarget = crew.Destination.Entry + Vector3.up * 2.1f;
+                        Place(destinationBadge, orders.View, pathWorldTarget, 40f, -32f + bob);
                         // The path is drawn only when the destination marker itself is on screen.
                         if (destinationBadge.style.display.value == DisplayStyle.Flex)
                         {
                             pathStart = ScreenToWorldLayer(orders.View.WorldToScreenPoint(crew.transform.position + Vector3.up * .5f));
-                            pathEnd = ScreenToWorldLayer(orders.View.WorldToScreenPoint(pathWorldTarget)) + Vector2.up * (-14f + phase);
+                            pathEnd = ScreenToWorldLayer(orders.View.WorldToScreenPoint(pathWorldTarget)) + Vector2.up * (-14f + bob);
                             Show(destinationPath, true); destinationPath.MarkDirtyRepaint();
                         }
                     }
@@ -894,7 +893,7 @@ namespace FutureTrain
                     if (crew.State == CrewTask.WaitingForFire || crew.State == CrewTask.Patrolling) waiting++;
                 }
                 Text("demo-title", "ТУШЕНИЕ И РЕМОНТ · " + fireDemo.Crew.Length + " члена экипажа");
-                Text("demo-stats", $"Тушат: {extinguishing}/3 · ходят: {waiting} · пожар: {(fireState ? fireState.Strength : 0):0}");
+                Text("demo-stats", $"Тушат: {extinguishing}/{WagonFire.MaxFirefighters} · ходят: {waiting} · пожар: {(fireState ? fireState.Strength : 0):0}");
                 Text("demo-description", $"Здоровье вагона: {fireDemo.BurningCar.Health:0}/{fireDemo.BurningCar.MaxHealth:0} · после тушения — ремонт");
                 Root.Q<Button>("demo-first").text = "Повторить пожар";
                 Root.Q<Button>("demo-second").text = "Увести одного в соседний вагон";

@@ -16,7 +16,7 @@ namespace FutureTrain
             // from 1 to 4 the second. The final fallback covers rounding leaving the roll at or
             // above the total. Throws when no allowed kind can appear.
             RouteEventPlan Event(int difficulty,params RouteEventKind[] kinds)
-            {var choices=settings.Events.Where(e=>e&&e.CanAppearOnRoute&&e.Weight>0f&&kinds.Contains(e.Kind)).ToArray();if(choices.Length==0)throw new InvalidOperationException("Нет событий для быстрого маршрута: "+string.Join(", ",kinds));var value=random.NextDouble()*choices.Sum(e=>(double)e.Weight);foreach(var event_ in choices){value-=event_.Weight;if(value<0)return RouteEventPlan.Generate(event_,progression,difficulty,random);}return RouteEventPlan.Generate(choices[^1],progression,difficulty,random);}
+            {var choices=settings.Events.Where(e=>e&&e.CanAppearOnRoute&&e.Weight>0f&&kinds.Contains(e.Kind)).ToArray();if(choices.Length==0)throw new InvalidOperationException("Нет событий для быстрого маршрута: "+string.Join(", ",kinds));var value=random.NextDouble()*choices.Sum(e=>(double)e.Weight);foreach(var candidate in choices){value-=candidate.Weight;if(value<0)return RouteEventPlan.Generate(candidate,progression,difficulty,random);}return RouteEventPlan.Generate(choices[^1],progression,difficulty,random);}
             bool HasGun(EnemyEncounterPlan.Car car){var choice=car.Choice;var mount=choice.Prefab.GetComponent<WeaponMount>();return choice.Weapon||(mount&&mount.InstalledWeapon);}
             // Trims a generated encounter in place: the single locomotive always stays, then up to
             // `guns` armed cars, then unarmed cars that are neither Shield nor Reactor fill the

@@ -21,7 +21,7 @@ namespace FutureTrain
    void Head(float x,float y){Box(light,x-3,y-7,6,6);Box(cyan,x-5,y+1,10,12);Line(light,x-3,y+13,x-3,y+22);Line(light,x+3,y+13,x+3,y+22);}
    void Coin(float x,float y){Poly(gold,x-6,y-3,x-3,y-6,x+3,y-6,x+6,y-3,x+6,y+3,x+3,y+6,x-3,y+6,x-6,y+3);Line(dark,x,y-3,x,y+3);}
    void Gun(){Poly(light,-18,9,-14,4,10,-19,17,-17,19,-10,-6,11);Box(cyan,-16,12,25,6);Line(gold,-17,22,-8,18,3,22);}
-   var r=new Color(.96f,.45f,.30f);
+   var red=new Color(.96f,.45f,.30f);
    // Several kinds share a drawing by falling through case labels.
    switch(kind){case RouteEventKind.AbandonedTrain: case RouteEventKind.Smugglers:Gun();Coin(17,13);break;
     case RouteEventKind.WeaponBuyer:Gun();Line(gold,-21,-18,-8,-18,-13,-23);Coin(18,17);break;
@@ -33,10 +33,10 @@ namespace FutureTrain
     // Draws three pins on each side of the chip, at offsets -10, 0 and 10.
     case RouteEventKind.SyntheticArchive:Box(light,-16,-16,32,32);Box(dark,-12,-12,24,24);for(int i=-10;i<=10;i+=10){Line(cyan,i,-17,i,-25);Line(cyan,i,17,i,25);Line(cyan,-17,i,-25,i);Line(cyan,17,i,25,i);}Line(gold,-5,7,1,-7,6,7);break;
     case RouteEventKind.FerroxTrial:Poly(gold,-18,-13,-8,-21,4,-20,16,-11,11,0,18,14,9,24,-9,24,-18,12,-11,0);Line(dark,-7,-12,-2,-6,6,-12);Box(cyan,-8,8,16,7);break;
-    case RouteEventKind.BurningWarehouse:Poly(r,-20,22,-24,3,-10,-9,-8,4,5,-25,10,-8,21,3,23,18,11,26);Poly(gold,-9,21,-10,8,-1,-1,1,10,9,6,12,20,4,25);break;
-    case RouteEventKind.Minefield:Poly(gold,0,-25,27,23,-27,23);Poly(dark,0,-17,20,19,-20,19);Box(r,-2,-8,4,15);Box(r,-2,11,4,4);break;
+    case RouteEventKind.BurningWarehouse:Poly(red,-20,22,-24,3,-10,-9,-8,4,5,-25,10,-8,21,3,23,18,11,26);Poly(gold,-9,21,-10,8,-1,-1,1,10,9,6,12,20,4,25);break;
+    case RouteEventKind.Minefield:Poly(gold,0,-25,27,23,-27,23);Poly(dark,0,-17,20,19,-20,19);Box(red,-2,-8,4,15);Box(red,-2,11,4,4);break;
     case RouteEventKind.RadioTower:Line(light,-14,24,0,-20,14,24);Line(cyan,-9,9,9,9);Line(cyan,-12,20,12,20);Line(gold,-11,-17,-19,-9,-19,1);Line(gold,11,-17,19,-9,19,1);Line(cyan,0,-24,0,-15);break;
-    case RouteEventKind.SupplyDepot:Box(light,-23,-10,46,32);Box(dark,-20,-7,40,26);Line(cyan,-11,-7,-11,19);Line(cyan,11,-7,11,19);Line(r,-3,12,2,4,-3,-4,4,-12,0,-22);break;
+    case RouteEventKind.SupplyDepot:Box(light,-23,-10,46,32);Box(dark,-20,-7,40,26);Line(cyan,-11,-7,-11,19);Line(cyan,11,-7,11,19);Line(red,-3,12,2,4,-3,-4,4,-12,0,-22);break;
     case RouteEventKind.Deserter:Head(-13,-2);Line(light,7,23,7,-22);Poly(gold,8,-22,27,-17,8,-8);Line(cyan,-24,24,22,24);break;
     case RouteEventKind.ArmorPlates:Poly(cyan,-24,5,-8,-5,24,6,8,21);Poly(light,-24,-4,-8,-14,24,-3,8,12);Poly(gold,-24,-13,-8,-23,24,-12,8,3);break;
     case RouteEventKind.DamagedBridge:Line(light,-25,8,-8,8,0,17,9,7,25,7);Line(gold,-18,-15,-2,-2,10,-19);Line(cyan,-19,10,-19,24);Line(cyan,18,9,18,24);break;

@@ -144,11 +144,11 @@ namespace FutureTrain
                     string name = candidateNames.Count > 0 ? candidateNames[random.Next(candidateNames.Count)] : selected.Race.DisplayName + " · путник " + (i + 1); names.Add(name);
                     // Refugees always have skill level 1 in every skill; other recruits use the
                     // hiring range clamped to 1..4, with max never below min.
-                    int min = Kind == RouteEventKind.RefugeeCaravan ? 1 : Mathf.Clamp(hiring.MinSkillLevel, 1, 4); int max = Kind == RouteEventKind.RefugeeCaravan ? 1 : Mathf.Clamp(hiring.MaxSkillLevel, min, 4);
+                    int min = Kind == RouteEventKind.RefugeeCaravan ? 1 : Mathf.Clamp(hiring.MinSkillLevel, 1, CrewSkillSettings.MaxLevel); int max = Kind == RouteEventKind.RefugeeCaravan ? 1 : Mathf.Clamp(hiring.MaxSkillLevel, min, CrewSkillSettings.MaxLevel);
                     var skills = new int[4]; for (int j = 0; j < 4; j++) skills[j] = random.Next(min, max + 1);
                     // Overrides the random roll so the specialist is always at the top level in
                     // the skill chosen in SpecialistSkill.
-                    if (Kind == RouteEventKind.WanderingSpecialist) skills[(int)SpecialistSkill] = 4;
+                    if (Kind == RouteEventKind.WanderingSpecialist) skills[(int)SpecialistSkill] = CrewSkillSettings.MaxLevel;
                     result.Add(new CrewHireCandidate(name, selected.Race, hiring.Role, hiring.PlayerPrefab, 0, skills));
                 }
                 // Recruit mirrors the first entry so single-recruit consumers still work for
@@ -182,7 +182,7 @@ namespace FutureTrain
                 string name = names.Count > 0 ? names[random.Next(names.Count)] : selected.Race.DisplayName + " · выживший";
                 // The upper bound of Next is exclusive, hence max + 1; e.g. min 2, max 3 yields 2
                 // or 3.
-                int min = Mathf.Clamp(hiring.MinSkillLevel, 1, 4), max = Mathf.Clamp(hiring.MaxSkillLevel, min, 4), i; var skills = new int[4];
+                int min = Mathf.Clamp(hiring.MinSkillLevel, 1, CrewSkillSettings.MaxLevel), max = Mathf.Clamp(hiring.MaxSkillLevel, min, CrewSkillSettings.MaxLevel), i; var skills = new int[4];
                 for (i = 0; i < skills.Length; i++) skills[i] = random.Next(min, max + 1);
                 plan.Recruit = new CrewHireCandidate(name, selected.Race, hiring.Role, hiring.PlayerPrefab, 0, skills);
             }

@@ -21,7 +21,7 @@ namespace FutureTrain
         private readonly Label result;
         private readonly Label error;
         private readonly RouteEventArtwork artwork;
-        private readonly DropdownField wagon;
+        private readonly DropdownField wagonField;
         private readonly Button continueButton;
         private readonly Button[] buttons = new Button[3];
         private readonly Label[] optionTitles = new Label[3];
@@ -100,7 +100,7 @@ namespace FutureTrain
             {
                 // Only occupied slots among the four storage places are listed; slots holds the
                 // real slot number for each dropdown line, so line 1 may be slot 3.
-                slots.Clear();List<string> weapons=new List<string>();for(int i=0;i<4;i++){CannonWeapon w=run.Storage.GetWeapon(i);if(w){slots.Add(i);weapons.Add($"Место {i+1} · {(w.Settings?w.Settings.DisplayName:w.name)} · {run.EventSalePrice(i)} металла");}}
+                slots.Clear();List<string> weapons=new List<string>();for(int i=0;i<PlayerStorage.Capacity;i++){CannonWeapon w=run.Storage.GetWeapon(i);if(w){slots.Add(i);weapons.Add($"Место {i+1} · {(w.Settings?w.Settings.DisplayName:w.name)} · {run.EventSalePrice(i)} металла");}}
                 // Falls back to the first occupied slot, or -1 when storage is empty so that no
                 // sale target is passed on.
                 if(!slots.Contains(selectedSlot))selectedSlot=slots.Count>0?slots[0]:-1;storageField.choices=weapons;storageField.SetValueWithoutNotify(selectedSlot>=0?weapons[slots.IndexOf(selectedSlot)]:"Склад пуст");storageField.SetEnabled(slots.Count>0);
@@ -149,32 +149,32 @@ namespace FutureTrain
         {
             Label label=new Label(text);label.AddToClassList(css);parent.Add(label);return label;
         }
-        public RouteEventView(VisualElement hud, RogueRun source)
+        public RouteEventView(VisualElement documentRoot, RogueRun source)
         {
             run = source;
             root = new VisualElement{ name = "route-event" };
             root.AddToClassList("route-event");
             root.AddToClassList("interactive");
-            // Assumes the hud tree contains an element named "hud"; the panel is added there
+            // Assumes the documentRoot tree contains an element named "hud"; the panel is added there
             // rather than to the given element itself.
-            hud.Q("hud").Add(root);
+            documentRoot.Q("hud").Add(root);
             VisualElement header=new VisualElement();header.AddToClassList("event-header");root.Add(header);
             Text(header,"НЕИЗВЕСТНЫЙ ПУТЬ  /  СОБЫТИЕ","route-kicker");resources=Text(header,"","event-resources");
             ScrollView scroll=new ScrollView(ScrollViewMode.Vertical){name="event-scroll"};scroll.AddToClassList("event-scroll");root.Add(scroll);
             content=new VisualElement();content.AddToClassList("event-content");scroll.Add(content);
             artwork=new RouteEventArtwork();artwork.AddToClassList("event-artwork");content.Add(artwork);
             title=Text(content,"","event-title");title.name="event-title";description=Text(content,"","event-description");
-            wagon = new DropdownField("Какой вагон ремонтировать?")
+            wagonField = new DropdownField("Какой вагон ремонтировать?")
             {
                 name = "event-wagon"
             };
-            wagon.AddToClassList("event-wagon");
-            content.Add(wagon);
-            wagon.RegisterValueChangedCallback(e =>
+            wagonField.AddToClassList("event-wagon");
+            content.Add(wagonField);
+            wagonField.RegisterValueChangedCallback(e =>
             {
-                if(wagon.index >= 0 && wagon.index < targets.Count)
+                if(wagonField.index >= 0 && wagonField.index < targets.Count)
                 {
-                    selected = targets[wagon.index];
+                    selected = targets[wagonField.index];
                     dirty = true;
                     Update();
             }
@@ -215,7 +215,7 @@ namespace FutureTrain
             // A new event object resets every selection, so a car, person or slot from the
             // previous event is never carried over.
             if(!ReferenceEquals(shown,e)){shown=e;selected=null;selectedPerson=null;selectedSlot=-1;selectedSkill=CrewSkill.Repair;artwork.SetEvent(e);}
-            resources.text=$"МЕТАЛЛ  {run.Metal}     СКЛАД  {run.Storage.Count}/4     ЭКИПАЖ  {run.CrewCount}/{run.CrewCapacity}";
+            resources.text=$"МЕТАЛЛ  {run.Metal}     СКЛАД  {run.Storage.Count}/{PlayerStorage.Capacity}     ЭКИПАЖ  {run.CrewCount}/{run.CrewCapacity}";
             title.text=e.Title;description.text=e.Description;
             // Completion of the current map node means the event is resolved: the choices hide,
             // and the result and continue button appear.
@@ -225,7 +225,7 @@ namespace FutureTrain
             result.text=run.EventResult;
             error.text=run.Error;error.style.display=string.IsNullOrEmpty(run.Error)?DisplayStyle.None:DisplayStyle.Flex;
             continueButton.style.display=closed?DisplayStyle.Flex:DisplayStyle.None;
-            wagon.style.display = (e.Kind == RouteEventKind.Workshop || e.Kind == RouteEventKind.ArmorPlates)&&!closed ? DisplayStyle.Flex : DisplayStyle.None;
+            wagonField.style.display = (e.Kind == RouteEventKind.Workshop || e.Kind == RouteEventKind.ArmorPlates)&&!closed ? DisplayStyle.Flex : DisplayStyle.None;
             UpdateExtraSelectors(e,closed);
             // After resolution, options and block reasons are not recomputed, so the last texts
             // stay on the hidden buttons.
@@ -233,7 +233,7 @@ namespace FutureTrain
             if(e.Kind==RouteEventKind.Workshop||e.Kind==RouteEventKind.ArmorPlates)
             {
                 bool upgrade=e.Kind==RouteEventKind.ArmorPlates;
-                wagon.label=upgrade?"Какой вагон улучшить?":"Какой вагон ремонтировать?";
+                wagonField.label=upgrade?"Какой вагон улучшить?":"Какой вагон ремонтировать?";
                 targets.Clear();List<string> names=new List<string>();int line=0;
                 foreach(TrainCar car in run.View.PlayerTrain.Cars)
                 {
@@ -248,18 +248,18 @@ namespace FutureTrain
                     targets.Add(car);names.Add($"{line}. {(car.Settings?car.Settings.DisplayName:car.name)}  ·  ур.{car.Level} · {car.Health:0}/{car.MaxHealth:0} HP");
                 }
                 if(!targets.Contains(selected))selected=targets.Count>0?targets[0]:null;
-                wagon.choices=names;
-                wagon.SetValueWithoutNotify(selected?names[targets.IndexOf(selected)]:(upgrade?"Все вагоны улучшены":"Нет повреждённых вагонов"));
-                wagon.SetEnabled(targets.Count>0);
+                wagonField.choices=names;
+                wagonField.SetValueWithoutNotify(selected?names[targets.IndexOf(selected)]:(upgrade?"Все вагоны улучшены":"Нет повреждённых вагонов"));
+                wagonField.SetEnabled(targets.Count>0);
             }
-            string check=$"Получить {e.Metal} металла";
+            string metal=$"Получить {e.Metal} металла";
             switch(e.Kind)
             {
-                case RouteEventKind.AbandonedTrain:Option(0,"Разобрать на металл", $"{check}. Оружие останется в составе.");Option(1,"Забрать пушку",(e.Weapon&&e.Weapon.Settings?e.Weapon.Settings.DisplayName:"Оружие недоступно")+" → на склад. Займёт 1 место; установка в магазине.");break;
-                case RouteEventKind.DistressSignal:CrewHireCandidate survivor=e.Recruit;Option(0,"Принять в экипаж",survivor==null?"Нет выжившего":$"{survivor.Name} · {survivor.Race.DisplayName}\nРемонт {survivor.Level(CrewSkill.Repair)} · зарядка {survivor.Level(CrewSkill.Loading)} · наводка {survivor.Level(CrewSkill.Aiming)} · тушение {survivor.Level(CrewSkill.Firefighting)}. Бесплатно, 1 место экипажа.");Option(1,"Помочь и продолжить путь",$"{check} в благодарность. Никто не присоединится.");break;
+                case RouteEventKind.AbandonedTrain:Option(0,"Разобрать на металл", $"{metal}. Оружие останется в составе.");Option(1,"Забрать пушку",(e.Weapon&&e.Weapon.Settings?e.Weapon.Settings.DisplayName:"Оружие недоступно")+" → на склад. Займёт 1 место; установка в магазине.");break;
+                case RouteEventKind.DistressSignal:CrewHireCandidate survivor=e.Recruit;Option(0,"Принять в экипаж",survivor==null?"Нет выжившего":$"{survivor.Name} · {survivor.Race.DisplayName}\nРемонт {survivor.Level(CrewSkill.Repair)} · зарядка {survivor.Level(CrewSkill.Loading)} · наводка {survivor.Level(CrewSkill.Aiming)} · тушение {survivor.Level(CrewSkill.Firefighting)}. Бесплатно, 1 место экипажа.");Option(1,"Помочь и продолжить путь",$"{metal} в благодарность. Никто не присоединится.");break;
                 case RouteEventKind.DamagedBridge:Option(0,"Укрепить мост",$"Потратить {e.PassageCost} металла. Проезд без повреждений.");Option(1,"Рискнуть",$"Бесплатно. Риск аварии: {e.DamageChance*100f:0}%. До {e.DamagedWagons} вагонов потеряют по {e.DamageFraction*100f:0}% максимального HP. Останется минимум 1 HP.");break;
                 case RouteEventKind.Ambush:Option(0,"Сражаться",e.Encounter==null?"Нет противника":$"{e.Encounter.DisplayName} · вагонов: {e.Encounter.Cars.Count}\nНаграда за победу: {e.Encounter.Reward(run.Settings.Reward(e.Encounter.Cars.Count,run.Victories))} металла (×{e.Encounter.RewardMultiplier:0.##}).");Option(1,"Откупиться",$"Потратить {e.PassageCost} металла и продолжить путь без боя.");break;
-                case RouteEventKind.Workshop:Option(0,"Восстановить выбранный вагон",$"Бесплатно: +{e.RepairFraction*100f:0}% максимального HP, не выше полного здоровья. Можно восстановить уничтоженный вагон.");Option(1,"Забрать запчасти",$"{check}. Состояние вагонов сохранится.");break;
+                case RouteEventKind.Workshop:Option(0,"Восстановить выбранный вагон",$"Бесплатно: +{e.RepairFraction*100f:0}% максимального HP, не выше полного здоровья. Можно восстановить уничтоженный вагон.");Option(1,"Забрать запчасти",$"{metal}. Состояние вагонов сохранится.");break;
                 default:ShowExtraOptions(e);break;
             }
             for(int i=0;i<3;i++)

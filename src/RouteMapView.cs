@@ -76,13 +76,13 @@ namespace FutureTrain
         /// Builds the whole screen once and attaches it under the element named "hud" in the given
         /// tree. That element must exist, or Add is called on null.
         /// </summary>
-        public RouteMapView(VisualElement hud, RogueRun source)
+        public RouteMapView(VisualElement documentRoot, RogueRun source)
         {
             run = source;
             root = new VisualElement { name = "route-map" };
             root.AddToClassList("route-map");
             root.AddToClassList("interactive");
-            hud.Q("hud").Add(root);
+            documentRoot.Q("hud").Add(root);
 
             var header = new VisualElement();
             header.AddToClassList("route-header");
@@ -215,8 +215,7 @@ namespace FutureTrain
             fireStatus = Text(gaugeDetails, "", "route-fire-amount");
             // The refuel action belongs to the run. This view only shows its result after the run
             // raises Changed.
-            var refuelButton = new Button(run.RefuelOnMap) { name = "route-refuel", focusable = false };
-            refuel = refuelButton;
+            refuel = new Button(run.RefuelOnMap) { name = "route-refuel", focusable = false };
             refuel.AddToClassList("route-flame-button");
             flameChooser.Add(refuel);
             // Hovering the refuel button shows a preview bar of the fuel one coal would add.
@@ -237,7 +236,7 @@ namespace FutureTrain
                 var loading = RogueRun.FlameBonus(level, CrewSkill.Loading);
                 // Each level covers a band of 250 fuel. Level 0 shows 1–250 and level 3 shows
                 // 751–1000, which together span the 1000 fuel the gauge shows.
-                Text(row, $"{level * 250 + 1}–{(level + 1) * 250} · {RogueRun.FuelBurnPerSecond(level)}/с", "muted");
+                Text(row, $"{level * RogueRun.FuelPerLevel + 1}–{(level + 1) * RogueRun.FuelPerLevel} · {RogueRun.FuelBurnPerSecond(level)}/с", "muted");
                 Text(row, repair == 0 ? "Без бонусов" : $"Ремонт и тушение +{repair}%" + (loading > 0 ? $" · Зарядка +{loading}%" : ""), "muted");
             }
             travel = new Button(Travel) { name = "route-travel", text = "Отправиться →", focusable = false };
@@ -364,7 +363,7 @@ namespace FutureTrain
                     // only in Holy Fire runs.
                     if (run.UsesHolyFire)
                     {
-                        var toll = (position + Position(target)) * 0.5f;
+                        var midpoint = (position + Position(target)) * 0.5f;
                         var coalCost = new VisualElement { pickingMode = PickingMode.Ignore };
                         coalCost.AddToClassList("route-coal-cost");
                         board.Add(coalCost);
@@ -373,8 +372,8 @@ namespace FutureTrain
                         coalIcon.AddToClassList("route-coal-icon");
                         coalIcon.generateVisualContent += DrawCoal;
                         coalCost.Add(coalIcon);
-                        coalCost.style.left = toll.x - 30f;
-                        coalCost.style.top = toll.y + 19f;
+                        coalCost.style.left = midpoint.x - 30f;
+                        coalCost.style.top = midpoint.y + 19f;
                     }
                 }
             }
@@ -407,9 +406,9 @@ namespace FutureTrain
             metalAmount.text = run.Metal.ToString();
             coalCounter.style.display = run.UsesHolyFire ? DisplayStyle.Flex : DisplayStyle.None;
             coalAmount.text = run.Coal.ToString();
-            var holding = run.PendingEnemyReloadDelay > 0f;
-            status.style.display = holding ? DisplayStyle.Flex : DisplayStyle.None;
-            status.text = holding ? "ДИВЕРСИЯ: +" + run.PendingEnemyReloadDelay.ToString("0.#") + " с к первой зарядке врага" : "";
+            var sabotagePending = run.PendingEnemyReloadDelay > 0f;
+            status.style.display = sabotagePending ? DisplayStyle.Flex : DisplayStyle.None;
+            status.text = sabotagePending ? "ДИВЕРСИЯ: +" + run.PendingEnemyReloadDelay.ToString("0.#") + " с к первой зарядке врага" : "";
             message.text = string.IsNullOrEmpty(run.Error) ? run.MapMessage : run.Error;
             if (travelling) message.text = "Поезд в пути. Остановка откроется после прибытия.";
             foreach (var pair in buttons)
@@ -461,15 +460,14 @@ namespace FutureTrain
             var current = Mathf.CeilToInt(run.FireFuel);
             // Fuel one coal would add, capped by the room left in a 1000 fuel tank. Example: at
             // 950 fuel it is 50. At 1000 or more it is 0 or below, and the button reads as full.
-            var next = Mathf.Min(100, 1000 - current);
-            fireStatus.text = $"{current} / 1000";
-            // StepX here is the number 100 used as a percentage factor. Example: 640 fuel gives a
-            // 64% wide fill.
-            fireFill.style.width = Length.Percent(StepX * run.FireFuel / 1000f);
+            var refuelAmount = Mathf.Min(RogueRun.FuelPerStoke, RogueRun.MaxFireFuel - current);
+            fireStatus.text = $"{current} / {RogueRun.MaxFireFuel}";
+            // Example: 640 fuel gives a 64% wide fill.
+            fireFill.style.width = Length.Percent(100f * run.FireFuel / RogueRun.MaxFireFuel);
             // The preview is recomputed with the stored hover state, so it stays correct after
             // fuel changes under the cursor.
             PreviewFuel(refuel.ClassListContains("preview"));
-            ShopResourceText.Set(refuel, next > 0 ? $"+{next} топлива за 1 угля" : "Топка полна");
+            ShopResourceText.Set(refuel, refuelAmount > 0 ? $"+{refuelAmount} топлива за 1 угля" : "Топка полна");
             for (var level = 0; level < fireLevels.Length; level++)
             {
                 var isCurrent = level == run.CurrentFlameLevel;
@@ -495,10 +493,10 @@ namespace FutureTrain
         void PreviewFuel(bool hovered)
         {
             refuel.EnableInClassList("preview", hovered);
-            // The preview adds 100 fuel, the StepX value, without the cap applied to the label.
+            // The preview adds 100 fuel without the cap applied to the label.
             // The line below clamps the drawn width to 1000.
-            var preview = hovered && run.CanRefuelOnMap ? run.FireFuel + StepX : 0f;
-            firePreview.style.width = Length.Percent(StepX * Mathf.Min(preview, 1000f) / 1000f);
+            var preview = hovered && run.CanRefuelOnMap ? run.FireFuel + RogueRun.FuelPerStoke : 0f;
+            firePreview.style.width = Length.Percent(100f * Mathf.Min(preview, RogueRun.MaxFireFuel) / RogueRun.MaxFireFuel);
         }
 
         /// <summary>

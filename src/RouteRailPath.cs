@@ -35,11 +35,10 @@ namespace FutureTrain
             // Distances past the end extrapolate along the last segment instead of clamping.
             if (distance >= Length) k = Samples;
             else while (k < Samples && distances[k] < distance) k++;
-            float a = distances[k - 1];
             tangent = (points[k] - points[k - 1]).normalized;
             // A zero-length segment normalizes to zero, so fall back to pointing right.
             if (tangent.sqrMagnitude < .1f) tangent = Vector2.right;
-            return points[k - 1] + tangent * (distance - a);
+            return points[k - 1] + tangent * (distance - distances[k - 1]);
         }
     }
 }
