@@ -112,7 +112,7 @@ namespace FutureTrain
                 int level = person.SkillLevel(skill);
                 // Level 4 is the skill cap. Returning 0 here is what EliteRewardBlockReason uses
                 // to reject training.
-                if (level >= 4)
+                if (level >= CrewSkillSettings.MaxLevel)
                     return 0f;
                 // Grants a fraction of the gap between the current and next level thresholds,
                 // capped so the total never passes the level-4 threshold. With thresholds 100 and
@@ -124,7 +124,7 @@ namespace FutureTrain
                         person.SkillSettings, skill, level + 1) - current) *
                     offer.TrainingLevelFraction,
                     CrewSkillSettings.RequiredExperience(
-                        person.SkillSettings, skill, 4) -
+                        person.SkillSettings, skill, CrewSkillSettings.MaxLevel) -
                     person.Skills.Experience(skill));
             }
             public string EliteRewardBlockReason(EliteRewardKind choice,
@@ -247,7 +247,7 @@ namespace FutureTrain
                     !CrewSkillSettings.IsValid(skill))
                     return 0f;
                 int level = person.SkillLevel(skill);
-                if (level >= 4)
+                if (level >= CrewSkillSettings.MaxLevel)
                     return 0f;
                 float current = CrewSkillSettings.RequiredExperience(
                     person.SkillSettings, skill, level);
@@ -258,7 +258,7 @@ namespace FutureTrain
                         person.SkillSettings, skill, level + 1) - current) *
                     plan.TrainingFraction,
                     CrewSkillSettings.RequiredExperience(
-                        person.SkillSettings, skill, 4) -
+                        person.SkillSettings, skill, CrewSkillSettings.MaxLevel) -
                     person.Skills.Experience(skill));
             }
             public int EventSalePrice(int slot)
@@ -322,12 +322,12 @@ namespace FutureTrain
                 // become 0.
                 return Mathf.Min(Mathf.Max(0f, person.Health - 1f), damage);
             }
-            string Payment(int price)
+            string PaymentBlockReason(int price)
             {
                 return Metal >= price ? ""
                     : "Недостаточно металла: нужно " + price + ".";
             }
-            string Recruitment(RouteEventPlan plan, int count)
+            string RecruitmentBlockReason(RouteEventPlan plan, int count)
             {
                 // The addition is done in long so a huge count cannot wrap around and pass the
                 // capacity check.
@@ -339,11 +339,11 @@ namespace FutureTrain
                     : RecruitDestination()
                     ? "" : "Нужен целый вагон для размещения экипажа.";
             }
-            string Training(CrewAgent person, CrewSkill skill)
+            string TrainingBlockReason(CrewAgent person, CrewSkill skill)
             {
                 return !OwnsEventCrew(person) ? "Выберите живого члена своего экипажа."
                     : !CrewSkillSettings.IsValid(skill) ? "Выберите навык."
-                    : person.SkillLevel(skill) < 4
+                    : person.SkillLevel(skill) < CrewSkillSettings.MaxLevel
                     ? ""
                     : "Навык уже максимального, 4-го уровня.";
             }
@@ -361,7 +361,7 @@ namespace FutureTrain
                             return "Склад заполнен (4/4).";
                         if (!plan.Weapon || plan.Weapon.Mount || !plan.Weapon.Settings || !plan.Weapon.Visual || !plan.Weapon.Visual.WeaponAnimator || !plan.Weapon.Visual.Muzzle)
                             return "Оружие недоступно.";
-                        return Payment(plan.WeaponPrice);
+                        return PaymentBlockReason(plan.WeaponPrice);
                     case RouteEventKind.WeaponBuyer:
                         if (choice == 1) return "";
                         return !Storage.GetWeapon(slot) ||
@@ -377,23 +377,23 @@ namespace FutureTrain
                             return "Достигнута максимальная длина поезда.";
                         if (!PlayerTrainAssembly.CanArrange(View.PlayerTrain))
                             return "Не удалось подготовить сцепки состава.";
-                        return Payment(plan.PassageCost);
+                        return PaymentBlockReason(plan.PassageCost);
                     case RouteEventKind.RefugeeCaravan:
-                        if (choice == 0) return Recruitment(plan, 2);
+                        if (choice == 0) return RecruitmentBlockReason(plan, 2);
                         if (plan.RepairFraction <= 0f || !View.PlayerTrain.Cars.Any(c => c && c.Health < c.MaxHealth))
                             return "Ремонт не нужен или недоступен.";
-                        return Payment(plan.PassageCost);
+                        return PaymentBlockReason(plan.PassageCost);
                     case RouteEventKind.WanderingSpecialist:
-                        string hireReason = choice == 0
-                            ? Recruitment(plan, 1)
-                            : Training(person, skill);
-                        return hireReason.Length > 0 ? hireReason
-                            : Payment(choice == 0 ? plan.PassageCost
+                        string specialistReason = choice == 0
+                            ? RecruitmentBlockReason(plan, 1)
+                            : TrainingBlockReason(person, skill);
+                        return specialistReason.Length > 0 ? specialistReason
+                            : PaymentBlockReason(choice == 0 ? plan.PassageCost
                             : plan.TrainingCost);
                     case RouteEventKind.MedicalStation:
                         if (choice == 0)
                             return MissingCrewHealth() > 0
-                                ? Payment(plan.PassageCost)
+                                ? PaymentBlockReason(plan.PassageCost)
                                 : "Весь живой экипаж здоров.";
                         return OwnsEventCrew(person)
                             ? (person.Health < person.MaxHealth
@@ -401,38 +401,38 @@ namespace FutureTrain
                             : "Выберите живого члена экипажа.";
                     case RouteEventKind.TrainingSimulator:
                         if (choice == 1) return "";
-                        string trainReason = Training(person, skill);
+                        string trainReason = TrainingBlockReason(person, skill);
                         return trainReason.Length > 0 ? trainReason
-                            : Payment(plan.TrainingCost);
+                            : PaymentBlockReason(plan.TrainingCost);
                     case RouteEventKind.SyntheticArchive:
-                        string archiveReason = Training(person, skill);
+                        string archiveReason = TrainingBlockReason(person, skill);
                         if (archiveReason.Length > 0) return archiveReason;
                         return choice == 0
                             ? (person.Race == plan.PreferredRace
                                 ? "" : "Для прямого подключения нужен синтетик.")
                             : (person.Race == plan.PreferredRace
                                 ? "Этому персонажу доступно бесплатное подключение."
-                                : Payment(plan.PassageCost));
+                                : PaymentBlockReason(plan.PassageCost));
                     case RouteEventKind.FerroxTrial:
                     case RouteEventKind.BurningWarehouse:
                         return choice == 1 ? ""
                             : (OwnsEventCrew(person) ? ""
                                 : "Выберите живого участника.");
                     case RouteEventKind.Minefield:
-                        if (choice == 1) return Payment(plan.PassageCost);
+                        if (choice == 1) return PaymentBlockReason(plan.PassageCost);
                         return OwnsEventCrew(person) ? ""
                             : "Выберите живого сапёра.";
                     case RouteEventKind.RadioTower:
                         if (choice == 1) return "";
                         return ReachableUnknownEvents().Count > 0
-                            ? Payment(plan.PassageCost)
+                            ? PaymentBlockReason(plan.PassageCost)
                             : "Впереди нет доступных нераскрытых событий.";
                     case RouteEventKind.SupplyDepot:
                         return choice == 0 || plan.SabotageSeconds > 0f
                             ? "" : "Диверсия отключена.";
                     case RouteEventKind.Deserter:
                         if (choice == 1) return "";
-                        string desertReason = Recruitment(plan, 1);
+                        string desertReason = RecruitmentBlockReason(plan, 1);
                         return desertReason.Length > 0 ? desertReason
                             : (plan.Encounter != null ? ""
                                 : "Преследователи не настроены.");
@@ -440,7 +440,7 @@ namespace FutureTrain
                         return choice == 1 ? "" : (!OwnsWagon(car)
                             ? "Выберите свой вагон."
                             : (EventUpgradePrice(car) >= 0
-                                ? Payment(EventUpgradePrice(car))
+                                ? PaymentBlockReason(EventUpgradePrice(car))
                                 : "Вагон уже максимального уровня или улучшение недоступно."));
                     default:
                         return "Неизвестное событие.";
@@ -614,9 +614,9 @@ namespace FutureTrain
                         }
                         else
                         {
-                            foreach (TrainCar damaged in View.PlayerTrain.Cars)
-                                if (damaged)
-                                    RepairEventCar(damaged, plan.RepairFraction);
+                            foreach (TrainCar wagon in View.PlayerTrain.Cars)
+                                if (wagon)
+                                    RepairEventCar(wagon, plan.RepairFraction);
                             Metal -= plan.PassageCost;
                             result = "Беженцы восстановили по " + (plan.RepairFraction * 100f).ToString("0") + "% максимального HP каждому вагону за " + plan.PassageCost + " металла.";
                         }
@@ -1230,14 +1230,14 @@ namespace FutureTrain
                 train.Cars.AddRange(kept);
                 train.Arrange();
                 WorkWagon barracks = kept[1].GetComponent<WorkWagon>();
-                string[] names2 = { "Уголёк", "Жар" };
+                string[] crewNames = { "Уголёк", "Жар" };
                 for (int i = 0; i < crew.Length; i++)
                 {
                     if (crew[i].PlayerControlled)
                     {
                         crew[i].Health = crew[i].MaxHealth;
-                        if (i < names2.Length)
-                            crew[i].DisplayName = names2[i];
+                        if (i < crewNames.Length)
+                            crew[i].DisplayName = crewNames[i];
                     }
                     // Everyone lines up at the barracks entry 0.25 apart so they do not overlap.
                     crew[i].transform.position = barracks.Entry +
@@ -1649,7 +1649,7 @@ namespace FutureTrain
                         // Without a random assortment only the crew market is rolled, and it is
                         // rolled fresh on every visit.
                         hiring = new CrewHiringMarket();
-                        hiring.Generate(Settings.CrewHiring, 3, null);
+                        hiring.Generate(Settings.CrewHiring, CrewHiringMarket.CandidateCount, null);
                         CurrentShop = null;
                         return true;
                     }
@@ -1658,7 +1658,7 @@ namespace FutureTrain
                     // Shops are cached per route node, or per negative battle number in endless
                     // mode. Returning to the same shop, or leaving it and reopening it, shows the
                     // same stock and rerolls.
-                    if (!shops.TryGetValue(identifier, out ShopVisit preserved))
+                    if (!shops.TryGetValue(identifier, out ShopVisit visit))
                     {
                         // The seed comes from the map seed and the shop id with salt 0. Elite
                         // rewards use salt 917 with the same inputs, so the two draws stay
@@ -1666,13 +1666,13 @@ namespace FutureTrain
                         int seed = ShopVisit.SeedFor(
                             Map != null ? Map.Seed : endlessShopSeed,
                             identifier, 0);
-                        preserved = ShopVisit.Generate(
+                        visit = ShopVisit.Generate(
                             Settings.Assortment, WeaponShop,
                             WagonShop, Settings.CrewHiring, seed);
-                        shops.Add(identifier, preserved);
+                        shops.Add(identifier, visit);
                     }
-                    CurrentShop = preserved;
-                    hiring = preserved.Hiring;
+                    CurrentShop = visit;
+                    hiring = visit.Hiring;
                     return true;
                 }
                 catch (Exception exception)
@@ -1953,8 +1953,8 @@ namespace FutureTrain
                 // nodes.
                 if (Map != null)
                 {
-                    foreach (WagonFire wagon in View.PlayerTrain.GetComponentsInChildren<WagonFire>())
-                        wagon.ClearFire();
+                    foreach (WagonFire fire in View.PlayerTrain.GetComponentsInChildren<WagonFire>())
+                        fire.ClearFire();
                 }
                 StopTime();
                 CannonProjectile.ClearBattle();
@@ -2041,35 +2041,35 @@ namespace FutureTrain
                     collider.enabled = true;
                     collider.offset = new Vector2(0.02f, 0.48f);
                     collider.size = new Vector2(0.44f, 1.02f);
-                    foreach (Transform view in actor.GetComponentsInChildren<Transform>(true))
-                        view.gameObject.layer = View.PlayerTrain.gameObject.layer;
-                    WorkWagon barracks = car.GetComponent<WorkWagon>();
+                    foreach (Transform child in actor.GetComponentsInChildren<Transform>(true))
+                        child.gameObject.layer = View.PlayerTrain.gameObject.layer;
+                    WorkWagon wagon = car.GetComponent<WorkWagon>();
                     var occupants = View.PlayerTrain.GetComponentsInChildren<CrewAgent>();
                     // The new crew member is placed at whichever of 7 evenly spaced spots is
                     // furthest from the occupants already in the wagon. In an empty wagon every
                     // gap is infinite and the first spot, the left edge, wins. Half-width is kept
                     // within 0.1..1.2.
                     float half = Mathf.Min(1.2f, Mathf.Max(.1f,
-                        barracks.WalkHalfWidth));
+                        wagon.WalkHalfWidth));
                     float best = 0f, bestGap = -1f;
                     for (int i = 0; i < 7; i++)
                     {
                         float x = Mathf.Lerp(-half, half, i / 6f);
                         float gap = float.PositiveInfinity;
                         foreach (CrewAgent occupant in occupants)
-                            if (barracks.Contains(occupant))
+                            if (wagon.Contains(occupant))
                                 gap = Mathf.Min(gap,
-                                    Mathf.Abs(x - barracks.transform.InverseTransformPoint(
+                                    Mathf.Abs(x - wagon.transform.InverseTransformPoint(
                                         occupant.transform.position).x));
                         if (gap > bestGap) { bestGap = gap; best = x; }
                     }
                     actor.transform.SetParent(View.PlayerTrain.transform, false);
                     actor.transform.position =
-                        barracks.transform.TransformPoint(
-                            new Vector3(best, barracks.Floor, 0f));
+                        wagon.transform.TransformPoint(
+                            new Vector3(best, wagon.Floor, 0f));
                     actor.SetActive(true);
                     agent.GetComponent<CrewVisual>().ApplyRaceAppearance();
-                    agent.AssignTo(barracks);
+                    agent.AssignTo(wagon);
                     // Forces collider positions to follow the new transform immediately, so clicks
                     // and physics queries this frame hit the recruit.
                     Physics2D.SyncTransforms();
@@ -2185,15 +2185,15 @@ namespace FutureTrain
                         collider = wagon.gameObject.AddComponent<BoxCollider2D>();
                     collider.offset = new Vector2(0, 1.1f);
                     collider.size = new Vector2(3.8f, 2.2f);
-                    foreach (Transform view in wagon.GetComponentsInChildren<Transform>(true))
-                        view.gameObject.layer = train.gameObject.layer;
+                    foreach (Transform child in wagon.GetComponentsInChildren<Transform>(true))
+                        child.gameObject.layer = train.gameObject.layer;
                     wagon.transform.SetParent(train.transform, false);
                     // New wagons are inserted in front of the locomotive, or at the end if there
                     // is none, so the locomotive keeps its place.
-                    int locomotive =
+                    int locomotiveIndex =
                         train.Cars.FindIndex(IsLocomotive);
-                    train.Cars.Insert(locomotive >= 0
-                        ? locomotive : train.Cars.Count, wagon);
+                    train.Cars.Insert(locomotiveIndex >= 0
+                        ? locomotiveIndex : train.Cars.Count, wagon);
                     // The train is re-laid around its old center so the camera framing does not
                     // jump.
                     PlayerTrainAssembly.Arrange(train, center);
@@ -2432,7 +2432,7 @@ namespace FutureTrain
                 if (restarting || (Phase != RunPhase.Defeat && Phase != RunPhase.Error && Phase != RunPhase.Victory)) return;
                 restarting = true;
                 SceneManager.LoadSceneAsync(IsQuickRun
-                    ? "Assets/Game/Scenes/MainMenu.unity"
+                    ? MainMenu.ScenePath
                     : gameObject.scene.path);
             }
         }
