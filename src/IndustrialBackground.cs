@@ -57,23 +57,23 @@ namespace FutureTrain
                 plane.transform.localScale = new Vector3(width, height, 1f);
                 var material = index % 2 == 0 ? Settings.FarMaterial : Settings.NearMaterial;
                 if (plane.sharedMaterial != material) plane.sharedMaterial = material;
-                // textureWidth is the texture's width-to-height ratio, 3 when there is none. For
+                // textureAspect is the texture's width-to-height ratio, 3 when there is none. For
                 // example, 1024x256 gives 4.
-                var textureWidth = material && material.mainTexture
+                var textureAspect = material && material.mainTexture
                     ? (float)material.mainTexture.width / material.mainTexture.height
                     : 3f;
-                var train_ = train.GetComponent<TrainTravel>();
+                var travel = train.GetComponent<TrainTravel>();
                 // Scroll direction and rate follow the train speed relative to 1.5, so a speed of
                 // -1.5 gives -1.
-                var sign = train_ ? train_.Speed / 1.5f : index < 2 ? 1f : -1f;
+                var speedScale = travel ? travel.Speed / 1.5f : index < 2 ? 1f : -1f;
                 var speed = index % 2 == 0 ? Settings.FarSpeed : Settings.NearSpeed;
                 // The offset is wrapped into the range 0 to 2. Dividing by height times the ratio
                 // turns world speed into texture widths.
-                offsets[index] = Mathf.Repeat(offsets[index] + sign * speed * Time.deltaTime / (height * textureWidth), 2f);
+                offsets[index] = Mathf.Repeat(offsets[index] + speedScale * speed * Time.deltaTime / (height * textureAspect), 2f);
                 // The enemy view is shifted by 0.4 so both views don't show the same stretch of
                 // background.
                 block.SetFloat("_Scroll", offsets[index] + (index < 2 ? 0f : 0.4f));
-                block.SetFloat("_Aspect", camera.aspect / (textureWidth * 0.74f));
+                block.SetFloat("_Aspect", camera.aspect / (textureAspect * 0.74f));
                 block.SetColor("_Color", index % 2 == 0 ? Settings.FarTint : Settings.NearTint);
                 plane.SetPropertyBlock(block);
             }

@@ -121,18 +121,17 @@ namespace FutureTrain
             Painter2D p = context.painter2D;
             void Outline(float inset, Color fill, Color edge, float width)
             {
-                // w and h are far edges, not sizes; inset 1 on a 200 by 40 plate gives corners
-                // from 1,1 to 199,39.
-                float x = inset, y = inset, w = size.x - inset, h = size.y - inset;
+                // Inset 1 on a 200 by 40 plate gives corners from 1,1 to 199,39.
+                float left = inset, top = inset, right = size.x - inset, bottom = size.y - inset;
                 p.BeginPath();
-                p.MoveTo(new Vector2(x + 10f, y));
-                p.LineTo(new Vector2(w - 10f, y));
-                p.LineTo(new Vector2(w, y + 10f));
-                p.LineTo(new Vector2(w, h - 10f));
-                p.LineTo(new Vector2(w - 10f, h));
-                p.LineTo(new Vector2(x + 10f, h));
-                p.LineTo(new Vector2(x, h - 10f));
-                p.LineTo(new Vector2(x, y + 10f));
+                p.MoveTo(new Vector2(left + 10f, top));
+                p.LineTo(new Vector2(right - 10f, top));
+                p.LineTo(new Vector2(right, top + 10f));
+                p.LineTo(new Vector2(right, bottom - 10f));
+                p.LineTo(new Vector2(right - 10f, bottom));
+                p.LineTo(new Vector2(left + 10f, bottom));
+                p.LineTo(new Vector2(left, bottom - 10f));
+                p.LineTo(new Vector2(left, top + 10f));
                 p.ClosePath();
                 p.fillColor = fill;
                 p.Fill();

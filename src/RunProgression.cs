@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 // Данные и генератор сложности по номеру боя. Если RunSettings.Progression пуст,
-// работает прежний каталог пресетов.
+// работает каталог пресетов EnemyCatalog с выбором по сложности.
 namespace FutureTrain
 {
     /// <summary>
@@ -31,8 +31,8 @@ namespace FutureTrain
         [Range(1, 3)] public int MinWagonLevel = 1;
         [Header("Уровни заменяют диапазоны из пресета")]
         [Range(1, 3)] public int MaxWagonLevel = 1;
-        [Range(1, 4)] public int MinCrewSkillLevel = 1;
-        [Range(1, 4)] public int MaxCrewSkillLevel = 1;
+        [Range(1, CrewSkillSettings.MaxLevel)] public int MinCrewSkillLevel = 1;
+        [Range(1, CrewSkillSettings.MaxLevel)] public int MaxCrewSkillLevel = 1;
         [Header("Награда поверх базовой формулы RunSettings")]
         [Min(0f)] public float RewardMultiplier = 1f;
         [Min(0)] public int ExtraMetal;
@@ -43,7 +43,7 @@ namespace FutureTrain
         internal void Validate()
         {
             if (FirstBattle < 1 || MinWagonLevel < 1 || MaxWagonLevel > 3 || MinWagonLevel > MaxWagonLevel
-                || MinCrewSkillLevel < 1 || MaxCrewSkillLevel > 4 || MinCrewSkillLevel > MaxCrewSkillLevel)
+                || MinCrewSkillLevel < 1 || MaxCrewSkillLevel > CrewSkillSettings.MaxLevel || MinCrewSkillLevel > MaxCrewSkillLevel)
                 throw new InvalidOperationException("Неверные границы уровней этапа: " + name);
             if (RewardMultiplier < 0f || float.IsNaN(RewardMultiplier) || float.IsInfinity(RewardMultiplier) || ExtraMetal < 0)
                 throw new InvalidOperationException("Неверная награда этапа: " + name);
@@ -134,7 +134,7 @@ namespace FutureTrain
                 person.SkillLevels = new int[4];
                 for (var i = 0; i < 4; i++)
                     person.SkillLevels[i] = Mathf.Clamp((variations ? random.Next(stage.MinCrewSkillLevel, stage.MaxCrewSkillLevel + 1) : stage.MinCrewSkillLevel)
-                        + (elite ? Mathf.Clamp(EliteSkillLevelBonus, 0, 3) : 0), 1, 4);
+                        + (elite ? Mathf.Clamp(EliteSkillLevelBonus, 0, 3) : 0), 1, CrewSkillSettings.MaxLevel);
             }
             return plan;
         }

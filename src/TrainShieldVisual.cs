@@ -64,10 +64,10 @@ public sealed class TrainShieldVisual : MonoBehaviour {
                 foreach (var car in Train.Cars)
                     if (car && car.gameObject.activeInHierarchy) {
                         var body = car.transform.Find("Body");
-                        var cover = body ? body.GetComponent<SpriteRenderer>() : null;
-                        if (cover && cover.sprite) {
-                            if (!has) { bounds = cover.bounds; has = true; }
-                            else bounds.Encapsulate(cover.bounds);
+                        var bodySprite = body ? body.GetComponent<SpriteRenderer>() : null;
+                        if (bodySprite && bodySprite.sprite) {
+                            if (!has) { bounds = bodySprite.bounds; has = true; }
+                            else bounds.Encapsulate(bodySprite.bounds);
                         }
                     }
             return has ? bounds.center.y : Train ? TrainSplitView.BoundsOf(Train).center.y
@@ -81,8 +81,8 @@ public sealed class TrainShieldVisual : MonoBehaviour {
     /// </summary>
     public static Bounds CarVisualEnvelope(TrainCar car) {
         var body = car.transform.Find("Body");
-        var cover = body ? body.GetComponent<SpriteRenderer>() : null;
-        var bounds = cover && cover.sprite ? cover.bounds
+        var bodySprite = body ? body.GetComponent<SpriteRenderer>() : null;
+        var bounds = bodySprite && bodySprite.sprite ? bodySprite.bounds
             : new Bounds(car.transform.TransformPoint(new Vector3(0f, 1.1f, 0f)),
                 new Vector3(4f, 2.2f, 0f));
         var mount = car.GetComponent<WeaponMount>();
@@ -169,12 +169,12 @@ public sealed class TrainShieldVisual : MonoBehaviour {
         for (var i = 1; i <= steps; i++) {
             var hi = i / (float)steps;
             if (!inside(Vector3.Lerp(from, to, hi))) { lo = hi; continue; }
-            var inner = lo; var outer = hi;
+            var outsideAt = lo; var insideAt = hi;
             for (var j = 0; j < 18; j++) {
-                var mid = (inner + outer) * .5f;
-                if (inside(Vector3.Lerp(from, to, mid))) outer = mid; else inner = mid;
+                var mid = (outsideAt + insideAt) * .5f;
+                if (inside(Vector3.Lerp(from, to, mid))) insideAt = mid; else outsideAt = mid;
             }
-            point = Vector3.Lerp(from, to, outer);
+            point = Vector3.Lerp(from, to, insideAt);
             return true;
         }
         return false;
@@ -210,17 +210,17 @@ public sealed class TrainShieldVisual : MonoBehaviour {
         var feather = Mathf.Max(.01f, Settings.GlowWidth) * 3f;
         // The quad is padded by three glow widths on each side so the glow isn't clipped at the
         // envelope edge.
-        var spriteSize = envelopeSize + Vector2.one * (feather * 2f);
+        var quadSize = envelopeSize + Vector2.one * (feather * 2f);
         visual.transform.position = new Vector3(envelope.center.x, envelope.center.y, -.1f);
         var lossy = transform.lossyScale;
-        // Divides out the parent's lossy scale so the world size equals spriteSize; the .001 floor
+        // Divides out the parent's lossy scale so the world size equals quadSize; the .001 floor
         // avoids dividing by zero.
         visual.transform.localScale = new Vector3(
-            spriteSize.x / Mathf.Max(.001f, Mathf.Abs(lossy.x)),
-            spriteSize.y / Mathf.Max(.001f, Mathf.Abs(lossy.y)), 1f);
+            quadSize.x / Mathf.Max(.001f, Mathf.Abs(lossy.x)),
+            quadSize.y / Mathf.Max(.001f, Mathf.Abs(lossy.y)), 1f);
         // Wrapped at 1000 so the float keeps precision over long sessions.
         clock = Mathf.Repeat(clock + Mathf.Max(0f, dt) * Settings.PulseSpeed, 1000f);
-        properties.SetVector("_Size", new Vector4(spriteSize.x, spriteSize.y,
+        properties.SetVector("_Size", new Vector4(quadSize.x, quadSize.y,
             envelopeSize.x, envelopeSize.y));
         properties.SetFloat("_Rim", Settings.RimWidth);
         properties.SetFloat("_Glow", Settings.GlowWidth);

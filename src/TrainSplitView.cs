@@ -65,10 +65,10 @@ namespace FutureTrain
         private static Bounds ViewBounds(TrainLayout train)
         {
             Bounds bounds = BoundsOf(train);
-            var shields = train.GetComponent<TrainShieldVisual>();
+            var shieldVisual = train.GetComponent<TrainShieldVisual>();
             // The shield envelope is included so the camera keeps shields in frame, not just the
             // cars.
-            if (shields && shields.TryGetEnvelope(out Bounds envelope))
+            if (shieldVisual && shieldVisual.TryGetEnvelope(out Bounds envelope))
                 bounds.Encapsulate(envelope);
             return bounds;
         }

@@ -79,12 +79,12 @@ namespace FutureTrain
             var bounds = extendedRails.bounds;
             for (int i = 0; i < vertices.Length; i++)
             {
-                float old = (vertices[i].x - bounds.min.x) / bounds.size.x;
+                float normalizedX = (vertices[i].x - bounds.min.x) / bounds.size.x;
                 // Vertices are remapped to span wanted, centered on zero.
-                vertices[i].x = (old - .5f) * wanted;
+                vertices[i].x = (normalizedX - .5f) * wanted;
                 // UV x grows with length so the texture repeats every TileLength units instead of
                 // stretching.
-                uv[i].x = old * wanted / Mathf.Max(.01f, TileLength);
+                uv[i].x = normalizedX * wanted / Mathf.Max(.01f, TileLength);
             }
             extendedRails.vertices = vertices;
             extendedRails.uv = uv;

@@ -21,12 +21,12 @@ namespace FutureTrain
         public void Advance(float seconds)
         {
             var travel = GetComponentInParent<TrainTravel>();
-            float train = travel && travel.isActiveAndEnabled ? travel.LocalSpeed : Speed;
+            float trainSpeed = travel && travel.isActiveAndEnabled ? travel.LocalSpeed : Speed;
             // Angle change is distance over radius in degrees, e.g. speed 1.5 and radius 0.3 give
             // about 286 degrees per second; it is negative so forward travel turns the wheels
             // clockwise.
             angle = Mathf.Repeat(
-                angle - train / Mathf.Max(.01f, Radius) * Mathf.Rad2Deg * seconds,
+                angle - trainSpeed / Mathf.Max(.01f, Radius) * Mathf.Rad2Deg * seconds,
                 360f
             );
             if (Wheels == null) return;
